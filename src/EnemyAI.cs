@@ -548,13 +548,13 @@ public class EnemyAI : NetworkBehaviour
                 if (_equippedWeapon != null && _equippedWeapon.ammoBoxTemplate != null)
                 {
                     if (UnityEngine.Random.value < 0.60f)
-                        lootBox.AddGuaranteedDrop(_equippedWeapon.ammoBoxTemplate, 1, UnityEngine.Random.Range(20, 60), "", "weapon_default");
+                        lootBox.AddGuaranteedDrop(_equippedWeapon.ammoBoxTemplate, UnityEngine.Random.Range(20, 60), -1, "", "weapon_default");
                 }
                 
                 if (_equippedWeapon != null && _equippedWeapon.defaultMagazine != null)
                 {
                     if (UnityEngine.Random.value < 0.40f)
-                        lootBox.AddGuaranteedDrop(_equippedWeapon.defaultMagazine, 1, UnityEngine.Random.Range(12, 31), "", "weapon_default");
+                        lootBox.AddGuaranteedDrop(_equippedWeapon.defaultMagazine, UnityEngine.Random.Range(12, 31), -1, "", "weapon_default");
                 }
 
                 if (_equippedMedkit != null && _medkitsRemaining > 0 && UnityEngine.Random.value < 0.25f)

@@ -272,7 +272,7 @@ public class GateKeeperZoneManager : NetworkBehaviour {
         }
 
         // 2. Скрываем траву
-        GameObject gp = GameObject.Find("EVTARO_GrassPool");
+        GameObject gp = GameObject.Find("MIL-TEC_GrassPool");
         if (gp != null) {
             Transform p = gp.transform;
             for (int i = 0; i < p.childCount; i++) {
@@ -284,7 +284,7 @@ public class GateKeeperZoneManager : NetworkBehaviour {
         }
 
         // 3. Скрываем мох и мусор
-        string[] poolNames = { "EVTARO_MossPool", "EVTARO_TrashPool" };
+        string[] poolNames = { "MIL-TEC_MossPool", "MIL-TEC_TrashPool" };
         for (int j = 0; j < poolNames.Length; j++) {
             GameObject poolGO = GameObject.Find(poolNames[j]);
             if (poolGO != null) {

@@ -405,7 +405,7 @@ public class PlayerCombat : NetworkBehaviour
         if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out RaycastHit hit, 40f))
         {
             EnemyAI enemy = hit.collider.GetComponentInParent<EnemyAI>();
-            if (enemy != null && enemy.currentAction.Value != EnemyAI.ActionState.Dead && enemy.currentAction.Value != EnemyAI.ActionState.Idle)
+            if (enemy != null && enemy.currentAction.Value != EnemyAI.ActionState.Dead && enemy.currentAction.Value != EnemyAI.ActionState.Seated)
             {
                 if (enemy.archetype.Value == EnemyAI.AIState.Kamikaze)
                 {
@@ -413,7 +413,7 @@ public class PlayerCombat : NetworkBehaviour
                 }
                 else
                 {
-                    if (enemy.currentTier.Value == EnemyAI.EnemyTier.Tier1_Scav)
+                    if (enemy.currentTier.Value == EnemyAI.EnemyTier.Tier1_Scavenger)
                     {
                         _soundManager.PlayOperatorVoice(PlayerSoundManager.VoiceType.SpottedTier1);
                     }

@@ -206,9 +206,9 @@ public class PlayerController : NetworkBehaviour
 
     private void HandleLook()
     {
-        // The saved "MouseSens" preference wins. The inspector value is used only when no
-        // preference exists.
-        float sens = PlayerPrefs.GetFloat("MouseSens", mouseSensitivity);
+        // The profile's mouseSens (saved by both settings screens) wins. The inspector value is
+        // used only when no profile is loaded.
+        float sens = EconomyManager.Profile != null ? EconomyManager.Profile.mouseSens : mouseSensitivity;
         _mouseXFrame = Input.GetAxisRaw("Mouse X");
         float mouseX = _mouseXFrame * sens;
         float mouseY = Input.GetAxisRaw("Mouse Y") * sens;

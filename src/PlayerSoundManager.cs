@@ -120,7 +120,7 @@ public partial class PlayerSoundManager : NetworkBehaviour
         }
     }
 
-    public void PlayWeaponClip(AudioClip clip, bool isLocal, bool isEnemy)
+    public void PlayWeaponClip(AudioClip clip, bool isLocal, bool isEnemy = false)
     {
         if (spatialSource == null || clip == null || EconomyManager.Profile == null) return;
 

@@ -482,7 +482,7 @@ public class TacticalInventoryUI : NetworkBehaviour
                 _hoveredWorldItem = hit.collider.GetComponent<PickupItem>();
                 _hoveredContainer = hit.collider.GetComponentInParent<LootContainer>();
                 EnemyAI civ = hit.collider.GetComponentInParent<EnemyAI>();
-                if (civ != null && civ.archetype.Value == EnemyAI.CharacterArchetype.Civilian && civ.currentAction.Value != EnemyAI.ActionState.Dead)
+                if (civ != null && civ.archetype.Value == EnemyAI.AIState.Peaceful && civ.currentAction.Value != EnemyAI.ActionState.Dead)
                 {
                     _hoveredCivilian = civ;
                 }
