@@ -39,7 +39,7 @@ public static class Commands
                 }
                 else
                 {
-                    GuiElement found = GUIHost.Screen.Where(e => e.Text == text).Skip(index).FirstOrDefault();
+                    var found = GUIHost.Screen.Where(e => e.Text == text).Skip(index).FirstOrDefault();
                     if (found == null)
                     {
                         return "no such element: " + text;

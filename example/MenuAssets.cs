@@ -1,6 +1,8 @@
 // The menu's part of the scene: operators and the battle pass (data), and the NetworkManager object
 // with the lobby menu, the EconomyManager, the LoadingScreen and the main camera (scene).
+using System;
 using System.Collections.Generic;
+using System.IO;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
@@ -13,18 +15,18 @@ public static class MenuAssets
     public static SkinData[] Skins;
     public static BattlePassData BattlePass;
 
-    // Skin ids the battle pass unlocks: a second skin for the first operator, and the locked operator.
-    public const string DesertSkinId = "vanguard_desert";
+    // A skin the profile must unlock, and the locked operator's only skin (the battle pass unlocks it).
+    public const string LockedSkinId = "vanguard_desert";
     public const string LockedOperatorSkinId = "warden_elite";
 
     public static void BuildData()
     {
-        SkinData vanguard = Operator("Vanguard", OperatorClass.Assault, "Frontline rifleman. Balanced armour and speed.",
+        SkinData vanguard = Operator("Vanguard", OperatorClass.Assault,
+            "Frontline rifleman of the convoy escort. Balanced armour and speed, trained to hold the road while the squad pushes ahead through the wrecks.",
             Variant("operator_default", "Standard Issue", SkinRarity.Common),
-            Variant(DesertSkinId, "Desert Raider", SkinRarity.Rare));
+            Variant(LockedSkinId, "Desert Raider", SkinRarity.Rare));
         SkinData ghost = Operator("Ghost", OperatorClass.Recon, "Scout. Light kit, fast on foot.",
-            Variant("operator_default", "Standard Issue", SkinRarity.Common),
-            Variant("ghost_urban", "Urban Shade", SkinRarity.Epic));
+            Variant("operator_default", "Urban Shade", SkinRarity.Rare));
         ghost.hpBonus = 90f;
         ghost.sprintSpeedBase = 5f;
         SkinData medic = Operator("Medic", OperatorClass.Support, "Field medic. Keeps the squad standing.",
@@ -34,6 +36,8 @@ public static class MenuAssets
         warden.hpBonus = 120f;
         Skins = new[] { vanguard, ghost, medic, warden };
 
+        // The rifle's last (locked) skin, then the locked operator; claimed in that order.
+        WeaponSkinVariant rifleSkin = ItemAssets.Rifle.skins[ItemAssets.Rifle.skins.Count - 1];
         BattlePass = new BattlePassData
         {
             passId = "BP_SEASON_1",
@@ -41,20 +45,25 @@ public static class MenuAssets
             passPrice = 1500,
             rewards = new List<BattlePassReward>
             {
-                Reward("BP1_DESERT", "Desert Raider", 500, 1, DesertSkinId, vanguard),
-                Reward("BP1_WARDEN", "Warden", 1000, 2, LockedOperatorSkinId, warden)
+                new BattlePassReward { rewardId = "BP1_RIFLE_SKIN", rewardName = rifleSkin.skinName, price = 500, indexNumber = 1, skinId = rifleSkin.skinId, weaponData = ItemAssets.Rifle },
+                new BattlePassReward { rewardId = "BP1_WARDEN", rewardName = "Warden", price = 1000, indexNumber = 2, skinId = LockedOperatorSkinId, operatorData = warden }
             }
         };
     }
 
     public static void BuildScene()
     {
+        // The user's Documents folder, where the profile is kept; .NET finds no Documents folder
+        // on Linux unless it exists.
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
+
         // The project's render pipeline; kept across scene loads as a project asset is.
         if (GraphicsSettings.currentRenderPipeline == null)
         {
             GraphicsSettings.currentRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
         }
 
+        // The scene's own camera and listener, which the menu's sounds are heard through.
         GameObject camera = GameScene.Inactive("Main Camera");
         camera.tag = "MainCamera";
         camera.AddComponent<Camera>();
@@ -131,19 +140,6 @@ public static class MenuAssets
             rarity = rarity,
             portraitSprite = GameScene.Sprite,
             bodySprite = GameScene.Sprite
-        };
-    }
-
-    private static BattlePassReward Reward(string id, string name, int price, int index, string skinId, SkinData op)
-    {
-        return new BattlePassReward
-        {
-            rewardId = id,
-            rewardName = name,
-            price = price,
-            indexNumber = index,
-            skinId = skinId,
-            operatorData = op
         };
     }
 

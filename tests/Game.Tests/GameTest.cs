@@ -1,7 +1,6 @@
 // Base of the tests: a fresh scene from the start's builder, with HOME pointed at a temporary folder.
 using System;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -25,7 +24,12 @@ public abstract class GameTest : IDisposable
     // Runs typed commands as the start does; returns what the last one printed.
     protected static string Run(params string[] lines)
     {
-        return lines.Select(Commands.Run).LastOrDefault();
+        string output = null;
+        foreach (string line in lines)
+        {
+            output = Commands.Run(line);
+        }
+        return output;
     }
 
     protected static bool Shows(string text)

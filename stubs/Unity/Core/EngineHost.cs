@@ -112,7 +112,8 @@ namespace UnityEngine
         // Destroys everything and starts the clock again (tests).
         public static void Reset()
         {
-            foreach (GameObject go in _objects.ToList())
+            // Prefab assets (and the children GameScene.Child registered under them) outlive the scene.
+            foreach (GameObject go in _objects.Where(g => !g.transform.root.gameObject.IsAsset).ToList())
             {
                 DestroyNow(go);
             }
@@ -122,6 +123,8 @@ namespace UnityEngine
             _started.Clear();
             _pendingDestroys.Clear();
             _endOfFrame.Clear();
+            GUIHost.Reset();
+            HolderState.Reset();
         }
 
         internal static void AtEndOfFrame(Action a)

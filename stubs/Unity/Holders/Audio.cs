@@ -7,8 +7,7 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic,
-        Linear,
-        Custom
+        Linear
     }
 
     public sealed class AudioClip : Object
@@ -44,14 +43,7 @@ namespace UnityEngine
 
         [SerializeField] private AudioClip _clip;
         [SerializeField] private float _volume = 1f;
-        [SerializeField] private bool _loop;
-        [SerializeField] private bool _playOnAwake = true;
         [SerializeField] private float _spatialBlend;
-        [SerializeField] private float _dopplerLevel = 1f;
-        [SerializeField] private float _minDistance = 1f;
-        [SerializeField] private float _maxDistance = 500f;
-        [SerializeField] private AudioRolloffMode _rolloffMode = AudioRolloffMode.Logarithmic;
-        [SerializeField] private Audio.AudioMixerGroup _outputAudioMixerGroup;
 
         // Playback: the position _offset was reached at game time _startedAt.
         private bool _playing;
@@ -74,37 +66,29 @@ namespace UnityEngine
         }
 
         public float volume { get => _volume; set => _volume = Mathf.Clamp01(value); }
-        public bool loop { get => _loop; set => _loop = value; }
-        public bool playOnAwake { get => _playOnAwake; set => _playOnAwake = value; }
+        [field: SerializeField] public bool loop { get; set; }
+        [field: SerializeField] public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get => _spatialBlend; set => _spatialBlend = Mathf.Clamp01(value); }
-        public float dopplerLevel { get => _dopplerLevel; set => _dopplerLevel = value; }
-        public float minDistance { get => _minDistance; set => _minDistance = value; }
-        public float maxDistance { get => _maxDistance; set => _maxDistance = value; }
-        public AudioRolloffMode rolloffMode { get => _rolloffMode; set => _rolloffMode = value; }
-        public Audio.AudioMixerGroup outputAudioMixerGroup { get => _outputAudioMixerGroup; set => _outputAudioMixerGroup = value; }
+        [field: SerializeField] public float dopplerLevel { get; set; } = 1f;
+        [field: SerializeField] public float minDistance { get; set; } = 1f;
+        [field: SerializeField] public float maxDistance { get; set; } = 500f;
+        [field: SerializeField] public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
+        [field: SerializeField] public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        public bool isPlaying
-        {
-            get
-            {
-                CheckEnd();
-                return _playing;
-            }
-        }
+        public bool isPlaying => CheckEnd();
 
         // Playback position in seconds.
         public float time
         {
             get
             {
-                CheckEnd();
-                if (!_playing)
+                if (!CheckEnd())
                 {
                     return _offset;
                 }
                 float t = _offset + (Time.time - _startedAt);
                 float len = _clip != null ? _clip.length : 0f;
-                return _loop && len > 0f ? t % len : Mathf.Min(t, len);
+                return loop && len > 0f ? t % len : Mathf.Min(t, len);
             }
             set
             {
@@ -193,19 +177,20 @@ namespace UnityEngine
             History.Add(new Played(source, clip.name, volume, Time.time));
         }
 
-        // A clip that is not looping stops once it has played to its end.
-        private void CheckEnd()
+        // A clip that is not looping stops once it has played to its end; returns whether it plays.
+        private bool CheckEnd()
         {
-            if (_playing && !_loop && (_clip == null || _offset + (Time.time - _startedAt) >= _clip.length))
+            if (_playing && !loop && (_clip == null || _offset + (Time.time - _startedAt) >= _clip.length))
             {
                 _playing = false;
                 _offset = 0f;
             }
+            return _playing;
         }
 
         private void OnEnable()
         {
-            if (_playOnAwake && _clip != null)
+            if (playOnAwake && _clip != null)
             {
                 Play();
             }

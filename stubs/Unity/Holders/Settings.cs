@@ -18,22 +18,14 @@ namespace UnityEngine
         }
     }
 
-    public sealed class RenderSettings : Object
+    public static class RenderSettings
     {
-        private RenderSettings()
-        {
-        }
-
         public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
     }
 
-    public sealed class QualitySettings : Object
+    public static class QualitySettings
     {
-        private QualitySettings()
-        {
-        }
-
         public static int vSyncCount { get; set; } = 1;
     }
 
@@ -41,8 +33,7 @@ namespace UnityEngine
     {
         ExclusiveFullScreen,
         FullScreenWindow,
-        MaximizedWindow,
-        Windowed
+        Windowed = 3
     }
 
     // A 1920x1080 screen until the game sets another resolution.
@@ -58,18 +49,12 @@ namespace UnityEngine
             Screen.height = height;
             fullScreenMode = fullscreenMode;
         }
-
-        internal static void Reset()
-        {
-            SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
-        }
     }
 
     public enum CursorLockMode
     {
         None,
-        Locked,
-        Confined
+        Locked
     }
 
     public static class Cursor
@@ -83,17 +68,12 @@ namespace UnityEngine
     {
         public static void Log(object message)
         {
-            Console.Out.WriteLine(Text(message));
+            Console.Out.WriteLine(message ?? "Null");
         }
 
         public static void LogError(object message)
         {
-            Console.Out.WriteLine("Error: " + Text(message));
-        }
-
-        private static string Text(object message)
-        {
-            return message == null ? "Null" : message.ToString();
+            Console.Out.WriteLine("Error: " + (message ?? "Null"));
         }
     }
 
@@ -115,11 +95,11 @@ namespace UnityEngine
     // Kept in memory for the run; SetFloat and DeleteAll let the host set and clear values.
     public static class PlayerPrefs
     {
-        private static readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+        private static readonly Dictionary<string, float> _values = new Dictionary<string, float>();
 
         public static float GetFloat(string key, float defaultValue)
         {
-            return _values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
+            return _values.TryGetValue(key, out float v) ? v : defaultValue;
         }
 
         public static void SetFloat(string key, float value)
@@ -140,7 +120,7 @@ namespace UnityEngine
         {
             Application.QuitRequested = false;
             Application.targetFrameRate = -1;
-            Screen.Reset();
+            Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             QualitySettings.vSyncCount = 1;

@@ -2,6 +2,7 @@
 // post-processing volumes, their profiles and overrides hold what the game sets; nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine.Rendering
@@ -18,13 +19,10 @@ namespace UnityEngine.Rendering
 
     public class Volume : MonoBehaviour
     {
-        [SerializeField] private float _priority;
-        [SerializeField] private VolumeProfile _profile;
-
         public bool isGlobal = true;
 
-        public float priority { get => _priority; set => _priority = value; }
-        public VolumeProfile profile { get => _profile; set => _profile = value; }
+        [field: SerializeField] public float priority { get; set; }
+        [field: SerializeField] public VolumeProfile profile { get; set; }
     }
 
     public sealed class VolumeProfile : ScriptableObject
@@ -34,12 +32,9 @@ namespace UnityEngine.Rendering
         // Creates a T, with every parameter's override set to `overrides`, and keeps it.
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
-            foreach (VolumeComponent c in components)
+            if (TryGet(out T _))
             {
-                if (c.GetType() == typeof(T))
-                {
-                    throw new InvalidOperationException("Component already exists in the volume");
-                }
+                throw new InvalidOperationException("Component already exists in the volume");
             }
             T added = CreateInstance<T>();
             added.SetAllOverridesTo(overrides);
@@ -49,16 +44,8 @@ namespace UnityEngine.Rendering
 
         public bool TryGet<T>(out T component) where T : VolumeComponent
         {
-            foreach (VolumeComponent c in components)
-            {
-                if (c.GetType() == typeof(T))
-                {
-                    component = (T)c;
-                    return true;
-                }
-            }
-            component = null;
-            return false;
+            component = components.OfType<T>().FirstOrDefault(c => c.GetType() == typeof(T));
+            return component != null;
         }
     }
 
@@ -145,9 +132,7 @@ namespace UnityEngine.Rendering.Universal
     {
         Auto,
         Linear,
-        Point,
-        FSR,
-        STP
+        FSR
     }
 
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
@@ -162,24 +147,13 @@ namespace UnityEngine.Rendering.Universal
     [RequireComponent(typeof(Camera))]
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
-        [SerializeField] private bool _renderPostProcessing;
-
-        public bool renderPostProcessing { get => _renderPostProcessing; set => _renderPostProcessing = value; }
+        [field: SerializeField] public bool renderPostProcessing { get; set; }
     }
 
     public enum FilmGrainLookup
     {
         Thin1,
-        Thin2,
-        Medium1,
-        Medium2,
-        Medium3,
-        Medium4,
-        Medium5,
-        Medium6,
-        Large01,
-        Large02,
-        Custom
+        Medium1 = 2
     }
 
     public sealed class FilmGrainLookupParameter : VolumeParameter<FilmGrainLookup>

@@ -3,33 +3,15 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    // One drawn element of the last frame, in the script's own GUI coordinates (GUI.matrix ignored).
-    public sealed class GUIElement
+    // One drawn element of the last frame, in the script's own GUI coordinates (GUI.matrix ignored). Kind: label, box,
+    // button, field or slider; Text without rich-text tags; Value: field text or slider value; Index: field/slider: Nth of
+    // its kind, button: Nth with the same text; Visible: false when scrolled out of its scroll view or area.
+    public sealed record GUIElement(string Kind, string Text, Rect Rect, string Value, int Index, bool Enabled, bool Visible)
     {
-        internal GUIElement(string kind, string text, Rect rect, string value, int index, bool enabled, bool visible)
-        {
-            Visible = visible;
-            Kind = kind;
-            Text = text;
-            Rect = rect;
-            Value = value;
-            Index = index;
-            Enabled = enabled;
-        }
-
-        public string Kind { get; }     // label, box, button, field, slider
-        public string Text { get; }     // shown text, rich-text tags removed
-        public Rect Rect { get; }
-        public string Value { get; }    // field text or slider value; null for the others
-        public int Index { get; }       // field/slider: Nth of its kind; button: Nth with the same text
-        public bool Enabled { get; }
-        public bool Visible { get; }    // false when scrolled out of its scroll view or area
-
         public override string ToString()
         {
             string text = Text.Replace("\n", " / ");
@@ -55,17 +37,8 @@ namespace UnityEngine
             Slider
         }
 
-        private sealed class Pending
-        {
-            public Kind Kind;
-            public EventType Type;
-            public Vector2 Position;
-            public int Button;
-            public int ClickCount = 1;
-            public string Text;
-            public int Index;
-            public float Value;
-        }
+        private sealed record Pending(Kind Kind, EventType Type = EventType.Used, Vector2 Position = default, int Button = 0,
+            int ClickCount = 1, string Text = "", int Index = 0, float Value = 0f);
 
         private static readonly Regex RichTags = new Regex("</?(color|b|i|size|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
         private static readonly Queue<Pending> _queue = new Queue<Pending>();
@@ -85,7 +58,7 @@ namespace UnityEngine
         // Clicks the Nth button with this text (exact if the last frame showed one, else containing it).
         public static void QueueClick(string text, int index = 0)
         {
-            _queue.Enqueue(new Pending { Kind = Kind.Click, Text = (text ?? "").Trim(), Index = index });
+            _queue.Enqueue(new Pending(Kind.Click, Text: (text ?? "").Trim(), Index: index));
         }
 
         // MouseDown then MouseUp at the position, once per click (the second with clickCount 2 for a double click).
@@ -107,23 +80,15 @@ namespace UnityEngine
         // The Nth TextField (Nth slider) of the frame returns this value once, on the next frame, if enabled.
         public static void SetTextField(int index, string text)
         {
-            _queue.Enqueue(new Pending { Kind = Kind.Field, Index = index, Text = text ?? "" });
+            _queue.Enqueue(new Pending(Kind.Field, Text: text ?? "", Index: index));
         }
 
         public static void SetSlider(int index, float value)
         {
-            _queue.Enqueue(new Pending { Kind = Kind.Slider, Index = index, Value = value });
+            _queue.Enqueue(new Pending(Kind.Slider, Index: index, Value: value));
         }
 
-        public static string Dump()
-        {
-            StringBuilder sb = new StringBuilder();
-            foreach (GUIElement e in _screen)
-            {
-                sb.AppendLine(e.ToString());
-            }
-            return sb.ToString();
-        }
+        public static string Dump() => string.Join(Environment.NewLine, _screen);
 
         public static bool Contains(string text)
         {
@@ -146,7 +111,7 @@ namespace UnityEngine
                     _clickExact = p.Text.Length == 0 || _screen.Any(e => e.Kind == "button" && e.Text.Trim() == p.Text);
                 }
                 RunPass(callAllOnGUI, EventType.Layout, null);
-                RunPass(callAllOnGUI, p.Kind == Kind.Mouse ? p.Type : EventType.Used, p);
+                RunPass(callAllOnGUI, p.Type, p);
                 if (p.Kind == Kind.Click)
                 {
                     LastClickHandled = _clickDone;
@@ -266,7 +231,7 @@ namespace UnityEngine
 
         private static void QueueMouse(EventType type, Vector2 pos, int button, int clickCount)
         {
-            _queue.Enqueue(new Pending { Kind = Kind.Mouse, Type = type, Position = pos, Button = button, ClickCount = clickCount });
+            _queue.Enqueue(new Pending(Kind.Mouse, type, pos, button, clickCount));
         }
 
         private static void Record(string kind, string text, Rect position, string value, int index)
@@ -293,10 +258,7 @@ namespace UnityEngine
             {
                 Debug.LogError(e);
             }
-            finally
-            {
-                _input = null;
-            }
+            _input = null;
         }
     }
 }

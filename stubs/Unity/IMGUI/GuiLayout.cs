@@ -163,11 +163,6 @@ namespace UnityEngine
             return Math.Max(0f, (avail - g.Rec.Used) / g.Rec.Flex);
         }
 
-        private static float OuterWidth(Group parent, (float? Width, float? Height, bool Expand) o, Note rec)
-        {
-            return o.Width ?? (parent.Horizontal ? (rec?.NatW ?? float.NaN) : parent.Width);
-        }
-
         private static float OuterHeight(Group parent, (float? Width, float? Height, bool Expand) o, out bool flex)
         {
             flex = false;
@@ -247,51 +242,39 @@ namespace UnityEngine
             Commit(g, g.Horizontal ? s : 0f, g.Horizontal ? 0f : s, true);
         }
 
-        internal static void BeginGroup(bool horizontal, GUIStyle style, GUILayoutOption[] options)
+        internal static void BeginGroup(bool horizontal, GUIStyle style, GUILayoutOption[] options) => Open(Kind.Plain, horizontal, style, options, default, default);
+
+        internal static void BeginArea(Rect rect, GUIStyle style) => Open(Kind.Area, false, style, null, rect, default);
+
+        internal static void BeginScroll(Vector2 scroll, GUILayoutOption[] options) => Open(Kind.Scroll, false, null, options, default, scroll);
+
+        // A plain group sits in the current group; an area at its own rect; a scroll view's content is local to it.
+        private static void Open(Kind kind, bool horizontal, GUIStyle style, GUILayoutOption[] options, Rect area, Vector2 scroll)
         {
-            Group parent = Current;
+            Group parent = kind == Kind.Area ? null : Current;
             var o = Parse(options);
-            Vector2 p = Reserve(parent, true);
+            Vector2 p = parent == null ? area.position : Reserve(parent, true);
             int index = NewIndex(out Note rec);
-            float w = OuterWidth(parent, o, rec);
-            float h = OuterHeight(parent, o, out bool flex);
+            bool flex = false;
+            float w = parent == null ? area.width : o.Width ?? (parent.Horizontal ? (rec?.NatW ?? float.NaN) : parent.Width);
+            float h = parent == null ? area.height : OuterHeight(parent, o, out flex);
             RectOffset pad = style?.padding ?? new RectOffset();
             float padH = pad.left + pad.right, padV = pad.top + pad.bottom;
-            _groups.Add(new Group
+            Group g = new Group
             {
-                Kind = Kind.Plain, Horizontal = horizontal, FlexInParent = flex, Index = index, Rec = rec,
-                Outer = new Rect(p.x, p.y, w, h), X = p.x + pad.left, Y = p.y + pad.top,
-                Width = w - padH, Height = h - padV, PadH = padH, PadV = padV
-            });
-        }
-
-        internal static void BeginArea(Rect rect, GUIStyle style)
-        {
-            int index = NewIndex(out Note rec);
-            PushClip(rect, Vector2.zero);
-            RectOffset pad = style?.padding ?? new RectOffset();
-            float padH = pad.left + pad.right, padV = pad.top + pad.bottom;
-            _groups.Add(new Group
+                Kind = kind, Horizontal = horizontal, FlexInParent = flex, Index = index, Rec = rec, Outer = new Rect(p.x, p.y, w, h),
+                X = pad.left, Y = pad.top, Width = w - padH, Height = kind == Kind.Scroll ? float.NaN : h - padV, PadH = padH, PadV = padV
+            };
+            if (kind == Kind.Plain)
             {
-                Kind = Kind.Area, Index = index, Rec = rec, Outer = rect, X = pad.left, Y = pad.top,
-                Width = rect.width - padH, Height = rect.height - padV, PadH = padH, PadV = padV
-            });
-        }
-
-        internal static void BeginScroll(Vector2 scroll, GUILayoutOption[] options)
-        {
-            Group parent = Current;
-            var o = Parse(options);
-            Vector2 p = Reserve(parent, true);
-            int index = NewIndex(out Note rec);
-            float w = OuterWidth(parent, o, rec);
-            float h = OuterHeight(parent, o, out bool flex);
-            PushClip(new Rect(p.x, p.y, w, float.IsNaN(h) ? (rec?.NatH ?? float.NaN) : h), scroll);
-            _groups.Add(new Group
+                g.X += p.x;
+                g.Y += p.y;
+            }
+            else
             {
-                Kind = Kind.Scroll, FlexInParent = flex, Index = index, Rec = rec, Outer = new Rect(p.x, p.y, w, h),
-                Width = w, Height = float.NaN
-            });
+                PushClip(new Rect(p.x, p.y, w, float.IsNaN(h) ? (rec?.NatH ?? float.NaN) : h), scroll);
+            }
+            _groups.Add(g);
         }
 
         internal static void EndGroup() => End(Kind.Plain);

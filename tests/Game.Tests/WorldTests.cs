@@ -1,0 +1,342 @@
+// Tests of the match world (issue 5): highway, traffic, enemies, Gate Keeper, fog, day and night, scenery.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using Xunit;
+
+public class WorldTests : GameTest, IDisposable
+{
+    public WorldTests()
+    {
+        ResetRules();
+    }
+
+    // The game rules are statics that outlive a scene: no test leaves its rules to the next.
+    void IDisposable.Dispose()
+    {
+        ResetRules();
+        Dispose();
+    }
+
+    [Fact]
+    public void HighwayStreamsChunksOfTheChosenBiomesAndPaysTheDistance()
+    {
+        Deploy("click GAME RULES", "click [X] ARID DESERT", "click ACCEPT & CLOSE");
+        Assert.True(Shows("> INITIATING COMBAT ZONE..."));
+        Assert.All(Chunks(), c => Assert.Equal(BiomeType.Outskirts, c.GetComponentInChildren<BiomeTrigger>().biomeType));
+        Assert.Equal(Enumerable.Range(0, 10).Select(i => i * 50f), ChunkZs());
+
+        int money = EconomyManager.Profile.totalMoney;
+        MovePlayer(120f);
+        Play("hold W", "wait 1", "release W");
+
+        Assert.Equal(Enumerable.Range(1, 10).Select(i => i * 50f), ChunkZs());
+        int paid = EconomyManager.Profile.totalMoney - money;
+        Assert.InRange(paid, 115, 5 * 120);
+        EconomyManager.LoadProfile();
+        Assert.True(EconomyManager.Profile.maxDistanceRecord >= 115f);
+    }
+
+    [Fact]
+    public void TrafficFillsLanesWithOccupantsByRuleAndTier()
+    {
+        Deploy("click GAME RULES", "click [ ] ALL THEM ENEMIES", "click [ ] T3: ELITE SECTOR ONLY", "click ACCEPT & CLOSE");
+
+        List<CarSeats> cars = Placed<CarSeats>();
+        Assert.NotEmpty(cars);
+        float[] lanes = Chunks()[0].GetComponent<ChunkSettings>().lanes;
+        foreach (CarSeats car in cars)
+        {
+            Vector3 p = car.transform.position;
+            Assert.Contains(lanes, x => Mathf.Abs(p.x - x) <= 0.31f);
+            float facing = p.x < 0f ? 180f : 0f;
+            Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(car.transform.eulerAngles.y, facing)), 0f, 8.01f);
+        }
+
+        List<EnemyAI> occupants = Placed<EnemyAI>();
+        Assert.NotEmpty(occupants);
+        Assert.All(occupants, e => Assert.Equal(EnemyAI.EnemyTier.Tier3_Elite, e.currentTier.Value));
+        Assert.DoesNotContain(occupants, e => e.archetype.Value == EnemyAI.AIState.Peaceful);
+        Assert.Contains(AudioSource.History, h => h.Source == "AudioSource_Engine" || h.Source == "AudioSource_Radio");
+    }
+
+    [Fact]
+    public void AggressorLeavesItsCarFightsAndLeavesACorpseWhenShot()
+    {
+        Deploy("click GAME RULES", "click [ ] ALL THEM ENEMIES", "click [ ] T3: ELITE SECTOR ONLY", "click ACCEPT & CLOSE");
+        PlayerCombat player = Player().GetComponent<PlayerCombat>();
+        Dictionary<EnemyAI, Vector3> seats = Placed<EnemyAI>().ToDictionary(e => e, e => e.transform.position);
+        Play("hold W", "wait 2", "release W");
+        EnemyAI fighter = WaitFor(() => seats.Keys.FirstOrDefault(e => e.currentAction.Value == EnemyAI.ActionState.Combat), 10f);
+        WaitFor(() => player.currentHP.Value < 100f ? player : null, 10f);
+        Assert.True(Vector3.Distance(seats[fighter], fighter.transform.position) > 1f);
+
+        int money = EconomyManager.Profile.totalMoney;
+        WaitFor(() => Shoot(fighter) ? fighter : null, 5f);
+
+        Assert.InRange(EconomyManager.Profile.totalMoney - money, 55, 10000);
+        LootContainer corpse = fighter.GetComponent<LootContainer>();
+        Assert.Equal("CORPSE", corpse.containerName);
+        Assert.True(corpse.isSearchable.Value);
+        Assert.Equal(LayerMask.NameToLayer("Loot"), fighter.gameObject.layer);
+    }
+
+    [Fact]
+    public void ShotCivilianFleesAndKillingOneCostsTheSquad()
+    {
+        Deploy();
+        EnemyAI civilian = Placed<EnemyAI>().First(e => e.archetype.Value == EnemyAI.AIState.Peaceful);
+        Vector3 seat = civilian.transform.position;
+        MovePlayer(seat.z - 10f);
+        Shoot(civilian);
+        Play("wait 2");
+
+        Assert.Equal(EnemyAI.ActionState.Combat, civilian.currentAction.Value);
+        Assert.True(Vector3.Distance(seat, civilian.transform.position) > 3f);
+        Assert.True(civilian.health.Value > 0f);
+
+        int money = EconomyManager.Profile.totalMoney;
+        civilian.TakeDamage(1000f, 100);
+        Assert.InRange(EconomyManager.Profile.totalMoney - money, -30, -15);
+    }
+
+    [Fact]
+    public void KamikazeRunsAtThePlayerAndBlowsUp()
+    {
+        Deploy();
+        EnemyAI bomber = Placed<EnemyAI>().OrderBy(e => e.transform.position.z).First();
+        MovePlayer(bomber.transform.position.z - 10f);
+        bomber.SetState(EnemyAI.AIState.Aggressor, EnemyAI.EnemyTier.Tier1_Scavenger, true);
+        PlayerCombat player = Player().GetComponent<PlayerCombat>();
+
+        WaitFor(() => bomber.currentAction.Value == EnemyAI.ActionState.Dead ? bomber : null, 15f);
+
+        Assert.Equal(EnemyAI.AIState.Kamikaze, bomber.archetype.Value);
+        Assert.False(bomber.spriteRenderer.enabled);
+        Assert.True(player.currentHP.Value < 100f);
+        Assert.NotEqual("CORPSE", bomber.GetComponent<LootContainer>().containerName);
+    }
+
+    [Fact]
+    public void GateKeeperSendsWavesAfterBreaksAndTheBarrierHoldsPlayersBack()
+    {
+        Deploy("click [ ] SURVIVAL MODE (GATE KEEPER)");
+        HighwayManager highway = HighwayManager.Instance;
+        Assert.Empty(Placed<EnemyAI>());
+        Assert.True(highway.isIntermission.Value);
+        Assert.Equal(0, highway.currentWave.Value);
+
+        PlayerCombat player = Player().GetComponent<PlayerCombat>();
+        MovePlayer(40f);
+        Assert.True(Player().position.z <= GateKeeperZoneManager.Instance.barrierZ);
+        Assert.True(player.currentHP.Value < 100f);
+
+        highway.intermissionTimer.Value = 0.01f;
+        Play("wait 0.1");
+        List<EnemyAI> wave = Placed<EnemyAI>();
+        Assert.Equal(1, highway.currentWave.Value);
+        Assert.Equal(5, wave.Count);
+        Assert.Equal(5, highway.enemiesRemaining.Value);
+        Assert.All(wave, e => Assert.Equal(EnemyAI.ActionState.Combat, e.currentAction.Value));
+
+        wave.ForEach(e => e.TakeDamage(10000f, 100));
+        Assert.True(highway.isIntermission.Value);
+        Assert.Equal(10f, highway.intermissionTimer.Value, 1);
+        highway.intermissionTimer.Value = 0.01f;
+        Play("wait 0.1");
+        Assert.Equal(2, highway.currentWave.Value);
+        Assert.InRange(highway.enemiesRemaining.Value, 8, 13);
+    }
+
+    [Fact]
+    public void FogWallFollowsTheRoadHurtsAndPushesPlayersAndHidesWhatIsBehind()
+    {
+        Deploy();
+        FogZoneManager fog = FogZoneManager.Instance;
+        GameObject wall = fog.transform.Find("Fog_Layers_Container").gameObject;
+        Assert.False(wall.activeSelf);
+
+        MovePlayer(110f);
+        Assert.True(wall.activeSelf);
+        Assert.Equal(-25f, fog.transform.position.z);
+        MovePlayer(160f);
+        MovePlayer(210f);
+        float fogZ = fog.transform.position.z;
+        Assert.Equal(75f, fogZ);
+
+        Transform blade = GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>(true).First().transform;
+        blade.position = new Vector3(0f, 0f, fogZ - 2f);
+        PlayerCombat player = Player().GetComponent<PlayerCombat>();
+        float hp = player.currentHP.Value;
+        MovePlayer(fogZ - 5f);
+        Assert.Equal(fogZ, Player().position.z, 2);
+        Assert.True(player.currentHP.Value < hp);
+        Play("wait 0.2");
+        Assert.False(blade.gameObject.activeInHierarchy);
+    }
+
+    [Fact]
+    public void PerpetualSunHoldsNoonAndABiomeTriggerRegradesTheScreen()
+    {
+        Deploy("click GAME RULES", "click [ ] PERPETUAL SUN", "click ACCEPT & CLOSE");
+        Play("wait 2");
+        Assert.Equal(12f, DayNightCycle.Instance.LocalTime);
+        Assert.InRange(DayNightCycle.Instance.directionalLight.transform.eulerAngles.x, 89f, 91f);
+
+        BiomeTrigger desert = Chunks().Select(c => c.GetComponentInChildren<BiomeTrigger>()).First(t => t.biomeType == BiomeType.AridDesert);
+        MovePlayer(desert.transform.position.z);
+        Play("wait 3");
+
+        VolumeProfile profile = HighwayAtmosphere.Instance.GetComponent<Volume>().profile;
+        Assert.True(profile.TryGet(out ColorAdjustments grade));
+        Color filter = grade.colorFilter.value;
+        Assert.True(filter.r > 0.95f && filter.b < 0.7f, "desert filter expected, got " + filter);
+        // The fog visual stands over the road's rear half, its danger light ahead of the safe zone.
+        Transform fogVisual = UnityEngine.Object.FindFirstObjectByType<FogVisualizer>().transform;
+        float safeZone = HighwayManager.Instance.safeZoneFrontZ.Value;
+        Assert.Equal(safeZone - 250f, fogVisual.position.z, 0);
+        Assert.Equal(safeZone + 40f, fogVisual.Find("DangerLight").position.z, 0);
+    }
+
+    [Fact]
+    public void ClockTurnsTheSunUnlessPerpetualNightHoldsIt()
+    {
+        Deploy();
+        DayNightCycle cycle = DayNightCycle.Instance;
+        float start = cycle.LocalTime;
+        Quaternion sun = cycle.directionalLight.transform.rotation;
+        Play("wait 5");
+        Assert.InRange(cycle.LocalTime - start, 0.13f, 0.135f);
+        Assert.NotEqual(sun, cycle.directionalLight.transform.rotation);
+
+        // Set as a client's SyncMutators message sets it.
+        NetworkMenu.MutatorPerpetualNight = true;
+        Play("wait 0.1");
+        Assert.Equal(0f, cycle.LocalTime);
+        Assert.True(cycle.IsNight);
+        Assert.True(cycle.directionalLight.intensity < 0.05f);
+        Assert.True(RenderSettings.ambientLight.b < 0.05f);
+    }
+
+    [Fact]
+    public void ChunkSceneryGrowsFromItsSeedAndBillboardsFaceTheCamera()
+    {
+        Deploy();
+        Play("wait 1");
+        ChunkScenery chunk = Chunks()[1].GetComponent<ChunkScenery>();
+        Transform scenery = chunk.transform.Find("SceneryContainer");
+        Assert.Equal(2, scenery.Cast<Transform>().Count(t => t.name.StartsWith("Building")));
+        Assert.InRange(scenery.Cast<Transform>().Count(t => t.name.StartsWith("Tree")), 6, 12);
+        string layout = Layout(chunk);
+        float seed = chunk.chunkZSeed.Value;
+        chunk.chunkZSeed.Value = seed + 1f;
+        EngineHost.Tick();
+        Assert.NotEqual(layout, Layout(chunk));
+        chunk.chunkZSeed.Value = seed;
+        EngineHost.Tick();
+        Assert.Equal(layout, Layout(chunk));
+
+        Assert.Contains(GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>(), g => g.gameObject.activeInHierarchy);
+        Assert.Contains(GrassSpawner.GlobalMossContainer.GetComponentsInChildren<SpriteRenderer>(), g => g.gameObject.activeInHierarchy);
+        Play("look 40 -10", "wait 0.1");
+        Transform cam = Player().GetComponentInChildren<Camera>().transform;
+        Transform tree = chunk.transform.Find("SceneryContainer").GetComponentInChildren<Billboard>().transform;
+        Assert.True(Quaternion.Angle(cam.rotation, tree.rotation) < 1f);
+    }
+
+    private static void ResetRules()
+    {
+        NetworkMenu.ChallengeNoCivilianCasualties = false;
+        NetworkMenu.ChallengeTier1Only = false;
+        NetworkMenu.ChallengeTier2Only = false;
+        NetworkMenu.ChallengeTier3Only = false;
+        NetworkMenu.MutatorIncreasedSpeed = false;
+        NetworkMenu.MutatorAllEnemies = false;
+        NetworkMenu.MutatorPerpetualSun = false;
+        NetworkMenu.MutatorPerpetualNight = false;
+        NetworkMenu.MutatorDisableSurvival = false;
+        NetworkMenu.IsGateKeeperMode = false;
+        NetworkMenu.EnabledBiomeMask = -1;
+    }
+
+    // Sets the lobby's rules with the given commands, hosts and deploys the squad.
+    private static void Deploy(params string[] rules)
+    {
+        Play("key Space");
+        Play(rules);
+        Play("click OPEN LOBBY", "wait 1", "click DEPLOY SQUAD", "wait 0.2");
+    }
+
+    // Runs each typed command in turn (GameTest.Run's Select/LastOrDefault runs only the last one).
+    private static void Play(params string[] lines)
+    {
+        foreach (string line in lines)
+        {
+            Commands.Run(line);
+        }
+    }
+
+    private static Transform Player()
+    {
+        return NetworkManager.Singleton.LocalClient.PlayerObject.transform;
+    }
+
+    private static void MovePlayer(float z)
+    {
+        Vector3 p = Player().position;
+        Player().position = new Vector3(p.x, p.y, z);
+        Play("wait 0.1");
+    }
+
+    private static List<ChunkScenery> Chunks()
+    {
+        return UnityEngine.Object.FindObjectsByType<ChunkScenery>(FindObjectsSortMode.None).OrderBy(c => c.transform.position.z).ToList();
+    }
+
+    private static IEnumerable<float> ChunkZs()
+    {
+        return Chunks().Select(c => c.transform.position.z);
+    }
+
+    // Pooled objects on the road (the pool parks the rest at y -1000).
+    private static List<T> Placed<T>() where T : Component
+    {
+        return UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.transform.position.y > -100f).ToList();
+    }
+
+    // Fires one rifle bullet down at the body from 3 m above (clear of its car); true once it is dead.
+    private static bool Shoot(EnemyAI target)
+    {
+        Vector3 from = target.transform.position + Vector3.up * 3f;
+        WeaponData rifle = ItemAssets.Rifle;
+        GameObject bullet = UnityEngine.Object.Instantiate(rifle.bulletPrefab, from, Quaternion.identity);
+        bullet.GetComponent<PhysicalBullet>().Setup(Vector3.down, rifle.bulletSpeed, 0f, rifle.damage, rifle.armorPenetration, null, 0f, null, 0f, 1f, true, null, null, null);
+        EngineHost.Tick();
+        return target.currentAction.Value == EnemyAI.ActionState.Dead;
+    }
+
+    // Runs frames until found returns something, for at most the given seconds.
+    private static T WaitFor<T>(Func<T> found, float seconds) where T : class
+    {
+        for (float t = 0f; t < seconds; t += EngineHost.FixedStep)
+        {
+            T result = found();
+            if (result != null)
+            {
+                return result;
+            }
+            EngineHost.Tick();
+        }
+        throw new TimeoutException("not within " + seconds + " s");
+    }
+
+    private static string Layout(ChunkScenery chunk)
+    {
+        Transform scenery = chunk.transform.Find("SceneryContainer");
+        return string.Join(";", scenery.Cast<Transform>().Select(t => t.name + t.localPosition));
+    }
+}
