@@ -50,8 +50,6 @@ public static class ItemAssets
     public static GameObject DeliveryCratePrefab;
     public static GameObject ExplosivePrefab;
     public static GameObject PlayerPrefab;
-    // One pickup prefab per item, by item name (each item's dropPrefab).
-    public static readonly Dictionary<string, GameObject> PickupPrefabs = new Dictionary<string, GameObject>();
 
     // Items carry no icon, so the inventory labels them by name.
     public static void BuildItems()
@@ -71,7 +69,7 @@ public static class ItemAssets
         Rifle.availableSlots = new List<AttachmentArchetype> { AttachmentArchetype.Sight, AttachmentArchetype.Laser };
         Rifle.skins.Add(new WeaponSkinVariant { skinId = "m4_desert", skinName = "Desert Tan", rarity = SkinRarity.Rare });
 
-        Pistol = Weapon("Glock 17", WeaponCategory.Pistol, EquipSlot.Secondary, AmmoCaliber.Caliber_9x19, 2, 1, 400, PistolMagazine);
+        Pistol = Weapon("Glock-17", WeaponCategory.Pistol, EquipSlot.Secondary, AmmoCaliber.Caliber_9x19, 2, 1, 400, PistolMagazine);
         Pistol.damage = 20f;
         Pistol.fireRate = 0.15f;
         Pistol.allowedFireModes = new List<FireMode> { FireMode.Single };
@@ -191,7 +189,8 @@ public static class ItemAssets
         inventory.defaultAmmoBoxData = RifleAmmo;
         inventory.pickupLayer = LayerMask.GetMask("Default", "Loot");
 
-        TacticalShopUI shop = player.GetComponent<TacticalShopUI>() ?? player.AddComponent<TacticalShopUI>();
+        // TacticalInventoryUI requires the shop, so it is there already.
+        TacticalShopUI shop = player.GetComponent<TacticalShopUI>();
         shop.weaponsList = ShopWeapons;
         shop.ammoList = ShopAmmo;
         shop.magazinesList = ShopMagazines;
@@ -230,7 +229,7 @@ public static class ItemAssets
         return player;
     }
 
-    // The ground pickup of one item: falls, lies on the Loot layer and is taken with F.
+    // The ground pickup of one item (its dropPrefab): falls, lies on the Loot layer and is taken with F.
     private static GameObject Pickup(ItemData item)
     {
         GameObject pickup = GameObject.CreatePrefab("Pickup_" + item.itemName);
@@ -242,7 +241,6 @@ public static class ItemAssets
         PickupItem script = pickup.AddComponent<PickupItem>();
         script.itemData = item;
         script.dropSound = GameScene.Clip;
-        PickupPrefabs[item.itemName] = pickup;
         return pickup;
     }
 

@@ -63,13 +63,6 @@ public static class MenuAssets
             GraphicsSettings.currentRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
         }
 
-        // The scene's own camera and listener, which the menu's sounds are heard through.
-        GameObject camera = GameScene.Inactive("Main Camera");
-        camera.tag = "MainCamera";
-        camera.AddComponent<Camera>();
-        camera.AddComponent<AudioListener>();
-        camera.SetActive(true);
-
         GameObject economy = GameScene.Inactive("EconomyManager");
         economy.AddComponent<NetworkObject>();
         economy.AddComponent<EconomyManager>();

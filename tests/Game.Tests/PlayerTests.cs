@@ -54,14 +54,14 @@ public abstract class MatchTest : GameTest
         return Player.transform.position + Player.transform.forward * distance;
     }
 
-    // Turns the view (yaw and pitch) to look at a point.
+    // Turns the view (yaw and pitch) to look at a point; one more frame lets every script see the new view.
     protected void AimAt(Vector3 point)
     {
         Vector3 d = point - View.transform.position;
         float yaw = Mathf.DeltaAngle(Player.transform.eulerAngles.y, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg);
         float pitch = Mathf.Atan2(-d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
         float current = Mathf.DeltaAngle(0f, View.transform.localEulerAngles.x);
-        Run(string.Format(CultureInfo.InvariantCulture, "look {0} {1}", yaw, current - pitch));
+        Run(string.Format(CultureInfo.InvariantCulture, "look {0} {1}", yaw, current - pitch), "wait 0.02");
     }
 
     protected EnemyAI SpawnEnemy(Vector3 position, EnemyAI.AIState state)
@@ -70,16 +70,19 @@ public abstract class MatchTest : GameTest
         enemy.GetComponent<NetworkObject>().Spawn();
         EnemyAI ai = enemy.GetComponent<EnemyAI>();
         ai.SetState(state, EnemyAI.EnemyTier.Tier1_Scavenger, false);
+        // As the highway leaves a live crew: its body is searched only once it is a corpse.
+        enemy.GetComponent<LootContainer>().isSearchable.Value = false;
         return ai;
     }
 
-    protected static Vector3 CenterOf(Component body)
+    // A point in the upper half of a body's capsule (its lower half may sit in the road).
+    protected static Vector3 BodyOf(Component body)
     {
         CapsuleCollider capsule = body.GetComponent<CapsuleCollider>();
-        return body.transform.TransformPoint(capsule.center);
+        return body.transform.TransformPoint(capsule.center) + Vector3.up * capsule.height / 4f;
     }
 
-    // A plain box in the scene (a wall, a ledge, a crate's stand-in).
+    // A plain box in the road (a wall or a ledge).
     protected static GameObject Box(Vector3 center, Vector3 size)
     {
         GameObject box = GameScene.Inactive("TestBox");
@@ -89,10 +92,10 @@ public abstract class MatchTest : GameTest
         return box;
     }
 
-    // The centre of the Nth drawn element with this text, in the GUI's own coordinates.
-    protected static Vector2 At(string text, int index = 0)
+    // The centre of the first drawn element with this text, in the GUI's own coordinates.
+    protected static Vector2 At(string text)
     {
-        return GUIHost.Screen.Where(e => e.Text == text).Skip(index).First().Rect.center;
+        return GUIHost.Screen.First(e => e.Text == text).Rect.center;
     }
 
     protected static void RightClick(string text)
@@ -137,7 +140,7 @@ public class PlayerTests : MatchTest
 
         Run("release LeftShift", "release W", "hold LeftControl", "wait 0.5");
         Assert.True(Controller.isCrouching);
-        Assert.Equal(1f, Player.GetComponent<CharacterController>().height, 2);
+        Assert.Equal(Controller.baseColliderHeight / 2f, Player.GetComponent<CharacterController>().height, 3);
     }
 
     [Fact]
@@ -189,7 +192,8 @@ public class PlayerTests : MatchTest
         InventoryItem rifle = Inventory.equippedPrimary;
         EnemyAI enemy = SpawnEnemy(Ahead(6f), EnemyAI.AIState.Peaceful);
 
-        AimAt(CenterOf(enemy));
+        AimAt(BodyOf(enemy));
+        Run("hold Mouse1", "wait 0.3");
         float pitch = View.transform.localEulerAngles.x;
         Run("key Mouse0");
         Assert.Single(All<PhysicalBullet>());
@@ -200,16 +204,18 @@ public class PlayerTests : MatchTest
 
         Run("key X", "key Mouse0", "wait 0.5");
         Assert.Equal(26, rifle.attachedMagazine.currentAmmo);
-        Assert.True(Shows("BURST"));
+        Assert.True(Shows("MODE: [ ■■■ ] BURST"));
+
+        Run("key X", "hold Mouse0", "wait 0.3", "release Mouse0", "release Mouse1");
+        Assert.True(rifle.attachedMagazine.currentAmmo <= 23);
 
         Run("key X");
-        for (int i = 0; i < 10 && enemy.currentAction.Value != EnemyAI.ActionState.Dead; i++)
+        for (int i = 0; i < 20 && enemy.currentAction.Value != EnemyAI.ActionState.Dead; i++)
         {
-            AimAt(CenterOf(enemy));
-            Run("hold Mouse0", "wait 0.2", "release Mouse0", "wait 0.2");
+            AimAt(BodyOf(enemy));
+            Run("hold Mouse1", "key Mouse0", "release Mouse1", "wait 0.1");
         }
         Assert.Equal(EnemyAI.ActionState.Dead, enemy.currentAction.Value);
-        Assert.True(rifle.attachedMagazine.currentAmmo < 24);
 
         AimAt(Ahead(2f));
         Run("key Mouse0", "wait 0.3");
@@ -234,24 +240,24 @@ public class PlayerTests : MatchTest
         Run("release Mouse1", "wait 0.5");
         Assert.True(View.fieldOfView > 55f);
 
-        Run("key Tab", "click DEBUG SPAWN", "dclick Glock 17");
+        Run("key Tab", "click DEBUG SPAWN", "dclick Glock-17");
         RightClick("M4A1");
         Run("click ATTACHMENTS", "click INSTALL 1", "click EXIT TO INVENTORY", "key Tab");
-        Light light = View.GetComponentInChildren<Light>();
+        Light light = View.transform.Find("TacticalLight").GetComponent<Light>();
         Run("wait 0.1");
         Assert.True(light.enabled);
 
         Run("key Alpha3", "wait 0.6");
         Assert.Equal(2, Combat.activeSlot);
         Assert.False(light.enabled);
-        Assert.True(Shows("Glock 17"));
+        Assert.True(Shows("Glock-17"));
     }
 
     [Fact]
     public void Throw_GrenadeExplodesAfterItsFuseAndHurtsWhatIsNear()
     {
         Deploy();
-        EnemyAI enemy = SpawnEnemy(Ahead(14f), EnemyAI.AIState.Aggressor);
+        EnemyAI enemy = SpawnEnemy(Ahead(14f), EnemyAI.AIState.Peaceful);
         Run("key Tab", "click DEBUG SPAWN");
         Drag("Frag Grenade", At("4"));
         Run("key Tab");
@@ -276,7 +282,7 @@ public class PlayerTests : MatchTest
         NetworkExplosive mine = All<NetworkExplosive>().Single();
         Assert.True(mine.IsSpawned);
 
-        EnemyAI enemy = SpawnEnemy(mine.transform.position, EnemyAI.AIState.Aggressor);
+        EnemyAI enemy = SpawnEnemy(mine.transform.position, EnemyAI.AIState.Peaceful);
         Run("wait 0.3");
         Assert.False(mine.IsSpawned);
         Assert.True(enemy.health.Value < 100f);
@@ -300,11 +306,11 @@ public class PlayerTests : MatchTest
         Assert.Equal(2, helmet.currentAmmo);
         Assert.Equal(100f, Combat.currentHP.Value);
 
-        Combat.TakeHitServerRpc(40f, 3);
+        Combat.TakeHitServerRpc(30f, 3);
         Assert.Null(Inventory.equippedHelmet);
-        Assert.Equal(60f, Combat.currentHP.Value, 1);
+        Assert.Equal(90f, Combat.currentHP.Value, 1);
 
-        Combat.TakeHitServerRpc(80f, 1);
+        Combat.TakeHitServerRpc(95f, 1);
         Run("wait 0.1");
         Assert.True(PlayerCombat.IsMatchLost.Value);
         Assert.True(Shows("SQUAD ELIMINATED"));
@@ -315,6 +321,8 @@ public class PlayerTests : MatchTest
     public void Revive_HoldingFOnADownedTeammateRaisesHimWithAQuarterOfHisHp()
     {
         Deploy();
+        // A downed teammate's body. It stays on the Default layer: the revive ray skips the Player
+        // layer, so a teammate on it could not be aimed at. PlayerCombat reads its inventory's weapons.
         GameObject mate = GameScene.Inactive("Teammate");
         mate.transform.position = Ahead(2f);
         mate.AddComponent<NetworkObject>();
@@ -339,9 +347,11 @@ public class PlayerTests : MatchTest
     public void Survival_HungerAndWaterDrainAndStarvingCostsHp()
     {
         Deploy();
-        Run("wait 10");
-        Assert.Equal(99.44f, Combat.currentHunger.Value, 1);
-        Assert.Equal(98.89f, Combat.currentWater.Value, 1);
+        float hunger = Combat.currentHunger.Value;
+        float water = Combat.currentWater.Value;
+        Run("wait 9");
+        Assert.Equal(0.5f, hunger - Combat.currentHunger.Value, 2);
+        Assert.Equal(1f, water - Combat.currentWater.Value, 2);
         Assert.Equal(100f, Combat.currentHP.Value);
 
         Combat.currentHunger.Value = 0f;

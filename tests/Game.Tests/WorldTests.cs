@@ -32,11 +32,11 @@ public class WorldTests : GameTest, IDisposable
 
         int money = EconomyManager.Profile.totalMoney;
         MovePlayer(120f);
-        Play("hold W", "wait 1", "release W");
+        // The next metre paid saves the profile with the best distance so far.
+        MovePlayer(121f);
 
         Assert.Equal(Enumerable.Range(1, 10).Select(i => i * 50f), ChunkZs());
-        int paid = EconomyManager.Profile.totalMoney - money;
-        Assert.InRange(paid, 115, 5 * 120);
+        Assert.InRange(EconomyManager.Profile.totalMoney - money, 116, 5 * 116);
         EconomyManager.LoadProfile();
         Assert.True(EconomyManager.Profile.maxDistanceRecord >= 115f);
     }
@@ -57,7 +57,7 @@ public class WorldTests : GameTest, IDisposable
             Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(car.transform.eulerAngles.y, facing)), 0f, 8.01f);
         }
 
-        List<EnemyAI> occupants = Placed<EnemyAI>();
+        List<EnemyAI> occupants = Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated).ToList();
         Assert.NotEmpty(occupants);
         Assert.All(occupants, e => Assert.Equal(EnemyAI.EnemyTier.Tier3_Elite, e.currentTier.Value));
         Assert.DoesNotContain(occupants, e => e.archetype.Value == EnemyAI.AIState.Peaceful);
@@ -69,11 +69,23 @@ public class WorldTests : GameTest, IDisposable
     {
         Deploy("click GAME RULES", "click [ ] ALL THEM ENEMIES", "click [ ] T3: ELITE SECTOR ONLY", "click ACCEPT & CLOSE");
         PlayerCombat player = Player().GetComponent<PlayerCombat>();
-        Dictionary<EnemyAI, Vector3> seats = Placed<EnemyAI>().ToDictionary(e => e, e => e.transform.position);
-        Play("hold W", "wait 2", "release W");
-        EnemyAI fighter = WaitFor(() => seats.Keys.FirstOrDefault(e => e.currentAction.Value == EnemyAI.ActionState.Combat), 10f);
-        WaitFor(() => player.currentHP.Value < 100f ? player : null, 10f);
-        Assert.True(Vector3.Distance(seats[fighter], fighter.transform.position) > 1f);
+        List<EnemyAI> seated = Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated).ToList();
+        MovePlayer(seated.Select(e => e.transform.position.z).DefaultIfEmpty(30f).Min() - 8f);
+
+        // A fighter: out of its car in combat, seen walking, while the player loses HP.
+        var firstSeen = new Dictionary<EnemyAI, Vector3>();
+        EnemyAI fighter = WaitFor(() =>
+        {
+            foreach (EnemyAI e in Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Combat && e.archetype.Value != EnemyAI.AIState.Kamikaze))
+            {
+                if (!firstSeen.TryAdd(e, e.transform.position) && Vector3.Distance(firstSeen[e], e.transform.position) > 0.5f && player.currentHP.Value < 100f)
+                {
+                    return e;
+                }
+            }
+            return null;
+        }, 10f);
+        Assert.Contains(Placed<CarSeats>(), c => c.GetComponent<LootContainer>().containerName == "ABANDONED CAR");
 
         int money = EconomyManager.Profile.totalMoney;
         WaitFor(() => Shoot(fighter) ? fighter : null, 5f);
@@ -88,7 +100,8 @@ public class WorldTests : GameTest, IDisposable
     [Fact]
     public void ShotCivilianFleesAndKillingOneCostsTheSquad()
     {
-        Deploy();
+        // Scavengers take 2.5 s to leave their cars, so none fights during the test.
+        Deploy("click GAME RULES", "click [ ] T1: SCAV SECTOR ONLY", "click ACCEPT & CLOSE");
         EnemyAI civilian = Placed<EnemyAI>().First(e => e.archetype.Value == EnemyAI.AIState.Peaceful);
         Vector3 seat = civilian.transform.position;
         MovePlayer(seat.z - 10f);
@@ -107,8 +120,8 @@ public class WorldTests : GameTest, IDisposable
     [Fact]
     public void KamikazeRunsAtThePlayerAndBlowsUp()
     {
-        Deploy();
-        EnemyAI bomber = Placed<EnemyAI>().OrderBy(e => e.transform.position.z).First();
+        Deploy("click GAME RULES", "click [ ] T1: SCAV SECTOR ONLY", "click ACCEPT & CLOSE");
+        EnemyAI bomber = Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated).OrderBy(e => e.transform.position.z).First();
         MovePlayer(bomber.transform.position.z - 10f);
         bomber.SetState(EnemyAI.AIState.Aggressor, EnemyAI.EnemyTier.Tier1_Scavenger, true);
         PlayerCombat player = Player().GetComponent<PlayerCombat>();
@@ -263,12 +276,12 @@ public class WorldTests : GameTest, IDisposable
         NetworkMenu.EnabledBiomeMask = -1;
     }
 
-    // Sets the lobby's rules with the given commands, hosts and deploys the squad.
+    // Hosts, sets the lobby's rules with the given commands and deploys the squad.
     private static void Deploy(params string[] rules)
     {
-        Play("key Space");
+        Play("key Space", "click OPEN LOBBY", "wait 1");
         Play(rules);
-        Play("click OPEN LOBBY", "wait 1", "click DEPLOY SQUAD", "wait 0.2");
+        Play("click DEPLOY SQUAD", "wait 0.2");
     }
 
     // Runs each typed command in turn (GameTest.Run's Select/LastOrDefault runs only the last one).

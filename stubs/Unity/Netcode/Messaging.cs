@@ -141,6 +141,16 @@ namespace Unity.Netcode
             Deliver(messageName, messageStream);
         }
 
+        // Host side (tests): a named message from another client arrives, as the transport hands it on.
+        public void ReceiveNamedMessage(string messageName, ulong senderClientId, FastBufferWriter messageStream)
+        {
+            byte[] bytes = messageStream.WrittenBytes();
+            if (_manager.IsConnectedClient && _handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler))
+            {
+                handler(senderClientId, new FastBufferReader(bytes));
+            }
+        }
+
         private void Deliver(string messageName, FastBufferWriter messageStream)
         {
             byte[] bytes = messageStream.WrittenBytes();
