@@ -18,19 +18,38 @@ namespace UnityEngine
         private static readonly List<(Object target, float time)> _pendingDestroys = new List<(Object, float)>();
         private static readonly List<Action> _endOfFrame = new List<Action>();
         private static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, (int version, object list)> _live = new Dictionary<Type, (int, object)>();
+        private static List<GameObject> _scene;
+        private static int _version;
+        private static int _sceneVersion = -1;
+
+        // Bumped whenever objects, components, parents or activation change; the lookups below are cached on it.
+        internal static void Changed()
+        {
+            _version++;
+        }
 
         // Every live GameObject of the scene (prefab assets and destroyed objects left out).
         internal static IEnumerable<GameObject> SceneObjects
         {
             get
             {
-                _objects.RemoveAll(g => g.IsDestroyed);
-                return _objects.Where(g => !g.transform.root.gameObject.IsAsset).ToList();
+                if (_sceneVersion != _version)
+                {
+                    _objects.RemoveAll(g => g.IsDestroyed);
+                    _scene = _objects.Where(g => !g.transform.root.gameObject.IsAsset).ToList();
+                    _sceneVersion = _version;
+                }
+                return _scene;
             }
         }
 
         internal static List<T> Live<T>() where T : Component
         {
+            if (_live.TryGetValue(typeof(T), out var cached) && cached.version == _version)
+            {
+                return (List<T>)cached.list;
+            }
             var found = new List<T>();
             foreach (GameObject go in SceneObjects)
             {
@@ -45,11 +64,13 @@ namespace UnityEngine
                     }
                 }
             }
+            _live[typeof(T)] = (_version, found);
             return found;
         }
 
         internal static void Register(GameObject go)
         {
+            Changed();
             if (_known.Add(go))
             {
                 _objects.Add(go);
@@ -118,6 +139,7 @@ namespace UnityEngine
                 DestroyNow(go);
             }
             _objects.Clear();
+            Changed();
             _known.Clear();
             _awoken.Clear();
             _started.Clear();
@@ -322,6 +344,7 @@ namespace UnityEngine
             {
                 obj.IsDestroyed = true;
             }
+            Changed();
         }
 
         private static void DestroyComponent(Component c, bool active)

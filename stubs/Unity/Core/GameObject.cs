@@ -80,6 +80,7 @@ namespace UnityEngine
                 return;
             }
             _activeSelf = value;
+            EngineHost.Changed();
             transform.root.gameObject.RefreshActive();
         }
 
@@ -153,12 +154,14 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             _components.Add(c);
+            EngineHost.Changed();
             return c;
         }
 
         internal void RemoveComponent(Component c)
         {
             _components.Remove(c);
+            EngineHost.Changed();
         }
 
         public Component GetComponent(Type type)

@@ -111,12 +111,14 @@ namespace UnityEngine
             _parent?._children.Remove(this);
             _parent = parent;
             parent?._children.Add(this);
+            EngineHost.Changed();
         }
 
         internal void DetachFromParent()
         {
             _parent?._children.Remove(this);
             _parent = null;
+            EngineHost.Changed();
         }
 
         public Transform GetChild(int index)
