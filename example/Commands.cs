@@ -19,7 +19,13 @@ public static class Commands
         switch (parts[0])
         {
             case "key":
-                Input.Press(Key(rest));
+                KeyCode key = Key(rest);
+                Input.Press(key);
+                if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse2)
+                {
+                    // A mouse button also clicks the interface under the mouse.
+                    GUIHost.QueueMouseClick(_mouse, key - KeyCode.Mouse0);
+                }
                 EngineHost.Tick();
                 break;
             case "hold":

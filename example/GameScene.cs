@@ -16,7 +16,8 @@ public static class GameScene
         if (!_assetsBuilt)
         {
             Texture = new Texture2D(1, 1);
-            Sprite = Sprite.Create(Texture, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
+            // One pixel at 0.5 pixels per unit: a 2 m placeholder, the height of an operator.
+            Sprite = Sprite.Create(Texture, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f), 0.5f);
             Clip = AudioClip.Create("blank", 441, 1, 44100, false);
             ItemAssets.BuildItems();
             MenuAssets.BuildData();

@@ -460,7 +460,8 @@ public class PlayerCombat : NetworkBehaviour
     {
         if (_cam == null) return;
         
-        if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out RaycastHit hit, 3.5f, _combatIgnoreMask))
+        // A downed teammate's body is on the Player layer, which the combat mask leaves out.
+        if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out RaycastHit hit, 3.5f, _combatIgnoreMask | (1 << LayerMask.NameToLayer("Player"))))
         {
             PlayerCombat target = hit.collider.GetComponentInParent<PlayerCombat>();
             if (target != null && target.isDowned.Value && target != this)

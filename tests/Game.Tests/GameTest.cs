@@ -18,7 +18,35 @@ public abstract class GameTest : IDisposable
         EngineHost.Reset();
         Input.Clear();
         Application.QuitRequested = false;
+        ResetStatics();
         GameScene.Start();
+    }
+
+    // The game's rules, choices and flags are statics that outlive a scene: no test leaves them to the next.
+    private static void ResetStatics()
+    {
+        NetworkMenu.ChallengeNoCivilianCasualties = false;
+        NetworkMenu.ChallengeTier1Only = false;
+        NetworkMenu.ChallengeTier2Only = false;
+        NetworkMenu.ChallengeTier3Only = false;
+        NetworkMenu.MutatorIncreasedSpeed = false;
+        NetworkMenu.MutatorAllEnemies = false;
+        NetworkMenu.MutatorPerpetualSun = false;
+        NetworkMenu.MutatorPerpetualNight = false;
+        NetworkMenu.MutatorDisableSurvival = false;
+        NetworkMenu.IsGateKeeperMode = false;
+        NetworkMenu.EnabledBiomeMask = -1;
+        NetworkMenu.SelectedSkinIndex = 0;
+        NetworkMenu.Callsign = "OPERATIVE";
+        NetworkMenu.IsGameActive = false;
+        NetworkMenu.IsEscMenuOpen = false;
+        NetworkMenu.AutoHostNext = false;
+        NetworkMenu.AutoJoinNext = false;
+        BattlePassUI.IsOpen = false;
+        PlayerCombat.IsMatchLost.Value = false;
+        TacticalInventoryUI.IsLocalOpen = false;
+        TacticalShopUI.IsLocalOpen = false;
+        TacticalModUI.IsLocalOpen = false;
     }
 
     // Runs typed commands as the start does; returns what the last one printed.
@@ -40,6 +68,7 @@ public abstract class GameTest : IDisposable
     public void Dispose()
     {
         EngineHost.Reset();
+        ResetStatics();
         try
         {
             Directory.Delete(Home, true);

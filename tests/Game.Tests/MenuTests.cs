@@ -11,20 +11,8 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Xunit;
 
-public class MenuTests : GameTest, IDisposable
+public class MenuTests : GameTest
 {
-    public MenuTests()
-    {
-        ResetMenu();
-    }
-
-    // The menu's rules and choices are statics that outlive a scene: no test leaves them to the next.
-    void IDisposable.Dispose()
-    {
-        ResetMenu();
-        Dispose();
-    }
-
     [Fact]
     public void AnyKeyLeavesTheTitleScreenForTheLobby()
     {
@@ -251,24 +239,6 @@ public class MenuTests : GameTest, IDisposable
         Assert.True(Shows("FUNDS: $5250"));
         EconomyManager.Instance.RemoveMoneyLocal(6000);
         Assert.Equal(0, JsonUtility.FromJson<PlayerProfileData>(File.ReadAllText(path)).totalMoney);
-    }
-
-    private static void ResetMenu()
-    {
-        NetworkMenu.ChallengeNoCivilianCasualties = false;
-        NetworkMenu.ChallengeTier1Only = false;
-        NetworkMenu.ChallengeTier2Only = false;
-        NetworkMenu.ChallengeTier3Only = false;
-        NetworkMenu.MutatorIncreasedSpeed = false;
-        NetworkMenu.MutatorAllEnemies = false;
-        NetworkMenu.MutatorPerpetualSun = false;
-        NetworkMenu.MutatorPerpetualNight = false;
-        NetworkMenu.MutatorDisableSurvival = false;
-        NetworkMenu.IsGateKeeperMode = false;
-        NetworkMenu.EnabledBiomeMask = -1;
-        NetworkMenu.SelectedSkinIndex = 0;
-        NetworkMenu.Callsign = "OPERATIVE";
-        BattlePassUI.IsOpen = false;
     }
 
     private static GUIElement Button(string text)

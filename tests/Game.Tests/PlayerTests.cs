@@ -321,9 +321,9 @@ public class PlayerTests : MatchTest
     public void Revive_HoldingFOnADownedTeammateRaisesHimWithAQuarterOfHisHp()
     {
         Deploy();
-        // A downed teammate's body. It stays on the Default layer: the revive ray skips the Player
-        // layer, so a teammate on it could not be aimed at. PlayerCombat reads its inventory's weapons.
+        // A downed teammate's body, on the players' layer. PlayerCombat reads its inventory's weapons.
         GameObject mate = GameScene.Inactive("Teammate");
+        mate.layer = LayerMask.NameToLayer("Player");
         mate.transform.position = Ahead(2f);
         mate.AddComponent<NetworkObject>();
         mate.AddComponent<CapsuleCollider>().center = Vector3.up;

@@ -8,20 +8,8 @@ using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using Xunit;
 
-public class SessionTests : GameTest, IDisposable
+public class SessionTests : GameTest
 {
-    public SessionTests()
-    {
-        ResetSession();
-    }
-
-    // The menu's session flags and the match-lost flag are statics that outlive a scene.
-    void IDisposable.Dispose()
-    {
-        ResetSession();
-        Dispose();
-    }
-
     [Fact]
     public void OpenLobbyHostsAndSpawnsThePlayerAsTheSelectedOperator()
     {
@@ -161,18 +149,5 @@ public class SessionTests : GameTest, IDisposable
         message.WriteValueSafe(skinIndex);
         NetworkManager.Singleton.CustomMessagingManager.ReceiveNamedMessage("UpdateSkin", clientId, message);
         EngineHost.Tick();
-    }
-
-    private static void ResetSession()
-    {
-        NetworkMenu.IsGameActive = false;
-        NetworkMenu.IsEscMenuOpen = false;
-        NetworkMenu.AutoHostNext = false;
-        NetworkMenu.AutoJoinNext = false;
-        NetworkMenu.SelectedSkinIndex = 0;
-        PlayerCombat.IsMatchLost.Value = false;
-        TacticalInventoryUI.IsLocalOpen = false;
-        TacticalShopUI.IsLocalOpen = false;
-        TacticalModUI.IsLocalOpen = false;
     }
 }

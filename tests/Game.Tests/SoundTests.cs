@@ -8,22 +8,10 @@ using UnityEngine;
 using Xunit;
 using Voice = PlayerSoundManager.VoiceType;
 
-public class SoundTests : GameTest, IDisposable
+public class SoundTests : GameTest
 {
     private GameObject _player;
     private PlayerSoundManager _sound;
-
-    public SoundTests()
-    {
-        ResetMenu();
-    }
-
-    // The menu's rules and choices are statics that outlive a scene: no test leaves them to the next.
-    void IDisposable.Dispose()
-    {
-        ResetMenu();
-        Dispose();
-    }
 
     [Fact]
     public void MenuMatchAndRoadSoundsAreHeard()
@@ -231,23 +219,5 @@ public class SoundTests : GameTest, IDisposable
     private static bool Near(float a, float b)
     {
         return Math.Abs(a - b) < 0.001f;
-    }
-
-    private static void ResetMenu()
-    {
-        NetworkMenu.ChallengeNoCivilianCasualties = false;
-        NetworkMenu.ChallengeTier1Only = false;
-        NetworkMenu.ChallengeTier2Only = false;
-        NetworkMenu.ChallengeTier3Only = false;
-        NetworkMenu.MutatorIncreasedSpeed = false;
-        NetworkMenu.MutatorAllEnemies = false;
-        NetworkMenu.MutatorPerpetualSun = false;
-        NetworkMenu.MutatorPerpetualNight = false;
-        NetworkMenu.MutatorDisableSurvival = false;
-        NetworkMenu.IsGateKeeperMode = false;
-        NetworkMenu.EnabledBiomeMask = -1;
-        NetworkMenu.SelectedSkinIndex = 0;
-        NetworkMenu.Callsign = "OPERATIVE";
-        BattlePassUI.IsOpen = false;
     }
 }

@@ -10,6 +10,8 @@ using Xunit;
 
 public class WorldTests : GameTest, IDisposable
 {
+    private static int _shots;
+
     public WorldTests()
     {
         ResetRules();
@@ -321,13 +323,15 @@ public class WorldTests : GameTest, IDisposable
         return UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.transform.position.y > -100f).ToList();
     }
 
-    // Fires one rifle bullet down at the body from 3 m above (clear of its car); true once it is dead.
+    // Fires one rifle bullet at the body, from above (clear of its car) or from either side in turn
+    // (a body that walked into a car); true once it is dead.
     private static bool Shoot(EnemyAI target)
     {
-        Vector3 from = target.transform.position + Vector3.up * 3f;
+        Vector3 dir = new[] { Vector3.down, Vector3.right, Vector3.left }[_shots++ % 3];
+        Vector3 from = target.transform.position - dir * (dir == Vector3.down ? 3f : 0.9f);
         WeaponData rifle = ItemAssets.Rifle;
         GameObject bullet = UnityEngine.Object.Instantiate(rifle.bulletPrefab, from, Quaternion.identity);
-        bullet.GetComponent<PhysicalBullet>().Setup(Vector3.down, rifle.bulletSpeed, 0f, rifle.damage, rifle.armorPenetration, null, 0f, null, 0f, 1f, true, null, null, null);
+        bullet.GetComponent<PhysicalBullet>().Setup(dir, rifle.bulletSpeed, 0f, rifle.damage, rifle.armorPenetration, null, 0f, null, 0f, 1f, true, null, null, null);
         EngineHost.Tick();
         return target.currentAction.Value == EnemyAI.ActionState.Dead;
     }
