@@ -19,6 +19,8 @@ public abstract class GameTest : IDisposable
         Input.Clear();
         Application.QuitRequested = false;
         ResetStatics();
+        // The same draws every run, so a test never rests on a lucky roll.
+        UnityEngine.Random.InitState(1);
         GameScene.Start();
     }
 

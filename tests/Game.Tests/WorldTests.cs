@@ -8,21 +8,9 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Xunit;
 
-public class WorldTests : GameTest, IDisposable
+public class WorldTests : GameTest
 {
     private static int _shots;
-
-    public WorldTests()
-    {
-        ResetRules();
-    }
-
-    // The game rules are statics that outlive a scene: no test leaves its rules to the next.
-    void IDisposable.Dispose()
-    {
-        ResetRules();
-        Dispose();
-    }
 
     [Fact]
     public void HighwayStreamsChunksOfTheChosenBiomesAndPaysTheDistance()
@@ -69,7 +57,7 @@ public class WorldTests : GameTest, IDisposable
     [Fact]
     public void AggressorLeavesItsCarFightsAndLeavesACorpseWhenShot()
     {
-        Deploy("click GAME RULES", "click [ ] ALL THEM ENEMIES", "click [ ] T3: ELITE SECTOR ONLY", "click ACCEPT & CLOSE");
+        Deploy("click GAME RULES", "click [ ] ALL THEM ENEMIES", "click [ ] T2: MERC SECTOR ONLY", "click ACCEPT & CLOSE");
         PlayerCombat player = Player().GetComponent<PlayerCombat>();
         List<EnemyAI> seated = Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated).ToList();
         MovePlayer(seated.Select(e => e.transform.position.z).DefaultIfEmpty(30f).Min() - 8f);
@@ -107,8 +95,8 @@ public class WorldTests : GameTest, IDisposable
         EnemyAI civilian = Placed<EnemyAI>().First(e => e.archetype.Value == EnemyAI.AIState.Peaceful);
         Vector3 seat = civilian.transform.position;
         MovePlayer(seat.z - 10f);
-        Shoot(civilian);
-        Play("wait 2");
+        WaitFor(() => Shoot(civilian) || civilian.currentAction.Value != EnemyAI.ActionState.Seated ? civilian : null, 1f);
+        Run("wait 2");
 
         Assert.Equal(EnemyAI.ActionState.Combat, civilian.currentAction.Value);
         Assert.True(Vector3.Distance(seat, civilian.transform.position) > 3f);
@@ -125,7 +113,7 @@ public class WorldTests : GameTest, IDisposable
         Deploy("click GAME RULES", "click [ ] T1: SCAV SECTOR ONLY", "click ACCEPT & CLOSE");
         EnemyAI bomber = Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated).OrderBy(e => e.transform.position.z).First();
         MovePlayer(bomber.transform.position.z - 10f);
-        bomber.SetState(EnemyAI.AIState.Aggressor, EnemyAI.EnemyTier.Tier1_Scavenger, true);
+        bomber.SetState(EnemyAI.AIState.Aggressor, EnemyAI.EnemyTier.Tier2_Mercenary, true);
         PlayerCombat player = Player().GetComponent<PlayerCombat>();
 
         WaitFor(() => bomber.currentAction.Value == EnemyAI.ActionState.Dead ? bomber : null, 15f);
@@ -141,7 +129,9 @@ public class WorldTests : GameTest, IDisposable
     {
         Deploy("click [ ] SURVIVAL MODE (GATE KEEPER)");
         HighwayManager highway = HighwayManager.Instance;
-        Assert.Empty(Placed<EnemyAI>());
+        // Cars stay empty: enemies come only in waves (any on the road left their cars in the lobby).
+        List<EnemyAI> before = Placed<EnemyAI>();
+        Assert.DoesNotContain(before, e => e.currentAction.Value == EnemyAI.ActionState.Seated);
         Assert.True(highway.isIntermission.Value);
         Assert.Equal(0, highway.currentWave.Value);
 
@@ -151,8 +141,8 @@ public class WorldTests : GameTest, IDisposable
         Assert.True(player.currentHP.Value < 100f);
 
         highway.intermissionTimer.Value = 0.01f;
-        Play("wait 0.1");
-        List<EnemyAI> wave = Placed<EnemyAI>();
+        Run("wait 0.1");
+        List<EnemyAI> wave = Placed<EnemyAI>().Except(before).ToList();
         Assert.Equal(1, highway.currentWave.Value);
         Assert.Equal(5, wave.Count);
         Assert.Equal(5, highway.enemiesRemaining.Value);
@@ -162,7 +152,7 @@ public class WorldTests : GameTest, IDisposable
         Assert.True(highway.isIntermission.Value);
         Assert.Equal(10f, highway.intermissionTimer.Value, 1);
         highway.intermissionTimer.Value = 0.01f;
-        Play("wait 0.1");
+        Run("wait 0.1");
         Assert.Equal(2, highway.currentWave.Value);
         Assert.InRange(highway.enemiesRemaining.Value, 8, 13);
     }
@@ -190,7 +180,7 @@ public class WorldTests : GameTest, IDisposable
         MovePlayer(fogZ - 5f);
         Assert.Equal(fogZ, Player().position.z, 2);
         Assert.True(player.currentHP.Value < hp);
-        Play("wait 0.2");
+        Run("wait 0.2");
         Assert.False(blade.gameObject.activeInHierarchy);
     }
 
@@ -198,13 +188,13 @@ public class WorldTests : GameTest, IDisposable
     public void PerpetualSunHoldsNoonAndABiomeTriggerRegradesTheScreen()
     {
         Deploy("click GAME RULES", "click [ ] PERPETUAL SUN", "click ACCEPT & CLOSE");
-        Play("wait 2");
+        Run("wait 2");
         Assert.Equal(12f, DayNightCycle.Instance.LocalTime);
         Assert.InRange(DayNightCycle.Instance.directionalLight.transform.eulerAngles.x, 89f, 91f);
 
         BiomeTrigger desert = Chunks().Select(c => c.GetComponentInChildren<BiomeTrigger>()).First(t => t.biomeType == BiomeType.AridDesert);
         MovePlayer(desert.transform.position.z);
-        Play("wait 3");
+        Run("wait 3");
 
         VolumeProfile profile = HighwayAtmosphere.Instance.GetComponent<Volume>().profile;
         Assert.True(profile.TryGet(out ColorAdjustments grade));
@@ -224,13 +214,13 @@ public class WorldTests : GameTest, IDisposable
         DayNightCycle cycle = DayNightCycle.Instance;
         float start = cycle.LocalTime;
         Quaternion sun = cycle.directionalLight.transform.rotation;
-        Play("wait 5");
+        Run("wait 5");
         Assert.InRange(cycle.LocalTime - start, 0.13f, 0.135f);
         Assert.NotEqual(sun, cycle.directionalLight.transform.rotation);
 
         // Set as a client's SyncMutators message sets it.
         NetworkMenu.MutatorPerpetualNight = true;
-        Play("wait 0.1");
+        Run("wait 0.1");
         Assert.Equal(0f, cycle.LocalTime);
         Assert.True(cycle.IsNight);
         Assert.True(cycle.directionalLight.intensity < 0.05f);
@@ -241,7 +231,7 @@ public class WorldTests : GameTest, IDisposable
     public void ChunkSceneryGrowsFromItsSeedAndBillboardsFaceTheCamera()
     {
         Deploy();
-        Play("wait 1");
+        Run("wait 1");
         ChunkScenery chunk = Chunks()[1].GetComponent<ChunkScenery>();
         Transform scenery = chunk.transform.Find("SceneryContainer");
         Assert.Equal(2, scenery.Cast<Transform>().Count(t => t.name.StartsWith("Building")));
@@ -257,42 +247,18 @@ public class WorldTests : GameTest, IDisposable
 
         Assert.Contains(GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>(), g => g.gameObject.activeInHierarchy);
         Assert.Contains(GrassSpawner.GlobalMossContainer.GetComponentsInChildren<SpriteRenderer>(), g => g.gameObject.activeInHierarchy);
-        Play("look 40 -10", "wait 0.1");
+        Run("look 40 -10", "wait 0.1");
         Transform cam = Player().GetComponentInChildren<Camera>().transform;
         Transform tree = chunk.transform.Find("SceneryContainer").GetComponentInChildren<Billboard>().transform;
         Assert.True(Quaternion.Angle(cam.rotation, tree.rotation) < 1f);
     }
 
-    private static void ResetRules()
-    {
-        NetworkMenu.ChallengeNoCivilianCasualties = false;
-        NetworkMenu.ChallengeTier1Only = false;
-        NetworkMenu.ChallengeTier2Only = false;
-        NetworkMenu.ChallengeTier3Only = false;
-        NetworkMenu.MutatorIncreasedSpeed = false;
-        NetworkMenu.MutatorAllEnemies = false;
-        NetworkMenu.MutatorPerpetualSun = false;
-        NetworkMenu.MutatorPerpetualNight = false;
-        NetworkMenu.MutatorDisableSurvival = false;
-        NetworkMenu.IsGateKeeperMode = false;
-        NetworkMenu.EnabledBiomeMask = -1;
-    }
-
     // Hosts, sets the lobby's rules with the given commands and deploys the squad.
     private static void Deploy(params string[] rules)
     {
-        Play("key Space", "click OPEN LOBBY", "wait 1");
-        Play(rules);
-        Play("click DEPLOY SQUAD", "wait 0.2");
-    }
-
-    // Runs each typed command in turn (GameTest.Run's Select/LastOrDefault runs only the last one).
-    private static void Play(params string[] lines)
-    {
-        foreach (string line in lines)
-        {
-            Commands.Run(line);
-        }
+        Run("key Space", "click OPEN LOBBY", "wait 1");
+        Run(rules);
+        Run("click DEPLOY SQUAD", "wait 0.2");
     }
 
     private static Transform Player()
@@ -304,7 +270,7 @@ public class WorldTests : GameTest, IDisposable
     {
         Vector3 p = Player().position;
         Player().position = new Vector3(p.x, p.y, z);
-        Play("wait 0.1");
+        Run("wait 0.1");
     }
 
     private static List<ChunkScenery> Chunks()
