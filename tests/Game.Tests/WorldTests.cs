@@ -108,12 +108,30 @@ public class WorldTests : GameTest
     }
 
     [Fact]
+    public void CorpsesDropMagazinesWithTheirRoundsLoaded()
+    {
+        Deploy("click GAME RULES", "click [ ] ALL THEM ENEMIES", "click [ ] T1: SCAV SECTOR ONLY", "click ACCEPT & CLOSE");
+        foreach (EnemyAI enemy in Placed<EnemyAI>().Where(e => e.archetype.Value != EnemyAI.AIState.Kamikaze))
+        {
+            enemy.TakeDamage(10000f, 100);
+            enemy.GetComponent<LootContainer>().SearchServerRpc();
+        }
+
+        List<PickupItem> magazines = Placed<PickupItem>().Where(p => p.itemData == ItemAssets.PistolMagazine).ToList();
+        Assert.NotEmpty(magazines);
+        Assert.All(magazines, m => Assert.InRange(m.ammo.Value, 12, 30));
+        Assert.All(magazines, m => Assert.Equal(-1, m.attachedMagAmmo.Value));
+    }
+
+    [Fact]
     public void KamikazeRunsAtThePlayerAndBlowsUp()
     {
+        // Scavengers take 2.5 s to leave their cars; a mercenary exploder is out in 0.5 s.
         Deploy("click GAME RULES", "click [ ] T1: SCAV SECTOR ONLY", "click ACCEPT & CLOSE");
         EnemyAI bomber = Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated).OrderBy(e => e.transform.position.z).First();
-        MovePlayer(bomber.transform.position.z - 10f);
         bomber.SetState(EnemyAI.AIState.Aggressor, EnemyAI.EnemyTier.Tier2_Mercenary, true);
+        Vector3 seat = bomber.transform.position;
+        Player().position = new Vector3(seat.x, 0f, seat.z - 3f);
         PlayerCombat player = Player().GetComponent<PlayerCombat>();
 
         WaitFor(() => bomber.currentAction.Value == EnemyAI.ActionState.Dead ? bomber : null, 15f);
