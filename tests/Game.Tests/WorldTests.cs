@@ -59,8 +59,8 @@ public class WorldTests : GameTest
     {
         Deploy("click GAME RULES", "click [ ] ALL THEM ENEMIES", "click [ ] T2: MERC SECTOR ONLY", "click ACCEPT & CLOSE");
         PlayerCombat player = Player().GetComponent<PlayerCombat>();
-        List<EnemyAI> seated = Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated).ToList();
-        MovePlayer(seated.Select(e => e.transform.position.z).DefaultIfEmpty(30f).Min() - 8f);
+        List<EnemyAI> aggressors = Placed<EnemyAI>().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated && e.archetype.Value == EnemyAI.AIState.Aggressor).ToList();
+        MovePlayer(aggressors.Select(e => e.transform.position.z).DefaultIfEmpty(30f).Min() - 8f);
 
         // A fighter: out of its car in combat, seen walking, while the player loses HP.
         var firstSeen = new Dictionary<EnemyAI, Vector3>();
