@@ -288,6 +288,7 @@ public static class ItemAssets
         weapon.equipSlot = slot;
         weapon.caliber = caliber;
         weapon.defaultMagazine = magazine;
+        weapon.ammoBoxTemplate = magazine.ammoBoxTemplate;
         weapon.skins.Add(new WeaponSkinVariant { skinId = "weapon_default", skinName = "Standard Issue" });
         AudioClip clip = GameScene.Clip;
         weapon.fireSound = clip;
