@@ -156,7 +156,7 @@ public static class WorldAssets
         return chunk;
     }
 
-    // A parked car: two seats, four exits, a searchable boot and a radio or engine sound.
+    // A parked car: two seats, four exits, a boot that rolls two of the items and a radio or engine sound.
     private static GameObject BuildCar()
     {
         GameObject car = GameObject.CreatePrefab("Car");
@@ -183,7 +183,10 @@ public static class WorldAssets
             Point(car, "Exit_Rear", 0f, -2.8f)
         };
 
-        car.AddComponent<LootContainer>().containerName = "CAR";
+        LootContainer boot = car.AddComponent<LootContainer>();
+        boot.containerName = "CAR";
+        boot.randomDrops = new ItemData[] { ItemAssets.PistolAmmo, ItemAssets.RifleAmmo, ItemAssets.Medkit, ItemAssets.Food, ItemAssets.Drink, ItemAssets.Pistol };
+        boot.randomDropRolls = 2;
         VehicleAudio audio = car.AddComponent<VehicleAudio>();
         audio.engineClips = new[] { GameScene.Clip };
         audio.radioClips = new[] { GameScene.Clip };

@@ -646,7 +646,7 @@ public class EnemyAI : NetworkBehaviour
             weaponSpriteRenderer.enabled = isWeaponDrawn.Value || (currentAction.Value == ActionState.Seated && weaponIndex.Value != -1);
         }
 
-        if (!IsSafeServer() && currentAction.Value == ActionState.Dead)
+        if (currentAction.Value == ActionState.Dead)
         {
             CheckLocalLooting();
         }

@@ -375,12 +375,15 @@ public class FogZoneManager : NetworkBehaviour {
 
         if (GrassSpawner.GlobalGrassContainer != null) {
             Transform p = GrassSpawner.GlobalGrassContainer;
+            // The pool holds GrassSpawner's per-chunk containers; the pieces are inside them.
             for (int i = 0; i < p.childCount; i++) {
-                Transform child = p.GetChild(i);
-                // Culling only ever deactivates scenery; anything hidden here is never re-enabled
-                // in this class.
-                if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
-                    child.gameObject.SetActive(false);
+                for (int k = 0; k < p.GetChild(i).childCount; k++) {
+                    Transform child = p.GetChild(i).GetChild(k);
+                    // Culling only ever deactivates scenery; anything hidden here is never
+                    // re-enabled in this class.
+                    if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
+                        child.gameObject.SetActive(false);
+                    }
                 }
             }
         }
@@ -388,9 +391,11 @@ public class FogZoneManager : NetworkBehaviour {
         if (GrassSpawner.GlobalMossContainer != null) {
             Transform p = GrassSpawner.GlobalMossContainer;
             for (int i = 0; i < p.childCount; i++) {
-                Transform child = p.GetChild(i);
-                if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
-                    child.gameObject.SetActive(false);
+                for (int k = 0; k < p.GetChild(i).childCount; k++) {
+                    Transform child = p.GetChild(i).GetChild(k);
+                    if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
+                        child.gameObject.SetActive(false);
+                    }
                 }
             }
         }
@@ -398,9 +403,11 @@ public class FogZoneManager : NetworkBehaviour {
         if (GrassSpawner.GlobalTrashContainer != null) {
             Transform p = GrassSpawner.GlobalTrashContainer;
             for (int i = 0; i < p.childCount; i++) {
-                Transform child = p.GetChild(i);
-                if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
-                    child.gameObject.SetActive(false);
+                for (int k = 0; k < p.GetChild(i).childCount; k++) {
+                    Transform child = p.GetChild(i).GetChild(k);
+                    if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
+                        child.gameObject.SetActive(false);
+                    }
                 }
             }
         }

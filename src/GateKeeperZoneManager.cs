@@ -275,10 +275,13 @@ public class GateKeeperZoneManager : NetworkBehaviour {
         GameObject gp = GameObject.Find("MIL-TEC_GrassPool");
         if (gp != null) {
             Transform p = gp.transform;
+            // The pool holds GrassSpawner's per-chunk containers; the pieces are inside them.
             for (int i = 0; i < p.childCount; i++) {
-                Transform child = p.GetChild(i);
-                if (child != null && child.gameObject.activeSelf && child.position.z > barrierZ) {
-                    child.gameObject.SetActive(false);
+                for (int k = 0; k < p.GetChild(i).childCount; k++) {
+                    Transform child = p.GetChild(i).GetChild(k);
+                    if (child != null && child.gameObject.activeSelf && child.position.z > barrierZ) {
+                        child.gameObject.SetActive(false);
+                    }
                 }
             }
         }
@@ -290,9 +293,11 @@ public class GateKeeperZoneManager : NetworkBehaviour {
             if (poolGO != null) {
                 Transform p = poolGO.transform;
                 for (int i = 0; i < p.childCount; i++) {
-                    Transform child = p.GetChild(i);
-                    if (child != null && child.gameObject.activeSelf && child.position.z > barrierZ) {
-                        child.gameObject.SetActive(false);
+                    for (int k = 0; k < p.GetChild(i).childCount; k++) {
+                        Transform child = p.GetChild(i).GetChild(k);
+                        if (child != null && child.gameObject.activeSelf && child.position.z > barrierZ) {
+                            child.gameObject.SetActive(false);
+                        }
                     }
                 }
             }

@@ -4,14 +4,19 @@ using Unity.Netcode;
 
 /// <summary>
 /// Searchable loot source on cars, corpses and delivery crates. The server keeps the drops added
-/// to it; a search spawns them as pickups around the container and closes it for good.
+/// to it and rolls the random ones; a search spawns them as pickups around the container and
+/// closes it for good. It opens only when a death, a crew leaving its car or a delivery opens it.
 /// </summary>
 public class LootContainer : NetworkBehaviour
 {
     [Header("Контейнер")]
     public string containerName = "CONTAINER";
 
-    public NetworkVariable<bool> isSearchable = new NetworkVariable<bool>(true, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
+    [Tooltip("A search rolls this many items from the random list, besides the guaranteed drops")]
+    public ItemData[] randomDrops;
+    public int randomDropRolls = 0;
+
+    public NetworkVariable<bool> isSearchable = new NetworkVariable<bool>(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
 
     /// <summary>
     /// One kept drop, holding the values PickupItem.Setup takes.
@@ -55,6 +60,13 @@ public class LootContainer : NetworkBehaviour
         // A second search of the same container, e.g. two players pressing F together, finds it
         // empty.
         if (!isSearchable.Value) return;
+
+        // A weapon comes with its magazine full, anything else full: a box, medkit or ration.
+        for (int r = 0; randomDrops != null && randomDrops.Length > 0 && r < randomDropRolls; r++)
+        {
+            ItemData item = randomDrops[Random.Range(0, randomDrops.Length)];
+            AddGuaranteedDrop(item, item is WeaponData ? 1 : item.maxCapacity);
+        }
 
         foreach (GuaranteedDrop drop in _guaranteedDrops)
         {

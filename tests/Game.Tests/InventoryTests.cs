@@ -251,32 +251,33 @@ public class InventoryTests : MatchTest
     }
 
     [Fact]
-    public void Loot_SearchingACarDropsItsItemsAsPickupsOnce()
+    public void Loot_SearchingACarItsCrewLeftDropsItsRandomItemsOnce()
     {
         Deploy();
-        GameObject car = GameScene.Inactive("Wreck");
-        car.transform.position = Ahead(2.5f) + Vector3.up * 0.5f;
-        car.AddComponent<NetworkObject>();
-        car.AddComponent<BoxCollider>();
-        LootContainer loot = car.AddComponent<LootContainer>();
-        loot.containerName = "ABANDONED CAR";
-        car.SetActive(true);
-        car.GetComponent<NetworkObject>().Spawn();
-        loot.AddGuaranteedDrop(ItemAssets.Rifle, 1, 12);
-        loot.AddGuaranteedDrop(ItemAssets.Medkit, 40);
+        // A crewman the road seated comes back as an ambusher and leaves his car when the player is near.
+        EnemyAI crew = Crews.First(e => e.currentAction.Value == EnemyAI.ActionState.Seated && e.transform.position.y > 0f);
+        LootContainer car = All<CarSeats>().OrderBy(c => Vector3.Distance(c.transform.position, crew.transform.position)).First().GetComponent<LootContainer>();
+        Assert.False(car.isSearchable.Value);
+        crew.gameObject.SetActive(true);
+        crew.SetState(EnemyAI.AIState.Ambusher, EnemyAI.EnemyTier.Tier1_Scavenger, false);
+        Player.transform.position = new Vector3(car.transform.position.x, Player.transform.position.y, car.transform.position.z - 3.2f);
+        Run("wait 0.2");
+        crew.TakeDamage(10000f, 100);
 
         AimAt(car.transform.position);
         Assert.True(Shows("[ F ] SEARCH ABANDONED CAR"));
         Run("key F", "wait 1");
 
-        Assert.Equal(12, Pickups(ItemAssets.Rifle).Single().attachedMagAmmo.Value);
-        Assert.Equal(40, Pickups(ItemAssets.Medkit).Single().ammo.Value);
-        Assert.False(loot.isSearchable.Value);
+        PickupItem[] drops = All<PickupItem>().Where(p => Vector3.Distance(p.transform.position, car.transform.position) < 3f).ToArray();
+        Assert.Equal(2, drops.Length);
+        Assert.All(drops, p => Assert.Contains(p.itemData, car.randomDrops));
+        Assert.All(drops, p => Assert.Equal(p.itemData is WeaponData ? 1 : p.itemData.maxCapacity, p.ammo.Value));
+        Assert.False(car.isSearchable.Value);
         Assert.False(Shows("[ F ] SEARCH"));
     }
 
     [Fact]
-    public void Loot_ADeadEnemyBecomesASearchableCorpse()
+    public void Loot_ADeadEnemyBecomesASearchableCorpseWithMoneyForTheHostOnce()
     {
         Deploy();
         EnemyAI enemy = SpawnEnemy(Ahead(2.5f), EnemyAI.AIState.Peaceful);
@@ -286,8 +287,15 @@ public class InventoryTests : MatchTest
         AimAt(BodyOf(enemy));
 
         Assert.True(Shows("[ F ] SEARCH CORPSE"));
+        int money = EconomyManager.Profile.totalMoney;
         Run("key F");
         Assert.False(enemy.GetComponent<LootContainer>().isSearchable.Value);
+        int found = EconomyManager.Profile.totalMoney - money;
+        Assert.InRange(found, 10, 179);
+        Run("key Tab");
+        Assert.True(Shows("FOUND $" + found));
+        Run("key Tab", "key F");
+        Assert.Equal(money + found, EconomyManager.Profile.totalMoney);
     }
 
     [Fact]

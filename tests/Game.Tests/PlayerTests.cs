@@ -1,4 +1,5 @@
 // Tests of the player in a match (J12-J17, J24): move, shoot, reload/switch/aim, throw, damage, survival, HUD.
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Unity.Netcode;
@@ -36,11 +37,15 @@ public abstract class MatchTest : GameTest
         EconomyManager.Profile.mouseSens = 1f;
     }
 
-    private static void SendCrewsOff()
+    // The crews sent off, for a test that brings one back.
+    protected readonly List<EnemyAI> Crews = new List<EnemyAI>();
+
+    private void SendCrewsOff()
     {
         foreach (EnemyAI crew in All<EnemyAI>())
         {
             crew.gameObject.SetActive(false);
+            Crews.Add(crew);
         }
     }
 
@@ -70,8 +75,6 @@ public abstract class MatchTest : GameTest
         enemy.GetComponent<NetworkObject>().Spawn();
         EnemyAI ai = enemy.GetComponent<EnemyAI>();
         ai.SetState(state, EnemyAI.EnemyTier.Tier1_Scavenger, false);
-        // As the highway leaves a live crew: its body is searched only once it is a corpse.
-        enemy.GetComponent<LootContainer>().isSearchable.Value = false;
         return ai;
     }
 

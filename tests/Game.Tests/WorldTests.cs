@@ -157,6 +157,10 @@ public class WorldTests : GameTest
         MovePlayer(40f);
         Assert.True(Player().position.z <= GateKeeperZoneManager.Instance.barrierZ);
         Assert.True(player.currentHP.Value < 100f);
+        // Grass beyond the barrier is hidden, grass before it stays.
+        GrassBillboard[] grass = GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>();
+        Assert.Contains(grass, g => g.transform.position.z > 0f);
+        Assert.DoesNotContain(grass, g => g.transform.position.z > GateKeeperZoneManager.Instance.barrierZ);
 
         highway.intermissionTimer.Value = 0.01f;
         Run("wait 0.1");
@@ -191,7 +195,8 @@ public class WorldTests : GameTest
         float fogZ = fog.transform.position.z;
         Assert.Equal(75f, fogZ);
 
-        Transform blade = GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>(true).First().transform;
+        // Past z 0 the wall hides the pieces behind it, one by one, and leaves those ahead.
+        Transform blade = GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>().First().transform;
         blade.position = new Vector3(0f, 0f, fogZ - 2f);
         PlayerCombat player = Player().GetComponent<PlayerCombat>();
         float hp = player.currentHP.Value;
@@ -200,6 +205,7 @@ public class WorldTests : GameTest
         Assert.True(player.currentHP.Value < hp);
         Run("wait 0.2");
         Assert.False(blade.gameObject.activeInHierarchy);
+        Assert.Contains(GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>(), g => g.transform.position.z > fogZ);
     }
 
     [Fact]
