@@ -377,8 +377,9 @@ public class FogZoneManager : NetworkBehaviour {
             Transform p = GrassSpawner.GlobalGrassContainer;
             // The pool holds GrassSpawner's per-chunk containers; the pieces are inside them.
             for (int i = 0; i < p.childCount; i++) {
-                for (int k = 0; k < p.GetChild(i).childCount; k++) {
-                    Transform child = p.GetChild(i).GetChild(k);
+                Transform chunk = p.GetChild(i);
+                for (int k = 0; k < chunk.childCount; k++) {
+                    Transform child = chunk.GetChild(k);
                     // Culling only ever deactivates scenery; anything hidden here is never
                     // re-enabled in this class.
                     if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
@@ -391,8 +392,9 @@ public class FogZoneManager : NetworkBehaviour {
         if (GrassSpawner.GlobalMossContainer != null) {
             Transform p = GrassSpawner.GlobalMossContainer;
             for (int i = 0; i < p.childCount; i++) {
-                for (int k = 0; k < p.GetChild(i).childCount; k++) {
-                    Transform child = p.GetChild(i).GetChild(k);
+                Transform chunk = p.GetChild(i);
+                for (int k = 0; k < chunk.childCount; k++) {
+                    Transform child = chunk.GetChild(k);
                     if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
                         child.gameObject.SetActive(false);
                     }
@@ -403,8 +405,9 @@ public class FogZoneManager : NetworkBehaviour {
         if (GrassSpawner.GlobalTrashContainer != null) {
             Transform p = GrassSpawner.GlobalTrashContainer;
             for (int i = 0; i < p.childCount; i++) {
-                for (int k = 0; k < p.GetChild(i).childCount; k++) {
-                    Transform child = p.GetChild(i).GetChild(k);
+                Transform chunk = p.GetChild(i);
+                for (int k = 0; k < chunk.childCount; k++) {
+                    Transform child = chunk.GetChild(k);
                     if (child != null && child.gameObject.activeSelf && child.position.z < fogZ) {
                         child.gameObject.SetActive(false);
                     }

@@ -277,8 +277,9 @@ public class GateKeeperZoneManager : NetworkBehaviour {
             Transform p = gp.transform;
             // The pool holds GrassSpawner's per-chunk containers; the pieces are inside them.
             for (int i = 0; i < p.childCount; i++) {
-                for (int k = 0; k < p.GetChild(i).childCount; k++) {
-                    Transform child = p.GetChild(i).GetChild(k);
+                Transform chunk = p.GetChild(i);
+                for (int k = 0; k < chunk.childCount; k++) {
+                    Transform child = chunk.GetChild(k);
                     if (child != null && child.gameObject.activeSelf && child.position.z > barrierZ) {
                         child.gameObject.SetActive(false);
                     }
@@ -293,8 +294,9 @@ public class GateKeeperZoneManager : NetworkBehaviour {
             if (poolGO != null) {
                 Transform p = poolGO.transform;
                 for (int i = 0; i < p.childCount; i++) {
-                    for (int k = 0; k < p.GetChild(i).childCount; k++) {
-                        Transform child = p.GetChild(i).GetChild(k);
+                    Transform chunk = p.GetChild(i);
+                    for (int k = 0; k < chunk.childCount; k++) {
+                        Transform child = chunk.GetChild(k);
                         if (child != null && child.gameObject.activeSelf && child.position.z > barrierZ) {
                             child.gameObject.SetActive(false);
                         }
