@@ -102,6 +102,7 @@ public class EnemyAI : NetworkBehaviour
 
     private float _enemyStepTimer;
     private WeaponData _equippedWeapon;
+    private Sprite _weaponSprite;
     private int _currentMagAmmo;
     private bool _isReloading;
     private float _reloadTimer;
@@ -340,7 +341,10 @@ public class EnemyAI : NetworkBehaviour
             if (weapon != null && weapon.icon != null)
             {
                 Rect rect = new Rect(0, 0, weapon.icon.width, weapon.icon.height);
-                weaponSpriteRenderer.sprite = Sprite.Create(weapon.icon, rect, new Vector2(0.5f, 0.5f));
+                // The sprite made for the previous weapon is destroyed, so they do not pile up.
+                if (_weaponSprite != null) Destroy(_weaponSprite);
+                _weaponSprite = Sprite.Create(weapon.icon, rect, new Vector2(0.5f, 0.5f));
+                weaponSpriteRenderer.sprite = _weaponSprite;
                 weaponTransform.localScale = new Vector3(weaponScale, weaponScale, weaponScale);
                 
                 if (IsSafeServer()) _equippedWeapon = weapon;
@@ -369,6 +373,9 @@ public class EnemyAI : NetworkBehaviour
         archetype.Value = isExploder ? AIState.Kamikaze : newState;
         _hasExploded = false;
         _isSeekingCover = false;
+        // Gear from a previous life is cleared, so a failed roll or a civilian carries none.
+        _equippedWeapon = null; _equippedArmor = null; _currentArmorHits = 0;
+        _equippedMedkit = null; _medkitsRemaining = 0; _equippedExplosive = null; _explosivesRemaining = 0;
 
         float zNorm = Mathf.Clamp01(transform.position.z / 2500f);
         if (tier == EnemyTier.Tier3_Elite) moveModifier.Value = MovementModifier.Normal;
@@ -1459,6 +1466,13 @@ public class EnemyAI : NetworkBehaviour
     public void RescueCivilianServerRpc(RpcParams rpcParams = default)
     {
         if (archetype.Value != AIState.Peaceful || currentAction.Value == ActionState.Dead)
+        {
+            return;
+        }
+
+        // Only a player within reach may rescue; a civilian already rescued lies far below the road.
+        if (!NetworkManager.Singleton.ConnectedClients.TryGetValue(rpcParams.Receive.SenderClientId, out NetworkClient rescuer) || rescuer.PlayerObject == null
+            || Vector3.Distance(rescuer.PlayerObject.transform.position, transform.position) > 5f)
         {
             return;
         }

@@ -313,6 +313,10 @@ public class InventoryTests : MatchTest
         Assert.InRange(EconomyManager.Profile.totalMoney - money, 60, 79);
         Assert.Equal(-1000f, civilian.transform.position.y);
         Assert.Equal(2, Carried(ItemAssets.ZipTies).currentAmmo);
+        // A second rescue call for him (a teammate's press a moment later) pays nothing more.
+        int paid = EconomyManager.Profile.totalMoney;
+        civilian.RescueCivilianServerRpc();
+        Assert.Equal(paid, EconomyManager.Profile.totalMoney);
         Run("key Tab");
         Assert.True(Shows("SECURED CIVILIAN: +$"));
     }
