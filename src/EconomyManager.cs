@@ -145,6 +145,8 @@ public class EconomyManager : NetworkBehaviour
 {
     public static EconomyManager Instance;
     public static PlayerProfileData Profile = new PlayerProfileData();
+    // The squad's match-lost flag; PlayerCombat.IsMatchLost is bound to it in Awake, so it replicates.
+    public NetworkVariable<bool> matchLost = new NetworkVariable<bool>(false);
     
     private static string CustomFolder
     {
@@ -168,6 +170,7 @@ public class EconomyManager : NetworkBehaviour
         if (Instance == null) 
         { 
             Instance = this; 
+            PlayerCombat.IsMatchLost = matchLost;
             DontDestroyOnLoad(gameObject); 
             LoadProfile(); 
         }

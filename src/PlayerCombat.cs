@@ -10,6 +10,7 @@ public class PlayerCombat : NetworkBehaviour
     public NetworkVariable<float> currentWater = new NetworkVariable<float>(100f);
     public NetworkVariable<bool> isDowned = new NetworkVariable<bool>(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
 
+    // Bound by EconomyManager.Awake to its own variable, which replicates; this one stands in until then.
     public static NetworkVariable<bool> IsMatchLost = new NetworkVariable<bool>(false);
 
     [HideInInspector] public PlayerCombat targetToRevive;
@@ -42,6 +43,7 @@ public class PlayerCombat : NetworkBehaviour
     private float _nextFireTime = 0f;
     private InventoryItem _magToLoad = null;
     private InventoryItem _tempMag = null;
+    private InventoryItem _reloadWeapon = null;
 
     public InventoryItem TempMag => _tempMag;
     private int _magSwapX = 0;
@@ -260,7 +262,14 @@ public class PlayerCombat : NetworkBehaviour
             reviveTimer = 0f;
             HandleCameraZoom();
             if (_tacticalLight != null) _tacticalLight.enabled = false;
-            if (isReloading) { isReloading = false; _magToLoad = null; _tempMag = null; }
+            if (isReloading)
+            {
+                // The reload is called off: the old magazine goes back on its weapon, the new one to the backpack.
+                isReloading = false;
+                if (_reloadWeapon != null) _reloadWeapon.attachedMagazine = _tempMag;
+                if (_magToLoad != null) _inv.TryAddExistingItem(_magToLoad);
+                _magToLoad = null; _tempMag = null;
+            }
             isHealing = false;
             return;
         }
@@ -590,6 +599,7 @@ public class PlayerCombat : NetworkBehaviour
         if (bestMag != null)
         {
             _tempMag = activeWeapon.attachedMagazine;
+            _reloadWeapon = activeWeapon;
             activeWeapon.attachedMagazine = null;
             
             float magReloadTime = 2.0f;
@@ -626,7 +636,8 @@ public class PlayerCombat : NetworkBehaviour
             PlayHandlingSoundServerRpc(3, mData.itemName);
         }
 
-        InventoryItem activeWeapon = GetActiveWeapon();
+        // The weapon that was reloaded, even if it left its slot meanwhile.
+        InventoryItem activeWeapon = _reloadWeapon;
         if (activeWeapon != null)
         {
             activeWeapon.attachedMagazine = _magToLoad;
@@ -866,8 +877,14 @@ public class PlayerCombat : NetworkBehaviour
         currentHunger.Value = Mathf.Clamp(currentHunger.Value + hungerAmt, 0f, 100f);
         currentWater.Value = Mathf.Clamp(currentWater.Value + waterAmt, 0f, 100f);
 
-        // Play healing voice when consuming a heal item
-        if (IsOwner && _soundManager != null)
+        // Play healing voice when consuming a heal item; the voice is the owner's, so it is asked there
+        PlayHealingVoiceRpc();
+    }
+
+    [Rpc(SendTo.Owner)]
+    private void PlayHealingVoiceRpc()
+    {
+        if (_soundManager != null)
         {
             _soundManager.PlayOperatorVoice(PlayerSoundManager.VoiceType.Healing);
         }

@@ -86,10 +86,11 @@ public class PlayerSkinManager : NetworkBehaviour
             // Only the owner may write these variables, so the menu choice is pushed from here and
             // every other copy receives it through OnValueChanged.
             currentSkinIndex.Value = NetworkMenu.SelectedSkinIndex;
-            // Seeds the previous position so the first frame's speed is not measured from the
-            // origin, which would read as a sprint and trigger a ghost trail.
-            _lastPos = transform.position;
         }
+
+        // Seeds the previous position so the first frame's speed is not measured from the
+        // origin, which would read as a sprint and trigger a ghost trail on a remote copy.
+        _lastPos = transform.position;
 
         ApplySkin(currentSkinIndex.Value);
         UpdateWeaponVisual(currentWeaponName.Value.ToString());
@@ -292,9 +293,9 @@ public class PlayerSkinManager : NetworkBehaviour
         if (combat != null) 
         {
             combat.aimSettleDuration = d.aimSettleDuration;
-            // HP is a server-written variable, so only the server resets it; each skin change
-            // restores full HP from hpBonus.
-            if (IsServer) combat.currentHP.Value = d.hpBonus;
+            // HP is a server-written variable, so only the server resets it; outside a match each
+            // skin change restores full HP from hpBonus, in a match HP is only capped to it.
+            if (IsServer) combat.currentHP.Value = NetworkMenu.IsGameActive ? Mathf.Min(combat.currentHP.Value, d.hpBonus) : d.hpBonus;
         }
     }
 

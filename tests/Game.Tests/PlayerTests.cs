@@ -236,6 +236,13 @@ public class PlayerTests : MatchTest
         Assert.False(Combat.isReloading);
         Assert.Equal(30, Inventory.equippedPrimary.attachedMagazine.currentAmmo);
         Assert.Contains(Inventory.backpackItems, i => i.data == ItemAssets.RifleMagazine && i.currentAmmo == 29);
+        // Unequipped mid-reload, the rifle still gets the new magazine and the old one is kept.
+        InventoryItem rifle = Inventory.equippedPrimary;
+        Run("key R", "key Tab", "dclick M4A1", "wait 2.1", "key Tab");
+        Assert.Contains(rifle, Inventory.backpackItems);
+        Assert.NotNull(rifle.attachedMagazine);
+        Assert.Equal(2, Inventory.backpackItems.Count(i => i.data == ItemAssets.RifleMagazine));
+        EquipRifle();
 
         Run("hold Mouse1", "wait 0.5");
         Assert.True(Combat.isADS);
@@ -254,6 +261,15 @@ public class PlayerTests : MatchTest
         Assert.Equal(2, Combat.activeSlot);
         Assert.False(light.enabled);
         Assert.True(Shows("Glock-17"));
+
+        // Downed mid-reload: the rifle keeps its magazine and the new one goes back to the backpack.
+        Run("key Alpha1", "wait 1.6", "key R");
+        Assert.True(Combat.isReloading);
+        Combat.isDowned.Value = true;
+        Run("wait 0.1");
+        Assert.False(Combat.isReloading);
+        Assert.Equal(30, Inventory.equippedPrimary.attachedMagazine.currentAmmo);
+        Assert.Equal(2, Inventory.backpackItems.Count(i => i.data == ItemAssets.RifleMagazine));
     }
 
     [Fact]
@@ -311,6 +327,12 @@ public class PlayerTests : MatchTest
 
         Combat.TakeHitServerRpc(30f, 3);
         Assert.Null(Inventory.equippedHelmet);
+        Assert.Equal(90f, Combat.currentHP.Value, 1);
+
+        // Another operator picked in the menu mid-match heals nothing.
+        NetworkMenu.SelectedSkinIndex = 2;
+        Run("wait 0.1");
+        Assert.Equal(2, Player.GetComponent<PlayerSkinManager>().currentSkinIndex.Value);
         Assert.Equal(90f, Combat.currentHP.Value, 1);
 
         Combat.TakeHitServerRpc(95f, 1);
