@@ -22,6 +22,8 @@ public class Explosion2D : MonoBehaviour
         {
             _sr = gameObject.AddComponent<SpriteRenderer>();
         }
+        // The first frame shows from the start; LateUpdate moves on from it.
+        if (explosionFrames != null && explosionFrames.Length > 0) _sr.sprite = explosionFrames[0];
         
         _cam = Camera.main;
         if (_cam == null)

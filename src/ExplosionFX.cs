@@ -11,6 +11,10 @@ public class ExplosionFX : MonoBehaviour
     public float shakeDuration = 0.6f;
     public float shakeIntensity = 0.5f;
 
+    // The camera's rest position, shared by overlapping shakes, and when the last of them ends.
+    private static Vector3 _restPos;
+    private static float _restUntil = -1f;
+
     /// <summary>
     /// Запускает взрыв: проигрывает звук, тряску и удаляет объект через время
     /// </summary>
@@ -36,8 +40,9 @@ public class ExplosionFX : MonoBehaviour
         // Мощная ударная волна (тряска камеры)
         StartCoroutine(ExplosionShockwave());
 
-        // Уничтожаем объект через заранее заданное время (2 секунды по умолчанию или длину звука)
-        Destroy(gameObject, destroyDelay);
+        // The object goes after the sound (2 s without one), but never before the shake has put
+        // the camera back.
+        Destroy(gameObject, Mathf.Max(destroyDelay, shakeDuration + 0.1f));
     }
 
     /// <summary>
@@ -53,7 +58,10 @@ public class ExplosionFX : MonoBehaviour
         
         if (intensityMod <= 0.01f) yield break; 
 
-        Vector3 originalPos = Camera.main.transform.localPosition;
+        // A shake that starts while another runs takes the rest position that one recorded, not the offset one.
+        if (Time.time >= _restUntil) _restPos = Camera.main.transform.localPosition;
+        _restUntil = Mathf.Max(_restUntil, Time.time + shakeDuration);
+        Vector3 originalPos = _restPos;
         float elapsed = 0f;
         float kick = 0.4f * intensityMod;
         Camera.main.transform.localPosition -= Vector3.forward * kick;

@@ -127,8 +127,13 @@ public class PhysicalBullet : MonoBehaviour
     private void CreateTrail()
     {
         _trail = GetComponent<TrailRenderer>();
+        // A new trail sits on a child, so at a hit it can be detached and fade out by itself.
         if (_trail == null)
-            _trail = gameObject.AddComponent<TrailRenderer>();
+        {
+            GameObject trailObj = new GameObject("BulletTrail");
+            trailObj.transform.SetParent(transform, false);
+            _trail = trailObj.AddComponent<TrailRenderer>();
+        }
 
         _trail.time = 0.25f; // Время жизни светящегося следа за хвостом пули
         _trail.startWidth = 0f;

@@ -653,7 +653,7 @@ public class PlayerHUD : NetworkBehaviour
                             Rect rect = new Rect(attX + offsetX * 55, attY, 48f, 48f);
                             GUI.Box(rect, "", _badgeStyle);
                             if (attInst != null && attInst.data.icon != null) {
-                                GUI.DrawTexture(new Rect(rect.x + 3, rect.y + 3, 42, 48), attInst.data.icon, ScaleMode.ScaleToFit);
+                                GUI.DrawTexture(new Rect(rect.x + 3, rect.y + 3, 42, 42), attInst.data.icon, ScaleMode.ScaleToFit);
                             } else {
                                 string label = arch.ToString().ToUpper();
                                 // Empty slots show the first three letters of the archetype name,

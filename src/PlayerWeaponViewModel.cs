@@ -73,6 +73,7 @@ public class PlayerWeaponViewModel : NetworkBehaviour
     private GameObject _viewModelObject;         
     private GameObject _muzzleObject;
     private GameObject _currentInstantiatedPrefab; 
+    private Sprite _iconSprite;
 
     [Header("== НАСТРОЙКИ ВСПЫШКИ (Muzzle Flash) ==")]
     public Sprite muzzleFlashSprite;
@@ -464,8 +465,10 @@ public class PlayerWeaponViewModel : NetworkBehaviour
                     else if (skin.icon != null)
                     {
                         // A new sprite is built from the icon each time this prefab is
-                        // instantiated.
-                        srs.sprite = Sprite.Create(skin.icon, new Rect(0, 0, skin.icon.width, skin.icon.height), new Vector2(0.5f, 0.5f), 100f);
+                        // instantiated; the one built for the previous instance is destroyed.
+                        if (_iconSprite != null) Destroy(_iconSprite);
+                        _iconSprite = Sprite.Create(skin.icon, new Rect(0, 0, skin.icon.width, skin.icon.height), new Vector2(0.5f, 0.5f), 100f);
+                        srs.sprite = _iconSprite;
                     }
                 }
             }
