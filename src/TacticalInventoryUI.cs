@@ -606,7 +606,9 @@ public class TacticalInventoryUI : NetworkBehaviour
         if (NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(objectId, out NetworkObject netObj))
         {
             PickupItem pickup = netObj.GetComponent<PickupItem>();
-            if (pickup != null)
+            // Only the owner of this player takes, and only within reach: its ray runs interactDistance
+            // from the eyes, so twice that from the feet leaves room for its height and the lag.
+            if (pickup != null && rpcParams.Receive.SenderClientId == OwnerClientId && Vector3.Distance(transform.position, pickup.transform.position) <= interactDistance * 2f)
             {
                 string itemName = pickup.itemData.itemName;
                 int ammo = pickup.ammo.Value;
@@ -1603,8 +1605,11 @@ public class TacticalInventoryUI : NetworkBehaviour
     public float GetMedicalProgress() => _visualProgress;
 
     [Rpc(SendTo.Server)]
-    void SpawnDropServerRpc(string targetItemName, int ammo, bool inspected, int magAmmo, string attData, string skinId = "weapon_default")
+    void SpawnDropServerRpc(string targetItemName, int ammo, bool inspected, int magAmmo, string attData, string skinId = "weapon_default", RpcParams rpcParams = default)
     {
+        // Only the owner of this player drops from it.
+        if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
+
         ItemData itemData = null;
         foreach (var item in allGameItems)
         {

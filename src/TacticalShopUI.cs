@@ -652,9 +652,10 @@ public class TacticalShopUI : NetworkBehaviour
     private void Notify(string m) { _notification = m; _notifTimer = Time.time + 3f; }
 
     [Rpc(SendTo.Server)]
-    void BuyCartServerRpc(int[] tabIndices, int[] itemIndices, int[] qtys, string serializedSkins, ulong clientId)
+    void BuyCartServerRpc(int[] tabIndices, int[] itemIndices, int[] qtys, string serializedSkins, ulong clientId, RpcParams rpcParams = default)
     {
-        if (deliveryCratePrefab == null) return;
+        // Only the owner of this player orders to it; the sender comes from the message, not clientId.
+        if (deliveryCratePrefab == null || rpcParams.Receive.SenderClientId != OwnerClientId) return;
 
         string[] skinsArray = string.IsNullOrEmpty(serializedSkins) ? new string[0] : serializedSkins.Split(';');
         Vector3 spawnPos = transform.position + transform.forward * 2f + Vector3.up * 4f;
