@@ -691,6 +691,12 @@ public class TacticalInventoryUI : NetworkBehaviour
                 Notify("PICKED UP: " + itemName);
                 if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Grab);
             }
+            else
+            {
+                // The backpack filled before the grant came and the world item is gone: it goes back down.
+                SpawnDropServerRpc(itemName, ammo, inspected, magAmmo, attData, skinId);
+                Notify("NO SPACE IN BACKPACK!");
+            }
         }
     }
 
