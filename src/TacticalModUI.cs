@@ -229,8 +229,8 @@ public class TacticalModUI : NetworkBehaviour
     }
 
     /// <summary>
-    /// Shows stats with installed attachments applied; the colour compares those against the
-    /// weapon's base data.
+    /// Shows stats with installed attachments and the hovered one applied; the colour compares those
+    /// against the weapon's base data.
     /// </summary>
     void DrawWeaponStats(float x, float y, WeaponData wd, InventoryItem item)
     {
@@ -250,27 +250,24 @@ public class TacticalModUI : NetworkBehaviour
         
         foreach (var att in item.attachments.Values) Apply(att);
 
-        // Snapshot taken before the hover preview; the values shown come from this snapshot, and
-        // the preview is applied to cur* only afterwards.
-        float baseDmg = curDmg, baseRV = curRV, baseRH = curRH, baseSpr = curSpr, baseAds = curAds, baseFR = curFR, baseZoom = curZoom;
-
+        // The hovered attachment is previewed on top of the installed ones.
         if (_previewAttachment != null) Apply(_previewAttachment);
 
         GUI.Label(new Rect(x, y, 200, 30), "// SYSTEM_DATA", _textStyle);
         y += 40;
         
-        DrawStatLine(x, ref y, "DAMAGE", string.Format("{0}", baseDmg), wd.damage, baseDmg, true);
+        DrawStatLine(x, ref y, "DAMAGE", string.Format("{0}", curDmg), wd.damage, curDmg, true);
         // fireRate is used as seconds between shots, so 0.1 shows 600 RPM; a lower value is
         // better.
-        DrawStatLine(x, ref y, "FIRE RATE", string.Format("{0:F0} RPM", 60f / baseFR), wd.fireRate, baseFR, false);
-        DrawStatLine(x, ref y, "V. RECOIL", string.Format("{0:F2}", baseRV), wd.adsVerticalRecoil, baseRV, false);
-        DrawStatLine(x, ref y, "H. RECOIL", string.Format("{0:F2}", baseRH), wd.adsHorizontalRecoil, baseRH, false);
+        DrawStatLine(x, ref y, "FIRE RATE", string.Format("{0:F0} RPM", 60f / curFR), wd.fireRate, curFR, false);
+        DrawStatLine(x, ref y, "V. RECOIL", string.Format("{0:F2}", curRV), wd.adsVerticalRecoil, curRV, false);
+        DrawStatLine(x, ref y, "H. RECOIL", string.Format("{0:F2}", curRH), wd.adsHorizontalRecoil, curRH, false);
         
         // Spread 0.05 shows 95.0%; a spread above 1 shows a negative accuracy.
-        float baseAcc = 100f - (baseSpr * 100f);
-        DrawStatLine(x, ref y, "ACCURACY", string.Format("{0:F1}%", baseAcc), wd.adsSpread, baseSpr, false);
-        DrawStatLine(x, ref y, "ADS SPEED", string.Format("{0:F2}x", baseAds), 1f, baseAds, false);
-        DrawStatLine(x, ref y, "OPTIC ZOOM", string.Format("{0:F1}x", baseZoom), 1f, baseZoom, true);
+        float curAcc = 100f - (curSpr * 100f);
+        DrawStatLine(x, ref y, "ACCURACY", string.Format("{0:F1}%", curAcc), wd.adsSpread, curSpr, false);
+        DrawStatLine(x, ref y, "ADS SPEED", string.Format("{0:F2}x", curAds), 1f, curAds, false);
+        DrawStatLine(x, ref y, "OPTIC ZOOM", string.Format("{0:F1}x", curZoom), 1f, curZoom, true);
         
         y += 20;
         GUI.Label(new Rect(x, y, 320, 100), wd.description, _statLabelStyle);

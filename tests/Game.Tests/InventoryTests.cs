@@ -1,4 +1,5 @@
 // Tests of the inventory, shop, workbench, loot, rescue and in-game menu (J18-J23, J25).
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Unity.Netcode;
@@ -232,6 +233,13 @@ public class InventoryTests : MatchTest
         Assert.True(Shows("WEAPON WORKBENCH: M4A1"));
         Assert.True(Shows("99.0%"));
         Vector2 sightSlot = At("SIGHT");
+
+        // Hovering the sight in the list previews its stats before it is installed.
+        Vector2 sightRow = At("Red Dot Sight");
+        Run(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", sightRow.x, sightRow.y), "wait 0.02");
+        Assert.True(Shows("99.2%"));
+        Run("mouse 0 0", "wait 0.02");
+        Assert.True(Shows("99.0%"));
 
         Run("click INSTALL");
         InventoryItem rifle = Inventory.equippedPrimary;
