@@ -74,6 +74,7 @@ public class TacticalInventoryUI : NetworkBehaviour
     private GUIStyle _reservedStyle, _reservedTextStyle;
     private GUIStyle _gridSlotStyle, _hbSlotStyle, _hbNumberStyle;
     private GUIStyle _readyBorderStyle, _readyTextStyle;
+    private GUIStyle _hoverStyle, _infoStyle;
     private bool _stylesInit = false;
 
     private const float REFERENCE_HEIGHT = 720f;
@@ -756,6 +757,8 @@ public class TacticalInventoryUI : NetworkBehaviour
         // Тактические индикаторы взведенной взрывчатки
         _readyBorderStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeBorderTex(cellSize, cellSize, new Color(0.20f, 0.95f, 0.30f, 1.0f), new Color(0, 0.40f, 0.10f, 0.20f)) } };
         _readyTextStyle = new GUIStyle(GUI.skin.label) { fontSize = 11, fontStyle = FontStyle.Bold, normal = { textColor = new Color(0.20f, 0.95f, 0.30f, 1f) }, alignment = TextAnchor.UpperRight };
+        _hoverStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(1, 1, 1, 0.15f)) } };
+        _infoStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.06f, 0.08f, 0.06f, 0.95f)) }, fontSize = 14, fontStyle = FontStyle.Bold };
 
         _stylesInit = true;
     }
@@ -1087,10 +1090,10 @@ public class TacticalInventoryUI : NetworkBehaviour
 
             if (itemScreenRect.width > 0)
             {
-                GUI.Box(itemScreenRect, "", new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(1, 1, 1, 0.15f)) } });
+                GUI.Box(itemScreenRect, "", _hoverStyle);
             }
 
-            GUIStyle infoStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.06f, 0.08f, 0.06f, 0.95f)) }, fontSize = 14, fontStyle = FontStyle.Bold };
+            GUIStyle infoStyle = _infoStyle;
             infoStyle.normal.textColor = new Color(1f, 0.78f, 0.2f, 1f);
             float infoW = infoStyle.CalcSize(new GUIContent(" " + hoveredItem.data.itemName + " ")).x + 10f;
             GUI.Box(new Rect(m.x + 15, m.y + 15, infoW, 25), " " + hoveredItem.data.itemName + " ", infoStyle);
@@ -1668,7 +1671,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         finalPos.y = Mathf.Clamp(finalPos.y, 10f, logicalH - totalH - 10f);
 
         Rect r = new Rect(finalPos.x, finalPos.y, w, totalH);
-        GUI.Box(r, "", new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.08f, 0.10f, 0.08f, 0.98f)) } });
+        GUI.Box(r, "", _windowStyle);
 
         float currentY = 0f;
 
