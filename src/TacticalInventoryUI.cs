@@ -1203,7 +1203,9 @@ public class TacticalInventoryUI : NetworkBehaviour
                 if (!success)
                 {
                     Notify("NO SPACE FOR OLD ITEM! DROPPED.");
-                    SpawnDropServerRpc(oldEquipped.data.itemName, oldEquipped.currentAmmo, oldEquipped.isInspected, oldEquipped.attachedMagazine != null ? oldEquipped.attachedMagazine.currentAmmo : -2, "", oldEquipped.skinId);
+                    string attData = "";
+                    foreach (var att in oldEquipped.attachments) attData += (attData != "" ? "," : "") + $"{att.Key}:{att.Value.data.itemName}";
+                    SpawnDropServerRpc(oldEquipped.data.itemName, oldEquipped.currentAmmo, oldEquipped.isInspected, oldEquipped.attachedMagazine != null ? oldEquipped.attachedMagazine.currentAmmo : -2, attData, oldEquipped.skinId);
                 }
             }
         }
@@ -1988,7 +1990,11 @@ public class TacticalInventoryUI : NetworkBehaviour
                 {
                     bool spawned = SpawnInGrid(oldMag.data, backpackItems, backpackCols, backpackRows, oldMag.currentAmmo);
                     if (spawned) backpackItems[backpackItems.Count - 1].isInspected = oldMag.isInspected;
-                    else Notify("NO SPACE FOR DETACHED MAG! DROPPED.");
+                    else
+                    {
+                        SpawnDropServerRpc(oldMag.data.itemName, oldMag.currentAmmo, oldMag.isInspected, -1, "", oldMag.skinId);
+                        Notify("NO SPACE FOR DETACHED MAG! DROPPED.");
+                    }
                 }
             }
             Notify("MAGAZINE INSERTED.");
