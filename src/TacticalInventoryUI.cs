@@ -74,6 +74,7 @@ public class TacticalInventoryUI : NetworkBehaviour
     private GUIStyle _reservedStyle, _reservedTextStyle;
     private GUIStyle _gridSlotStyle, _hbSlotStyle, _hbNumberStyle;
     private GUIStyle _readyBorderStyle, _readyTextStyle;
+    private GUIStyle _hoverStyle, _infoStyle;
     private bool _stylesInit = false;
 
     private const float REFERENCE_HEIGHT = 720f;
@@ -606,7 +607,9 @@ public class TacticalInventoryUI : NetworkBehaviour
         if (NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(objectId, out NetworkObject netObj))
         {
             PickupItem pickup = netObj.GetComponent<PickupItem>();
-            if (pickup != null)
+            // Only the owner of this player takes, and only within reach: its ray runs interactDistance
+            // from the eyes, so twice that from the feet leaves room for its height and the lag.
+            if (pickup != null && rpcParams.Receive.SenderClientId == OwnerClientId && Vector3.Distance(transform.position, pickup.transform.position) <= interactDistance * 2f)
             {
                 string itemName = pickup.itemData.itemName;
                 int ammo = pickup.ammo.Value;
@@ -689,6 +692,12 @@ public class TacticalInventoryUI : NetworkBehaviour
                 Notify("PICKED UP: " + itemName);
                 if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Grab);
             }
+            else
+            {
+                // The backpack filled before the grant came and the world item is gone: it goes back down.
+                SpawnDropServerRpc(itemName, ammo, inspected, magAmmo, attData, skinId);
+                Notify("NO SPACE IN BACKPACK!");
+            }
         }
     }
 
@@ -748,6 +757,8 @@ public class TacticalInventoryUI : NetworkBehaviour
         // Тактические индикаторы взведенной взрывчатки
         _readyBorderStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeBorderTex(cellSize, cellSize, new Color(0.20f, 0.95f, 0.30f, 1.0f), new Color(0, 0.40f, 0.10f, 0.20f)) } };
         _readyTextStyle = new GUIStyle(GUI.skin.label) { fontSize = 11, fontStyle = FontStyle.Bold, normal = { textColor = new Color(0.20f, 0.95f, 0.30f, 1f) }, alignment = TextAnchor.UpperRight };
+        _hoverStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(1, 1, 1, 0.15f)) } };
+        _infoStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.06f, 0.08f, 0.06f, 0.95f)) }, fontSize = 14, fontStyle = FontStyle.Bold };
 
         _stylesInit = true;
     }
@@ -1079,10 +1090,10 @@ public class TacticalInventoryUI : NetworkBehaviour
 
             if (itemScreenRect.width > 0)
             {
-                GUI.Box(itemScreenRect, "", new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(1, 1, 1, 0.15f)) } });
+                GUI.Box(itemScreenRect, "", _hoverStyle);
             }
 
-            GUIStyle infoStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.06f, 0.08f, 0.06f, 0.95f)) }, fontSize = 14, fontStyle = FontStyle.Bold };
+            GUIStyle infoStyle = _infoStyle;
             infoStyle.normal.textColor = new Color(1f, 0.78f, 0.2f, 1f);
             float infoW = infoStyle.CalcSize(new GUIContent(" " + hoveredItem.data.itemName + " ")).x + 10f;
             GUI.Box(new Rect(m.x + 15, m.y + 15, infoW, 25), " " + hoveredItem.data.itemName + " ", infoStyle);
@@ -1192,7 +1203,9 @@ public class TacticalInventoryUI : NetworkBehaviour
                 if (!success)
                 {
                     Notify("NO SPACE FOR OLD ITEM! DROPPED.");
-                    SpawnDropServerRpc(oldEquipped.data.itemName, oldEquipped.currentAmmo, oldEquipped.isInspected, oldEquipped.attachedMagazine != null ? oldEquipped.attachedMagazine.currentAmmo : -2, "", oldEquipped.skinId);
+                    string attData = "";
+                    foreach (var att in oldEquipped.attachments) attData += (attData != "" ? "," : "") + $"{att.Key}:{att.Value.data.itemName}";
+                    SpawnDropServerRpc(oldEquipped.data.itemName, oldEquipped.currentAmmo, oldEquipped.isInspected, oldEquipped.attachedMagazine != null ? oldEquipped.attachedMagazine.currentAmmo : -2, attData, oldEquipped.skinId);
                 }
             }
         }
@@ -1603,8 +1616,11 @@ public class TacticalInventoryUI : NetworkBehaviour
     public float GetMedicalProgress() => _visualProgress;
 
     [Rpc(SendTo.Server)]
-    void SpawnDropServerRpc(string targetItemName, int ammo, bool inspected, int magAmmo, string attData, string skinId = "weapon_default")
+    void SpawnDropServerRpc(string targetItemName, int ammo, bool inspected, int magAmmo, string attData, string skinId = "weapon_default", RpcParams rpcParams = default)
     {
+        // Only the owner of this player drops from it.
+        if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
+
         ItemData itemData = null;
         foreach (var item in allGameItems)
         {
@@ -1657,7 +1673,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         finalPos.y = Mathf.Clamp(finalPos.y, 10f, logicalH - totalH - 10f);
 
         Rect r = new Rect(finalPos.x, finalPos.y, w, totalH);
-        GUI.Box(r, "", new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.08f, 0.10f, 0.08f, 0.98f)) } });
+        GUI.Box(r, "", _windowStyle);
 
         float currentY = 0f;
 
@@ -1974,7 +1990,11 @@ public class TacticalInventoryUI : NetworkBehaviour
                 {
                     bool spawned = SpawnInGrid(oldMag.data, backpackItems, backpackCols, backpackRows, oldMag.currentAmmo);
                     if (spawned) backpackItems[backpackItems.Count - 1].isInspected = oldMag.isInspected;
-                    else Notify("NO SPACE FOR DETACHED MAG! DROPPED.");
+                    else
+                    {
+                        SpawnDropServerRpc(oldMag.data.itemName, oldMag.currentAmmo, oldMag.isInspected, -1, "", oldMag.skinId);
+                        Notify("NO SPACE FOR DETACHED MAG! DROPPED.");
+                    }
                 }
             }
             Notify("MAGAZINE INSERTED.");
