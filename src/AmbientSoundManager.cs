@@ -90,15 +90,18 @@ public class AmbientSoundManager : NetworkBehaviour
 
         if (_loopSourceA != null) _loopSourceA.Stop();
         if (_loopSourceB != null) _loopSourceB.Stop();
+        // Forgetting the clip makes the next loop update swap in and Play the bed again.
+        _currentLoopClip = null;
     }
 
     private void Update()
     {
         // Leaving the game or losing ownership tears down all moving sounds once; the loop sources
-        // are stopped in the same call.
+        // are stopped in the same call, also when no moving sound is alive.
         if (!IsOwner || !NetworkMenu.IsGameActive)
         {
-            if (_activeSoundObjects.Count > 0) CleanupAllSounds();
+            bool loopPlaying = (_loopSourceA != null && _loopSourceA.isPlaying) || (_loopSourceB != null && _loopSourceB.isPlaying);
+            if (_activeSoundObjects.Count > 0 || loopPlaying) CleanupAllSounds();
             return;
         }
 

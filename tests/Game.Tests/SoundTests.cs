@@ -133,6 +133,11 @@ public class SoundTests : GameTest
 
         Assert.Contains(Since(start), p => p.Source == "Ambient_Outside_Wall_Sound");
         Assert.Contains(Since(start), p => p.Source == "Ambient_Sky");
+
+        // Back in the lobby (the host's ReturnLobby message) the bed stops, with no fly-over alive.
+        NetworkManager.Singleton.CustomMessagingManager.SendNamedMessageToAll("ReturnLobby", new FastBufferWriter(0, Unity.Collections.Allocator.Temp));
+        Run("wait 0.1");
+        Assert.DoesNotContain(_player.GetComponents<AudioSource>(), s => s.loop && s.isPlaying);
     }
 
     [Fact]
