@@ -61,10 +61,12 @@ public class FogZoneManager : NetworkBehaviour {
 
     /// <summary>
     /// Visuals are built here rather than in Awake so that every peer, host or client, gets its own
-    /// local sprite layers once networking is live.
+    /// local sprite layers once networking is live; a later spawn of the same object keeps them.
     /// </summary>
     public override void OnNetworkSpawn() {
-        CreateFogVisuals();
+        if (_visualContainer == null) {
+            CreateFogVisuals();
+        }
 
         // Подписка на обновления значений Netcode
         _currentFogZ.OnValueChanged += OnFogPositionChanged;

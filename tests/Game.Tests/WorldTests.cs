@@ -182,8 +182,12 @@ public class WorldTests : GameTest
     [Fact]
     public void FogWallFollowsTheRoadHurtsAndPushesPlayersAndHidesWhatIsBehind()
     {
+        // A session that ended in the lobby spawned the fog once already.
+        Run("key Space", "click OPEN LOBBY", "wait 1");
+        NetworkManager.Singleton.Shutdown();
         Deploy();
         FogZoneManager fog = FogZoneManager.Instance;
+        Assert.Single(fog.transform.Cast<Transform>(), t => t.name == "Fog_Layers_Container");
         GameObject wall = fog.transform.Find("Fog_Layers_Container").gameObject;
         Assert.False(wall.activeSelf);
 
