@@ -143,12 +143,20 @@ public class GrassSpawner : NetworkBehaviour
         // Квадрат сетки
         for (float z = -24f; z <= 24f; z += 1.5f)
         {
-            // The grid is 11 columns by 33 rows, which is 363 cells; every yield keeps the same
-            // random sequence, so the result is still deterministic.
+            // The grid is 11 columns by 33 rows, which is 363 cells; each yield hands the global
+            // Random back for the skipped frame and takes this pass's state up again after it, so
+            // other code's draws never shift the sequence and the result stays deterministic.
             for (float x = -7.5f; x <= 7.5f; x += 1.5f)
             {
                 iterationCounter++;
-                if (iterationCounter % 60 == 0) yield return null; // Пропуск кадра для плавности
+                if (iterationCounter % 60 == 0)
+                {
+                    Random.State seededState = Random.state;
+                    Random.state = oldState;
+                    yield return null; // Пропуск кадра для плавности
+                    oldState = Random.state;
+                    Random.state = seededState;
+                }
 
                 // Only the outer columns at x = ±6 and ±7.5 count as edge; center densities are
                 // also scaled down to 30%.
@@ -216,8 +224,7 @@ public class GrassSpawner : NetworkBehaviour
             }
         }
 
-        // If the coroutine is stopped before this line, the seeded state is left in the global
-        // Random.
+        // A pass stopped at a yield has already handed the previous state back.
         Random.state = oldState;
     }
 
@@ -232,6 +239,9 @@ public class GrassSpawner : NetworkBehaviour
 
     public override void OnNetworkDespawn()
     {
+        // A pass still running would go on placing the destroyed pool objects; a later spawn
+        // generates again.
+        StopAllCoroutines();
         // Destroying the chunk containers also destroys their pooled children; the static roots
         // remain for other chunks.
         if (_localGrassContainer != null) Destroy(_localGrassContainer.gameObject);

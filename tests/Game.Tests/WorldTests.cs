@@ -273,6 +273,23 @@ public class WorldTests : GameTest
         EngineHost.Tick();
         Assert.Equal(layout, Layout(chunk));
 
+        // Grown again from its seed, the grass lies the same, whatever other code draws from Random
+        // while the pass waits between frames.
+        GrassSpawner grass = chunk.GetComponent<GrassSpawner>();
+        Transform pieces = GrassSpawner.GlobalGrassContainer.Find("GrassChunk_" + grass.NetworkObjectId);
+        Func<string> scatter = () => string.Join(";", pieces.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.position.ToString()));
+        string grown = scatter();
+        int grassSeed = grass.grassSeed.Value;
+        grass.grassSeed.Value = grassSeed + 1;
+        Run("wait 0.5");
+        grass.grassSeed.Value = grassSeed;
+        for (int i = 0; i < 20; i++)
+        {
+            UnityEngine.Random.Range(0, 100);
+            EngineHost.Tick();
+        }
+        Assert.Equal(grown, scatter());
+
         Assert.Contains(GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>(), g => g.gameObject.activeInHierarchy);
         Assert.Contains(GrassSpawner.GlobalMossContainer.GetComponentsInChildren<SpriteRenderer>(), g => g.gameObject.activeInHierarchy);
         Run("look 40 -10", "wait 0.1");
