@@ -253,6 +253,10 @@ public class HighwayManager : NetworkBehaviour
 
         runDistance.Value = 0f;
         _highestZReached = 5f;
+        // The local run starts again too, so the restarted match pays its distance from the start.
+        _highestLocalZ = 5f;
+        localDistance = 0f;
+        _awardedMeters = 0;
 
         GenerateInitialHighway();
 
@@ -625,9 +629,16 @@ public class HighwayManager : NetworkBehaviour
                     if (_wallWarningTimer <= 0f)
                     {
                         _isShowingWallWarning = false;
-                        // This calls the RPC method directly on the local client, so it teleports
-                        // only the local player, to the fixed start point.
-                        TeleportPlayerClientRpc(new Vector3(0f, 2f, 5f));
+                        // Only the local player is moved, here on its own client, to the fixed
+                        // start point: a client may not send a ClientRpc, and from the host it
+                        // would move every player.
+                        GameObject localPlayer = NetworkManager.Singleton.LocalClient.PlayerObject.gameObject;
+                        CharacterController controller = localPlayer.GetComponent<CharacterController>();
+                        if (controller != null) controller.enabled = false;
+                        localPlayer.transform.position = new Vector3(0f, 2f, 5f);
+                        NetworkTransform netTrans = localPlayer.GetComponent<NetworkTransform>();
+                        if (netTrans != null) netTrans.Teleport(localPlayer.transform.position, Quaternion.identity, localPlayer.transform.localScale);
+                        if (controller != null) controller.enabled = true;
                     }
                 }
                 else

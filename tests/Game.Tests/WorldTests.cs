@@ -29,6 +29,14 @@ public class WorldTests : GameTest
         Assert.InRange(EconomyManager.Profile.totalMoney - money, 116, 5 * 116);
         EconomyManager.LoadProfile();
         Assert.True(EconomyManager.Profile.maxDistanceRecord >= 115f);
+
+        // Back in the lobby (the host's ReturnLobby message) and deployed again, the new run pays
+        // its distance from the start.
+        NetworkManager.Singleton.CustomMessagingManager.SendNamedMessageToAll("ReturnLobby", new FastBufferWriter(0, Unity.Collections.Allocator.Temp));
+        Run("click DEPLOY SQUAD", "wait 0.2");
+        money = EconomyManager.Profile.totalMoney;
+        MovePlayer(30f);
+        Assert.InRange(EconomyManager.Profile.totalMoney - money, 25, 5 * 25);
     }
 
     [Fact]
