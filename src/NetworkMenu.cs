@@ -259,11 +259,14 @@ public class NetworkMenu : NetworkBehaviour
         };
 
         // On local disconnect every modal is closed and the state drops back to the title screen.
-        // The next session then starts from a clean lobby.
+        // The next session then starts from a clean lobby and registers its messages again.
         _networkManager.OnClientDisconnectCallback += (id) =>
         {
             if (id == _networkManager.LocalClientId)
             {
+                _lobbySkins.Clear();
+                _hasDuplicateSkins = false;
+                _msgSetupDone = false;
                 IsGameActive = false;
                 IsEscMenuOpen = false;
                 IsGateKeeperMode = false;
@@ -534,8 +537,8 @@ public class NetworkMenu : NetworkBehaviour
     }
 
     /// <summary>
-    /// Named handlers are registered once per session. The flag is cleared in Update when a running
-    /// match loses its network, so a later session registers again.
+    /// Named handlers are registered once per session. The flag is cleared on local disconnect and
+    /// in Update when a running match loses its network, so a later session registers again.
     /// </summary>
     private void SetupMessaging()
     {

@@ -81,6 +81,14 @@ public class SessionTests : GameTest
         Run("click DEPLOY SQUAD");
         Assert.False(NetworkMenu.IsGameActive);
 
+        // The session ends in the lobby and the player hosts again: no stale entry blocks it, and
+        // the new session takes the squad's messages.
+        NetworkManager.Singleton.Shutdown();
+        Run("key Space", "click OPEN LOBBY", "wait 1");
+        Assert.True(GUIHost.Screen.First(e => e.Text == "DEPLOY SQUAD").Enabled);
+        SkinFromClient(1, NetworkMenu.SelectedSkinIndex);
+        Assert.True(Shows("ERROR: DUPLICATE OPERATORS!"));
+
         SkinFromClient(1, NetworkMenu.SelectedSkinIndex + 1);
         Assert.False(Shows("ERROR: DUPLICATE OPERATORS!"));
         Run("click DEPLOY SQUAD", "wait 1");
