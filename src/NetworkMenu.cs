@@ -493,12 +493,13 @@ public class NetworkMenu : NetworkBehaviour
         yield return null;
         _transport.ConnectionData.Address = _ipAddress;
         // The connection timer starts only when StartClient accepted the request. Otherwise Update
-        // never times it out.
+        // never times it out, so the loading screen is hidden here.
         if (_networkManager.StartClient())
         {
             _isAttemptingConnection = true;
             _connectionTimer = 0f;
         }
+        else if (LoadingScreen.Instance != null) LoadingScreen.Instance.Hide();
     }
 
     IEnumerator DeploySequence()

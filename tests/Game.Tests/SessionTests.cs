@@ -30,7 +30,12 @@ public class SessionTests : GameTest
     [Fact]
     public void JoinWithNoHostIsShutDownAfterTheTimeoutAndTheTitleReturns()
     {
-        Run("key Space", "click CONNECT VIA IP", "type 1 127.0.0.1", "click ACCEPT", "wait 1");
+        // An address the transport refuses starts no client and takes the loading screen away.
+        Run("key Space", "click CONNECT VIA IP", "type 1 127.0.0.1:7777", "click ACCEPT", "wait 1");
+        Assert.False(NetworkManager.Singleton.IsClient);
+        Assert.False(Shows("> ESTABLISHING DIRECT LINK..."));
+
+        Run("type 1 127.0.0.1", "click ACCEPT", "wait 1");
 
         NetworkManager manager = NetworkManager.Singleton;
         Assert.True(manager.IsClient && !manager.IsServer && !manager.IsConnectedClient);

@@ -23,6 +23,7 @@ namespace Unity.Netcode
 
     public abstract class NetworkTransport : MonoBehaviour
     {
+        public abstract bool StartClient();
     }
 
     public class NetworkSpawnManager
@@ -144,11 +145,17 @@ namespace Unity.Netcode
             return true;
         }
 
-        // No host listens in this process: the client waits and never connects.
+        // No host listens in this process: the client waits and never connects. As in Netcode, a
+        // transport that fails to start (an address it rejects) makes this return false.
         public bool StartClient()
         {
             if (!CanStart())
             {
+                return false;
+            }
+            if (!NetworkConfig.NetworkTransport.StartClient())
+            {
+                Debug.LogError("[Netcode] Client is shutting down due to network transport start failure of " + NetworkConfig.NetworkTransport.GetType().Name + "!");
                 return false;
             }
             BeginSession();
