@@ -1285,9 +1285,6 @@ public class NetworkMenu : NetworkBehaviour
         GUILayout.EndScrollView();
         GUILayout.EndVertical();
 
-        // Store hovered index for Right Intel Panel
-        _hoveredOpModalIndex = hoverThisFrame;
-
         GUILayout.Space(20f);
 
         GUILayout.BeginVertical(_settingsBoxStyle, GUILayout.Width(infoPanelW), GUILayout.Height(mh - 160f));
@@ -1409,6 +1406,10 @@ public class NetworkMenu : NetworkBehaviour
         }
         GUILayout.EndVertical();
         GUILayout.EndHorizontal();
+
+        // Store hovered index for Right Intel Panel, from the repaint and after the panel, so the
+        // next frame's layout pass and the passes after it draw the same item.
+        if (Event.current.type == EventType.Repaint) _hoveredOpModalIndex = hoverThisFrame;
 
         GUILayout.Space(10);
         GUILayout.BeginHorizontal();
@@ -1799,9 +1800,6 @@ public class NetworkMenu : NetworkBehaviour
         GUILayout.EndScrollView();
         GUILayout.EndVertical();
 
-        // Store hovered index for Right Intel Panel
-        _hoveredWeaponModalIndex = hoverThisFrame;
-
         GUILayout.Space(20f);
 
         GUILayout.BeginVertical(_settingsBoxStyle, GUILayout.Width(infoPanelW), GUILayout.Height(mh - 160f));
@@ -1903,6 +1901,10 @@ public class NetworkMenu : NetworkBehaviour
         }
         GUILayout.EndVertical();
         GUILayout.EndHorizontal();
+
+        // Store hovered index for Right Intel Panel, from the repaint and after the panel, so the
+        // next frame's layout pass and the passes after it draw the same item.
+        if (Event.current.type == EventType.Repaint) _hoveredWeaponModalIndex = hoverThisFrame;
 
         GUILayout.Space(10);
         GUILayout.BeginHorizontal();

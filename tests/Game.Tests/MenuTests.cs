@@ -40,7 +40,10 @@ public class MenuTests : GameTest
 
         // The second skin was bought in an earlier session.
         EconomyManager.Profile.unlockedSkins.Add(MenuAssets.LockedSkinId);
+        // Hovered, Vanguard's long dossier shows whole beside Ghost's short one, selected.
         Hover("Vanguard");
+        Run("wait 0.1");
+        Assert.True(Shows("DOSSIER: VANGUARD") && Shows("[ READ FULL DOSSIER ]") && Shows("SKINS & VARIANTS"));
         Run("click SKINS & VARIANTS");
         PressCell("Desert Raider");
         Run("click EQUIP THIS SKIN", "click < BACK TO DOSSIER", "click < BACK TO MENU");
@@ -78,6 +81,13 @@ public class MenuTests : GameTest
         EconomyManager.Profile.unlockedSkins.Add(skinId);
         Run("key Space", "click WEAPONS");
         Assert.True(Shows("DOSSIER: M4A1"));
+        // Hovered, a long specification shows whole beside the rifle's short one, selected.
+        ItemAssets.Pistol.description = new string('=', 120);
+        Hover("GLOCK-17");
+        Run("wait 0.1");
+        ItemAssets.Pistol.description = "";
+        Assert.True(Shows("DOSSIER: GLOCK-17") && Shows("[ READ FULL SPECIFICATION ]") && Shows("WEAPON SKINS"));
+        Run("mouse 0 0");
 
         Run("click WEAPON SKINS");
         PressCell(ItemAssets.Rifle.skins.Last().skinName);

@@ -138,6 +138,11 @@ namespace UnityEngine
     {
         public static Rect GetLastRect() => GuiLayout.LastRect;
 
-        public static Rect GetRect(float width, float height) => GuiLayout.Place(width, _ => height, false, null);
+        // As in Unity, the layout pass only notes the request and hands back a dummy rect.
+        public static Rect GetRect(float width, float height)
+        {
+            Rect r = GuiLayout.Place(width, _ => height, false, null);
+            return Event.current.type == EventType.Layout ? new Rect(0f, 0f, 1f, 1f) : r;
+        }
     }
 }

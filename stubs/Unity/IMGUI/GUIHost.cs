@@ -248,7 +248,7 @@ namespace UnityEngine
             _input = input;
             _controlId = _fieldIndex = _sliderIndex = _matchIndex = 0;
             GUI.ResetState();
-            GuiLayout.BeginPass(type == EventType.Layout);
+            GuiLayout.BeginPass(type == EventType.Layout, type == EventType.Repaint);
             Event.current = new Event(type, MousePosition, input?.Button ?? 0, input?.ClickCount ?? 0);
             try
             {

@@ -26,7 +26,7 @@ namespace UnityEngine
             public bool FlexInParent;
             public float X, Y, Width, Height;   // content origin and size; NaN follows the content
             public float Cursor, CrossMax, Used;
-            public int Count, Flex, Index;
+            public int Count, Flex, Index, Entries;
             public float PadH, PadV;
             public Rect Outer;
             public Note Rec;
@@ -35,25 +35,26 @@ namespace UnityEngine
         private sealed class Note
         {
             public float Used, NatW, NatH;
-            public int Flex;
+            public int Flex, Entries;
         }
 
         private static readonly List<Group> _groups = new List<Group>();
         private static readonly List<(Vector2 Offset, Rect Area)> _clips = new List<(Vector2, Rect)> { (Vector2.zero, new Rect(-Big, -Big, 2 * Big, 2 * Big)) };
         private static List<Note> _notes = new List<Note>();
         private static int _groupIndex;
-        private static bool _layoutPass;
+        private static bool _layoutPass, _repaintPass;
 
         internal static Rect LastRect;
 
         internal static Vector2 Offset => _clips[_clips.Count - 1].Offset;
 
-        internal static void BeginPass(bool layout)
+        internal static void BeginPass(bool layout, bool repaint = false)
         {
             _groups.Clear();
             _clips.RemoveRange(1, _clips.Count - 1);
             _groupIndex = 0;
             _layoutPass = layout;
+            _repaintPass = repaint;
             if (layout)
             {
                 _notes = new List<Note>();
@@ -120,9 +121,15 @@ namespace UnityEngine
             return o;
         }
 
-        // Next position in the group; spaced entries keep a small gap from the one before.
+        // Next position in the group; spaced entries keep a small gap from the one before. As in
+        // Unity, a repaint that asks a group for more entries than its layout pass gave it fails.
         private static Vector2 Reserve(Group g, bool spaced)
         {
+            g.Entries++;
+            if (_repaintPass && g.Rec != null && g.Entries > g.Rec.Entries)
+            {
+                throw new ArgumentException($"Getting control {g.Entries - 1}'s position in a group with only {g.Rec.Entries} controls when doing Repaint");
+            }
             if (spaced)
             {
                 if (g.Count > 0)
@@ -306,7 +313,7 @@ namespace UnityEngine
             float natH = (g.Horizontal ? g.CrossMax : g.Cursor) + g.PadV;
             if (_layoutPass && g.Index < _notes.Count)
             {
-                _notes[g.Index] = new Note { Used = g.Used, Flex = g.Flex, NatW = natW, NatH = natH };
+                _notes[g.Index] = new Note { Used = g.Used, Flex = g.Flex, NatW = natW, NatH = natH, Entries = g.Entries };
             }
             if (kind != Kind.Plain)
             {
