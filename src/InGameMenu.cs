@@ -442,7 +442,8 @@ public class InGameMenu : NetworkBehaviour
         // 0.67 renders at 1286x724 before upscaling.
         if (!_useFSR && _renderScale >= 0.99f) fsrDesc = "<color=#888888>Native 100% resolution render active.</color>";
         else if (_useFSR && _renderScale < 0.99f) fsrDesc = $"<color=#5CD65C>✓ FSR Active: UpScaling from {Mathf.RoundToInt(res.x * _renderScale)}x{Mathf.RoundToInt(res.y * _renderScale)} to {res.x}x{res.y}</color>";
-        else fsrDesc = "<color=#FFD700>⚠️ FSR disabled at 100% scale.</color>";
+        else if (_useFSR) fsrDesc = "<color=#FFD700>⚠️ FSR disabled at 100% scale.</color>";
+        else fsrDesc = $"<color=#FFD700>⚠️ FSR disabled: {Mathf.RoundToInt(_renderScale * 100f)}% scale, linear upscaling.</color>";
         GUILayout.Label(fsrDesc, _terminalDimText, GUILayout.Height(38f));
         GUILayout.EndHorizontal();
         GUILayout.EndVertical();

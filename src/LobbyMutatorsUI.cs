@@ -24,6 +24,12 @@ public class LobbyMutatorsUI : MonoBehaviour
         _hoverBgTex = MakeTex(2, 2, new Color(0.28f, 0.38f, 0.28f, 0.8f));
     }
 
+    private void OnDestroy()
+    {
+        // The texture is made in Awake, so it is released with this component.
+        if (_hoverBgTex != null) Destroy(_hoverBgTex);
+    }
+
     private void EnsureBiomesCached()
     {
         // A null or empty cache is retried every draw until a HighwayManager with biomes is found.

@@ -2260,7 +2260,8 @@ public class NetworkMenu : NetworkBehaviour
             string fsrViewInfo = "";
             if (!_useFSR && _renderScale >= 0.99f) fsrViewInfo = "<color=#888888>Native 100% resolution render active.</color>";
             else if (_useFSR && _renderScale < 0.99f) fsrViewInfo = $"<color=#5CD65C>✓ FSR Active: UpScaling from {Mathf.RoundToInt(res.x * _renderScale)}x{Mathf.RoundToInt(res.y * _renderScale)} to {res.x}x{res.y}</color>";
-            else fsrViewInfo = "<color=#FFD700>⚠️ FSR disabled at 100% scale.</color>";
+            else if (_useFSR) fsrViewInfo = "<color=#FFD700>⚠️ FSR disabled at 100% scale.</color>";
+            else fsrViewInfo = $"<color=#FFD700>⚠️ FSR disabled: {Mathf.RoundToInt(_renderScale * 100f)}% scale, linear upscaling.</color>";
             GUILayout.Label(fsrViewInfo, _dimLabelStyle, GUILayout.Height(38));
             GUILayout.EndHorizontal();
             GUILayout.EndVertical();
