@@ -259,11 +259,14 @@ public class NetworkMenu : NetworkBehaviour
         };
 
         // On local disconnect every modal is closed and the state drops back to the title screen.
-        // The next session then starts from a clean lobby.
+        // The next session then starts from a clean lobby and registers its messages again.
         _networkManager.OnClientDisconnectCallback += (id) =>
         {
             if (id == _networkManager.LocalClientId)
             {
+                _lobbySkins.Clear();
+                _hasDuplicateSkins = false;
+                _msgSetupDone = false;
                 IsGameActive = false;
                 IsEscMenuOpen = false;
                 IsGateKeeperMode = false;
@@ -490,12 +493,13 @@ public class NetworkMenu : NetworkBehaviour
         yield return null;
         _transport.ConnectionData.Address = _ipAddress;
         // The connection timer starts only when StartClient accepted the request. Otherwise Update
-        // never times it out.
+        // never times it out, so the loading screen is hidden here.
         if (_networkManager.StartClient())
         {
             _isAttemptingConnection = true;
             _connectionTimer = 0f;
         }
+        else if (LoadingScreen.Instance != null) LoadingScreen.Instance.Hide();
     }
 
     IEnumerator DeploySequence()
@@ -534,8 +538,8 @@ public class NetworkMenu : NetworkBehaviour
     }
 
     /// <summary>
-    /// Named handlers are registered once per session. The flag is cleared in Update when a running
-    /// match loses its network, so a later session registers again.
+    /// Named handlers are registered once per session. The flag is cleared on local disconnect and
+    /// in Update when a running match loses its network, so a later session registers again.
     /// </summary>
     private void SetupMessaging()
     {
@@ -1281,9 +1285,6 @@ public class NetworkMenu : NetworkBehaviour
         GUILayout.EndScrollView();
         GUILayout.EndVertical();
 
-        // Store hovered index for Right Intel Panel
-        _hoveredOpModalIndex = hoverThisFrame;
-
         GUILayout.Space(20f);
 
         GUILayout.BeginVertical(_settingsBoxStyle, GUILayout.Width(infoPanelW), GUILayout.Height(mh - 160f));
@@ -1405,6 +1406,10 @@ public class NetworkMenu : NetworkBehaviour
         }
         GUILayout.EndVertical();
         GUILayout.EndHorizontal();
+
+        // Store hovered index for Right Intel Panel, from the repaint and after the panel, so the
+        // next frame's layout pass and the passes after it draw the same item.
+        if (Event.current.type == EventType.Repaint) _hoveredOpModalIndex = hoverThisFrame;
 
         GUILayout.Space(10);
         GUILayout.BeginHorizontal();
@@ -1795,9 +1800,6 @@ public class NetworkMenu : NetworkBehaviour
         GUILayout.EndScrollView();
         GUILayout.EndVertical();
 
-        // Store hovered index for Right Intel Panel
-        _hoveredWeaponModalIndex = hoverThisFrame;
-
         GUILayout.Space(20f);
 
         GUILayout.BeginVertical(_settingsBoxStyle, GUILayout.Width(infoPanelW), GUILayout.Height(mh - 160f));
@@ -1899,6 +1901,10 @@ public class NetworkMenu : NetworkBehaviour
         }
         GUILayout.EndVertical();
         GUILayout.EndHorizontal();
+
+        // Store hovered index for Right Intel Panel, from the repaint and after the panel, so the
+        // next frame's layout pass and the passes after it draw the same item.
+        if (Event.current.type == EventType.Repaint) _hoveredWeaponModalIndex = hoverThisFrame;
 
         GUILayout.Space(10);
         GUILayout.BeginHorizontal();
@@ -2254,7 +2260,8 @@ public class NetworkMenu : NetworkBehaviour
             string fsrViewInfo = "";
             if (!_useFSR && _renderScale >= 0.99f) fsrViewInfo = "<color=#888888>Native 100% resolution render active.</color>";
             else if (_useFSR && _renderScale < 0.99f) fsrViewInfo = $"<color=#5CD65C>✓ FSR Active: UpScaling from {Mathf.RoundToInt(res.x * _renderScale)}x{Mathf.RoundToInt(res.y * _renderScale)} to {res.x}x{res.y}</color>";
-            else fsrViewInfo = "<color=#FFD700>⚠️ FSR disabled at 100% scale.</color>";
+            else if (_useFSR) fsrViewInfo = "<color=#FFD700>⚠️ FSR disabled at 100% scale.</color>";
+            else fsrViewInfo = $"<color=#FFD700>⚠️ FSR disabled: {Mathf.RoundToInt(_renderScale * 100f)}% scale, linear upscaling.</color>";
             GUILayout.Label(fsrViewInfo, _dimLabelStyle, GUILayout.Height(38));
             GUILayout.EndHorizontal();
             GUILayout.EndVertical();

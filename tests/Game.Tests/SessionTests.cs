@@ -30,7 +30,12 @@ public class SessionTests : GameTest
     [Fact]
     public void JoinWithNoHostIsShutDownAfterTheTimeoutAndTheTitleReturns()
     {
-        Run("key Space", "click CONNECT VIA IP", "type 1 127.0.0.1", "click ACCEPT", "wait 1");
+        // An address the transport refuses starts no client and takes the loading screen away.
+        Run("key Space", "click CONNECT VIA IP", "type 1 127.0.0.1:7777", "click ACCEPT", "wait 1");
+        Assert.False(NetworkManager.Singleton.IsClient);
+        Assert.False(Shows("> ESTABLISHING DIRECT LINK..."));
+
+        Run("type 1 127.0.0.1", "click ACCEPT", "wait 1");
 
         NetworkManager manager = NetworkManager.Singleton;
         Assert.True(manager.IsClient && !manager.IsServer && !manager.IsConnectedClient);
@@ -80,6 +85,14 @@ public class SessionTests : GameTest
         Assert.False(GUIHost.Screen.First(e => e.Text == "DEPLOY SQUAD").Enabled);
         Run("click DEPLOY SQUAD");
         Assert.False(NetworkMenu.IsGameActive);
+
+        // The session ends in the lobby and the player hosts again: no stale entry blocks it, and
+        // the new session takes the squad's messages.
+        NetworkManager.Singleton.Shutdown();
+        Run("key Space", "click OPEN LOBBY", "wait 1");
+        Assert.True(GUIHost.Screen.First(e => e.Text == "DEPLOY SQUAD").Enabled);
+        SkinFromClient(1, NetworkMenu.SelectedSkinIndex);
+        Assert.True(Shows("ERROR: DUPLICATE OPERATORS!"));
 
         SkinFromClient(1, NetworkMenu.SelectedSkinIndex + 1);
         Assert.False(Shows("ERROR: DUPLICATE OPERATORS!"));

@@ -29,6 +29,14 @@ public class WorldTests : GameTest
         Assert.InRange(EconomyManager.Profile.totalMoney - money, 116, 5 * 116);
         EconomyManager.LoadProfile();
         Assert.True(EconomyManager.Profile.maxDistanceRecord >= 115f);
+
+        // Back in the lobby (the host's ReturnLobby message) and deployed again, the new run pays
+        // its distance from the start.
+        NetworkManager.Singleton.CustomMessagingManager.SendNamedMessageToAll("ReturnLobby", new FastBufferWriter(0, Unity.Collections.Allocator.Temp));
+        Run("click DEPLOY SQUAD", "wait 0.2");
+        money = EconomyManager.Profile.totalMoney;
+        MovePlayer(30f);
+        Assert.InRange(EconomyManager.Profile.totalMoney - money, 25, 5 * 25);
     }
 
     [Fact]
@@ -182,8 +190,12 @@ public class WorldTests : GameTest
     [Fact]
     public void FogWallFollowsTheRoadHurtsAndPushesPlayersAndHidesWhatIsBehind()
     {
+        // A session that ended in the lobby spawned the fog once already.
+        Run("key Space", "click OPEN LOBBY", "wait 1");
+        NetworkManager.Singleton.Shutdown();
         Deploy();
         FogZoneManager fog = FogZoneManager.Instance;
+        Assert.Single(fog.transform.Cast<Transform>(), t => t.name == "Fog_Layers_Container");
         GameObject wall = fog.transform.Find("Fog_Layers_Container").gameObject;
         Assert.False(wall.activeSelf);
 
@@ -268,6 +280,23 @@ public class WorldTests : GameTest
         chunk.chunkZSeed.Value = seed;
         EngineHost.Tick();
         Assert.Equal(layout, Layout(chunk));
+
+        // Grown again from its seed, the grass lies the same, whatever other code draws from Random
+        // while the pass waits between frames.
+        GrassSpawner grass = chunk.GetComponent<GrassSpawner>();
+        Transform pieces = GrassSpawner.GlobalGrassContainer.Find("GrassChunk_" + grass.NetworkObjectId);
+        Func<string> scatter = () => string.Join(";", pieces.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.position.ToString()));
+        string grown = scatter();
+        int grassSeed = grass.grassSeed.Value;
+        grass.grassSeed.Value = grassSeed + 1;
+        Run("wait 0.5");
+        grass.grassSeed.Value = grassSeed;
+        for (int i = 0; i < 20; i++)
+        {
+            UnityEngine.Random.Range(0, 100);
+            EngineHost.Tick();
+        }
+        Assert.Equal(grown, scatter());
 
         Assert.Contains(GrassSpawner.GlobalGrassContainer.GetComponentsInChildren<GrassBillboard>(), g => g.gameObject.activeInHierarchy);
         Assert.Contains(GrassSpawner.GlobalMossContainer.GetComponentsInChildren<SpriteRenderer>(), g => g.gameObject.activeInHierarchy);
