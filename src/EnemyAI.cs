@@ -253,7 +253,7 @@ public class EnemyAI : NetworkBehaviour
         _nextTargetSearchTime = Time.time + Random.Range(0f, 0.2f); // Распределяем первый поиск
     }
 
-    // ФИКС МАТЕМАТИКИ: Центруем коллайдеры смертельно и строго под клетку, чтобы игроки и Raycast-выстрелы их находили
+    // Центруем коллайдеры смертельно и строго под клетку, чтобы игроки и Raycast-выстрелы их находили
     private void ApplySkinForTier(EnemyTier tier, bool isExploder)
     {
         if (spriteRenderer == null) return;
@@ -280,7 +280,7 @@ public class EnemyAI : NetworkBehaviour
                 _col.height = _baseColliderHeight;
                 _col.radius = Mathf.Min(spriteSize.x, spriteSize.y) * 0.35f;
                 
-                // ВОЗВРАЩЕННАЯ И ЯВНО ВЕРНАЯ МАТЕМАТИКА ЦЕНТРИРОВАНИЯ (Ноги в ноль, Пуля гарантированно попадет в капсул)
+                // МАТЕМАТИКА ЦЕНТРИРОВАНИЯ (Ноги в ноль, Пуля гарантированно попадет в капсул)
                 _baseColliderCenterY = spriteRenderer.sprite.bounds.center.y * skinScale;
                 _col.center = new Vector3(0f, _baseColliderCenterY, 0f);
             }

@@ -11,7 +11,7 @@ public class NetworkExplosive : NetworkBehaviour
     private float _timer;
     private float _shieldHealth;
     
-    // New fields for deployment
+    // Fields for deployment
     private bool _isDeployed = false;
     private Quaternion _deployedRotation;
     private float _nextMineScanTime = 0f;
