@@ -59,23 +59,23 @@ public class PhysicalBullet : MonoBehaviour
 
         if (_bulletIgnoreMask == -1)
         {
-            int mask = LayerMask.NameToLayer("Loot");
-            int mask2 = LayerMask.NameToLayer("Ignore Raycast");
-            int mask3 = LayerMask.NameToLayer("Decal");
+            int lootLayer = LayerMask.NameToLayer("Loot");
+            int ignoreRaycastLayer = LayerMask.NameToLayer("Ignore Raycast");
+            int decalLayer = LayerMask.NameToLayer("Decal");
             // Flight mask: everything except Loot, Ignore Raycast and Decal, so the bullet passes
             // through its own layer, pickups and spawned decals.
-            _bulletIgnoreMask = ~((1 << mask) | (1 << mask2) | (1 << mask3));
+            _bulletIgnoreMask = ~((1 << lootLayer) | (1 << ignoreRaycastLayer) | (1 << decalLayer));
         }
 
         if (_envHitMask == -1)
         {
-            int m1 = LayerMask.NameToLayer("Loot");
-            int m2 = LayerMask.NameToLayer("Ignore Raycast");
-            int m3 = LayerMask.NameToLayer("Decal");
-            int m4 = LayerMask.NameToLayer("Enemy");
+            int lootLayer = LayerMask.NameToLayer("Loot");
+            int ignoreRaycastLayer = LayerMask.NameToLayer("Ignore Raycast");
+            int decalLayer = LayerMask.NameToLayer("Decal");
+            int enemyLayer = LayerMask.NameToLayer("Enemy");
             // Blood and impact mask also excludes Enemy, so splatter never lands on enemy bodies,
             // only on the surroundings.
-            _envHitMask = ~((1 << m1) | (1 << m2) | (1 << m3) | (1 << m4));
+            _envHitMask = ~((1 << lootLayer) | (1 << ignoreRaycastLayer) | (1 << decalLayer) | (1 << enemyLayer));
         }
     }
 
