@@ -591,9 +591,8 @@ public class EnemyAI : NetworkBehaviour
 
         foreach (var col in hitColliders)
         {
-            Component comp = col as Component;
-            PlayerCombat targetPlayer = comp.GetComponentInParent<PlayerCombat>();
-            EnemyAI targetEnemy = comp.GetComponentInParent<EnemyAI>();
+            PlayerCombat targetPlayer = col.GetComponentInParent<PlayerCombat>();
+            EnemyAI targetEnemy = col.GetComponentInParent<EnemyAI>();
 
             if (targetPlayer != null)
             {
@@ -785,8 +784,7 @@ public class EnemyAI : NetworkBehaviour
         float closestDist = float.MaxValue;
         foreach (var col in Physics.OverlapSphere(transform.position, 7f))
         {
-            Component comp = col as Component;
-            CarSeats carSeats = comp.GetComponentInParent<CarSeats>();
+            CarSeats carSeats = col.GetComponentInParent<CarSeats>();
             if (carSeats != null)
             {
                 float d = Vector3.Distance(transform.position, carSeats.transform.position);
@@ -1101,7 +1099,7 @@ public class EnemyAI : NetworkBehaviour
     {
         foreach (var col in Physics.OverlapSphere(transform.position, 15f))
         {
-            CarSeats carSeats = (col as Component).GetComponentInParent<CarSeats>();
+            CarSeats carSeats = col.GetComponentInParent<CarSeats>();
             if (carSeats != null && carSeats.seatPoints != null && carSeats.seatPoints.Length > 0)
             {
                 Transform seatPoint = carSeats.seatPoints[Random.Range(0, carSeats.seatPoints.Length)];
