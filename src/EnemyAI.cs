@@ -155,7 +155,7 @@ public class EnemyAI : NetworkBehaviour
     // СТАТИЧЕСКИЙ КЭШ СЛОЕВ (Избавление от LayerMask.NameToLayer в хотах апдейта)
     private static int _enemyLayer = -1;
     private static int _lootLayer = -1;
-    private static int _ignoreRaycastMask = -1;
+    private static int _ignoreLootAndEnemyMask = -1;
 
     // =========================================================
     // ОПТИМИЗАЦИЯ: КЭШИРОВАНИЕ И РАСПРЕДЕЛЕНИЕ НАГРУЗКИ
@@ -175,7 +175,7 @@ public class EnemyAI : NetworkBehaviour
         // Кэширование слоев один раз
         if (_enemyLayer == -1) _enemyLayer = LayerMask.NameToLayer("Enemy");
         if (_lootLayer == -1) _lootLayer = LayerMask.NameToLayer("Loot");
-        if (_ignoreRaycastMask == -1) _ignoreRaycastMask = ~((1 << _lootLayer) | (1 << _enemyLayer));
+        if (_ignoreLootAndEnemyMask == -1) _ignoreLootAndEnemyMask = ~((1 << _lootLayer) | (1 << _enemyLayer));
         
         _rb.isKinematic = true;
         _rb.constraints = RigidbodyConstraints.FreezeRotation; 
@@ -691,12 +691,12 @@ public class EnemyAI : NetworkBehaviour
 
         if (_targetPlayer != null)
         {
-            if (_targetPlayer != _lastTargetPlayer) _summaryTargetTime();
+            if (_targetPlayer != _lastTargetPlayer) BeginTargeting();
             _timeSpentTargeting += Time.deltaTime;
         }
-        else _summaryTargetingReset();
+        else ClearTargeting();
 
-        CheckLineOfSight();
+        CheckProvocation();
 
         // РАДИО И СИГНАЛЫ ИЗ ТАЧАНОК
         if (currentAction.Value == ActionState.Seated && Time.time > _nextCarChatterTime)
@@ -724,8 +724,8 @@ public class EnemyAI : NetworkBehaviour
         if (currentAction.Value == ActionState.Exiting) HandleExiting();
     }
 
-    private void _summaryTargetingReset() { _timeSpentTargeting = 0f; _lastTargetPlayer = null; }
-    private void _summaryTargetTime() { _timeSpentTargeting = 0f; _lastTargetPlayer = _targetPlayer; }
+    private void ClearTargeting() { _timeSpentTargeting = 0f; _lastTargetPlayer = null; }
+    private void BeginTargeting() { _timeSpentTargeting = 0f; _lastTargetPlayer = _targetPlayer; }
 
     private void CheckLocalLooting()
     {
@@ -751,7 +751,7 @@ public class EnemyAI : NetworkBehaviour
         }
     }
 
-    private void CheckLineOfSight()
+    private void CheckProvocation()
     {
         if (_targetPlayer == null || currentAction.Value != ActionState.Seated) return;
         float dist = Vector3.Distance(transform.position, _targetPlayer.position);
@@ -808,7 +808,7 @@ public class EnemyAI : NetworkBehaviour
             dirStep.y = 0;
             if (dirStep.sqrMagnitude > 0.01f)
             {
-                if (Physics.SphereCast(transform.position + Vector3.up * 0.8f, 0.35f, dirStep.normalized, out RaycastHit exitHit, dirStep.magnitude, _ignoreRaycastMask))
+                if (Physics.SphereCast(transform.position + Vector3.up * 0.8f, 0.35f, dirStep.normalized, out RaycastHit exitHit, dirStep.magnitude, _ignoreLootAndEnemyMask))
                 {
                     targetExitPos = exitHit.point + exitHit.normal * 1.1f;
                 }
@@ -1082,11 +1082,11 @@ public class EnemyAI : NetworkBehaviour
             _nextLoSCheckTime = Time.time + 0.1f;
             _cachedHasLineOfSight = false;
             
-            Vector3 gunOrigin = _targetPlayer.position + Vector3.up * 1.1f;
+            Vector3 aimPoint = _targetPlayer.position + Vector3.up * 1.1f;
             Vector3 currentSourceOrigin = weaponTransform.position;
-            Vector3 dir = (gunOrigin - currentSourceOrigin).normalized;
+            Vector3 dir = (aimPoint - currentSourceOrigin).normalized;
 
-            if (Physics.Raycast(currentSourceOrigin, dir, out var hit, distToPlayer + 1.0f, _ignoreRaycastMask))
+            if (Physics.Raycast(currentSourceOrigin, dir, out var hit, distToPlayer + 1.0f, _ignoreLootAndEnemyMask))
             {
                 if (hit.collider.GetComponentInParent<PlayerCombat>() != null) _cachedHasLineOfSight = true;
             }
@@ -1171,7 +1171,7 @@ public class EnemyAI : NetworkBehaviour
                 float distScore = Vector3.Distance(navHit.position, transform.position);
                 
                 // ИГНОРИРУЕМ ЛУТ ПРИ ПОИСКЕ УКРЫТИЯ [Гибкая Маска]
-                if (Physics.Raycast(eyePos, toPlayer, out RaycastHit hit, 30f, _ignoreRaycastMask))
+                if (Physics.Raycast(eyePos, toPlayer, out RaycastHit hit, 30f, _ignoreLootAndEnemyMask))
                 {
                     if (hit.collider.GetComponentInParent<PlayerCombat>() == null) distScore += 100f;
                 }
@@ -1263,8 +1263,8 @@ public class EnemyAI : NetworkBehaviour
 
         if (Time.time < _suppressiveFireEndTime)
         {
-            Vector3 playerToEnemyDir = (_targetPlayer.position - weaponTransform.position).normalized;
-            Vector3 lateralOffset = Vector3.Cross(Vector3.up, playerToEnemyDir);
+            Vector3 enemyToPlayerDir = (_targetPlayer.position - weaponTransform.position).normalized;
+            Vector3 lateralOffset = Vector3.Cross(Vector3.up, enemyToPlayerDir);
             targetPos += lateralOffset * Random.Range(-1.8f, 1.8f) + Vector3.up * Random.Range(0.4f, 1.2f);
         }
 
@@ -1334,9 +1334,9 @@ public class EnemyAI : NetworkBehaviour
         toPlayerDir.y = 0;
 
         _traversalEnd = transform.position + toPlayerDir * 5.2f; 
-        if (NavMesh.SamplePosition(_traversalEnd, out var seg, 3.5f, NavMesh.AllAreas))
+        if (NavMesh.SamplePosition(_traversalEnd, out var navHitTraversal, 3.5f, NavMesh.AllAreas))
         {
-            _traversalEnd = seg.position;
+            _traversalEnd = navHitTraversal.position;
             _traversalMidPoint = (_traversalStart + _traversalEnd) * 0.5f + Vector3.up * 2.2f; 
             _agent.enabled = false;
             currentAction.Value = ActionState.Traversing;
