@@ -206,10 +206,10 @@ public class VehicleAudio : MonoBehaviour
         if (_activeAudioSource == null) return;
 
         // 💡 БЕРЕМ СЛАЙДЕР ТУРБО ИЗ МЕНЕДЖЕРА!
-        float turbo = (EconomyManager.Profile != null) ? EconomyManager.Profile.worldEnvVol : 1.0f;
+        float envVolume = (EconomyManager.Profile != null) ? EconomyManager.Profile.worldEnvVol : 1.0f;
 
         float baseVol = (_activeType == VehicleSoundType.Radio) ? radioMaxVolume : engineMaxVolume;
-        float finalVol = baseVol * turbo;
+        float finalVol = baseVol * envVolume;
 
         // Changes of 0.01 or less are ignored, so the source is not touched each poll for tiny
         // differences.
