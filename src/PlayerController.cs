@@ -45,7 +45,7 @@ public class PlayerController : NetworkBehaviour
     public float mouseTiltAngle = 1.5f; 
     public float tiltSmoothing = 6f; 
 
-    [Header("--- ДОПОЛНЕНИЕ: ИНЕРЦИЯ ТЕЛА ---")]
+    [Header("--- ИНЕРЦИЯ ТЕЛА ---")]
     [Tooltip("Плавность разгона тела оперативника.")]
     public float accelerationSmooth = 7f;
     [Tooltip("Плавность торможения тела оперативника при остановке.")]
