@@ -95,8 +95,8 @@ public class PlayerController : NetworkBehaviour
             isStaminaExhausted = false;
 
             // Удаляем все существующие AudioListener на сцене
-            var audioListenersOfServer = FindObjectsByType<AudioListener>(FindObjectsSortMode.None);
-            foreach (var listener in audioListenersOfServer)
+            var existingListeners = FindObjectsByType<AudioListener>(FindObjectsSortMode.None);
+            foreach (var listener in existingListeners)
             {
                 Destroy(listener);
             }
@@ -436,9 +436,9 @@ public class PlayerController : NetworkBehaviour
             bobCurveOffset = Mathf.Cos(_bobTimer) * (bobReduction * 0.4f);
 
             _stepDistanceCounter += frameTravelDistance; 
-            float stepStep = isCrouching ? 1.2f : (isSprinting ? 1.9f : 1.5f);
+            float stepLength = isCrouching ? 1.2f : (isSprinting ? 1.9f : 1.5f);
 
-            if (_stepDistanceCounter >= stepStep)
+            if (_stepDistanceCounter >= stepLength)
             {
                 if (_soundManager != null)
                 {
