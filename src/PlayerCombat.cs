@@ -59,7 +59,7 @@ public class PlayerCombat : NetworkBehaviour
     private float _nextBurstShotTime = 0f;
     private InventoryItem _burstWeapon = null;
 
-    private static int _combatIgnoreMask = -1;
+    private static int _combatMask = -1;
     private bool _isDead = false;
 
     private bool _wasDownedLocally = false;
@@ -76,13 +76,13 @@ public class PlayerCombat : NetworkBehaviour
         _soundManager = GetComponent<PlayerSoundManager>();
         _viewModel = GetComponent<PlayerWeaponViewModel>();
 
-        if (_combatIgnoreMask == -1)
+        if (_combatMask == -1)
         {
-            int uiLayer = LayerMask.NameToLayer("Ignore Raycast");
+            int ignoreRaycastLayer = LayerMask.NameToLayer("Ignore Raycast");
             int lootLayer = LayerMask.NameToLayer("Loot");
             int decalLayer = LayerMask.NameToLayer("Decal");
             int playerLayer = LayerMask.NameToLayer("Player");
-            _combatIgnoreMask = ~((1 << uiLayer) | (1 << lootLayer) | (1 << decalLayer) | (1 << playerLayer));
+            _combatMask = ~((1 << ignoreRaycastLayer) | (1 << lootLayer) | (1 << decalLayer) | (1 << playerLayer));
         }
     }
 
@@ -470,7 +470,7 @@ public class PlayerCombat : NetworkBehaviour
         if (_cam == null) return;
         
         // A downed teammate's body is on the Player layer, which the combat mask leaves out.
-        if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out RaycastHit hit, 3.5f, _combatIgnoreMask | (1 << LayerMask.NameToLayer("Player"))))
+        if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out RaycastHit hit, 3.5f, _combatMask | (1 << LayerMask.NameToLayer("Player"))))
         {
             PlayerCombat target = hit.collider.GetComponentInParent<PlayerCombat>();
             if (target != null && target.isDowned.Value && target != this)
@@ -690,9 +690,9 @@ public class PlayerCombat : NetworkBehaviour
         if (activeWeapon.currentFireModeIndex >= wData.allowedFireModes.Count) activeWeapon.currentFireModeIndex = 0;
 
         FireMode currentMode = wData.allowedFireModes[activeWeapon.currentFireModeIndex];
-        float finalRPM = wData.fireRate;
+        float finalFireRate = wData.fireRate;
 
-        if (activeWeapon.attachments != null) { foreach (var attach in activeWeapon.attachments.Values) finalRPM *= attach.data.fireRateModifier; }
+        if (activeWeapon.attachments != null) { foreach (var attach in activeWeapon.attachments.Values) finalFireRate *= attach.data.fireRateModifier; }
 
         bool canFire = currentMode == FireMode.Auto ? Input.GetMouseButton(0) : Input.GetMouseButtonDown(0);
 
@@ -703,12 +703,12 @@ public class PlayerCombat : NetworkBehaviour
                 _burstWeapon = activeWeapon;
                 _burstShotsRemaining = Mathf.Min(3, activeWeapon.attachedMagazine.currentAmmo);
                 _nextBurstShotTime = Time.time; 
-                _nextFireTime = Time.time + (finalRPM * 2.0f); 
+                _nextFireTime = Time.time + (finalFireRate * 2.0f); 
             }
             else
             {
                 ExecuteShot(activeWeapon, wData);
-                _nextFireTime = Time.time + finalRPM;
+                _nextFireTime = Time.time + finalFireRate;
             }
         }
     }
@@ -764,7 +764,7 @@ public class PlayerCombat : NetworkBehaviour
         Vector3 rayStart = _cam.transform.position;
         Vector3 targetPoint = _cam.transform.position + _cam.transform.forward * wData.range;
 
-        if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out RaycastHit hit, wData.range, _combatIgnoreMask, QueryTriggerInteraction.Ignore)) 
+        if (Physics.Raycast(_cam.transform.position, _cam.transform.forward, out RaycastHit hit, wData.range, _combatMask, QueryTriggerInteraction.Ignore)) 
             targetPoint = hit.point;
 
         Vector3 baseDir = (targetPoint - rayStart).normalized;
