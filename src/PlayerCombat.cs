@@ -15,9 +15,9 @@ public class PlayerCombat : NetworkBehaviour
 
     [HideInInspector] public PlayerCombat targetToRevive;
     [HideInInspector] public float reviveTimer = 0f;
-    private const float REVIVE_TIME_REQUIRED = 5f;
+    public const float REVIVE_TIME_REQUIRED = 5f;
     [HideInInspector] public float fogTimer = 0f;
-    private const float MAX_FOG_TIME = 5f;
+    public const float MAX_FOG_TIME = 5f;
 
     private TacticalInventoryUI _inv;
     private Camera _cam;

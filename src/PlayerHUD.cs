@@ -347,11 +347,10 @@ public class PlayerHUD : NetworkBehaviour
             GUI.Label(new Rect(0, centerY + scanSize / 2f + 28, sw, 20), "[ RMB ] CANCEL", _healCancelStyle);
         }
 
-        // Fog warning assumes a 5 second limit; remaining is shown from that constant, so it must
-        // match the limit PlayerCombat uses.
+        // Fog warning counts down to the fog limit PlayerCombat uses.
         if (_combat.fogTimer > 0f && !_combat.isDowned.Value && !PlayerCombat.IsMatchLost.Value)
         {
-            float remaining = 5f - _combat.fogTimer;
+            float remaining = PlayerCombat.MAX_FOG_TIME - _combat.fogTimer;
             // PingPong over 0.5 makes alpha swing between 0.3 and 0.8.
             float pulse = Mathf.PingPong(Time.time * 4f, 0.5f);
             GUI.color = new Color(0.8f, 0f, 0f, 0.3f + pulse);
@@ -374,9 +373,9 @@ public class PlayerHUD : NetworkBehaviour
 
         if (_combat.targetToRevive != null && !_combat.isDowned.Value)
         {
-            // Revive progress assumes a 5 second revive; reviveTimer above 5 would draw the bar
-            // wider than its background.
-            float progress = _combat.reviveTimer / 5f;
+            // Revive progress is measured against the revive time PlayerCombat requires;
+            // reviveTimer above it would draw the bar wider than its background.
+            float progress = _combat.reviveTimer / PlayerCombat.REVIVE_TIME_REQUIRED;
             float w = 260f;
             float h = 12f;
             float x = (sw - w) / 2;
