@@ -400,15 +400,15 @@ public class PlayerHUD : NetworkBehaviour
         // its corners, and four large black rects cover everything outside the square.
         if (_combat.isADS)
         {
-            float scaleX = sh * 0.75f;
+            float scopeSize = sh * 0.75f;
             float cx = sw / 2f;
             float cy = sh / 2f;
-            float rLeft = cx - scaleX / 2f;
-            float rRight = cx + scaleX / 2f;
-            float rTop = cy - scaleX / 2f;
-            float rBottom = cy + scaleX / 2f;
+            float rLeft = cx - scopeSize / 2f;
+            float rRight = cx + scopeSize / 2f;
+            float rTop = cy - scopeSize / 2f;
+            float rBottom = cy + scopeSize / 2f;
 
-            Rect cutoutRect = new Rect(rLeft, rTop, scaleX, scaleX);
+            Rect cutoutRect = new Rect(rLeft, rTop, scopeSize, scopeSize);
             GUI.DrawTexture(cutoutRect, _vignetteTex, ScaleMode.StretchToFill, true);
 
             // b is large enough to cover any screen size past the square; m overlaps each rect by
@@ -418,8 +418,8 @@ public class PlayerHUD : NetworkBehaviour
 
             GUI.DrawTexture(new Rect(-b, -b, b + rLeft + m, b * 2), _blackTex);
             GUI.DrawTexture(new Rect(rRight - m, -b, b, b * 2), _blackTex);
-            GUI.DrawTexture(new Rect(rLeft - m, -b, scaleX + m * 2, b + rTop + m), _blackTex);
-            GUI.DrawTexture(new Rect(rLeft - m, rBottom - m, scaleX + m * 2, b * 2), _blackTex);
+            GUI.DrawTexture(new Rect(rLeft - m, -b, scopeSize + m * 2, b + rTop + m), _blackTex);
+            GUI.DrawTexture(new Rect(rLeft - m, rBottom - m, scopeSize + m * 2, b * 2), _blackTex);
         }
 
         if (showDebugSpeed)
