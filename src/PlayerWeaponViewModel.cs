@@ -649,20 +649,20 @@ public class PlayerWeaponViewModel : NetworkBehaviour
         float mouseX = Input.GetAxisRaw("Mouse X");
         float mouseY = Input.GetAxisRaw("Mouse Y");
 
-        float dtX = mouseX * swayAmount;
-        float dtY = mouseY * swayAmount;
+        float swayX = mouseX * swayAmount;
+        float swayY = mouseY * swayAmount;
 
         // Aiming cuts positional sway to 15% and rotational sway to 10%.
         if (_combat.isADS)
         {
-            dtX *= 0.15f;
-            dtY *= 0.15f;
+            swayX *= 0.15f;
+            swayY *= 0.15f;
         }
 
-        dtX = Mathf.Clamp(dtX, -maxSway, maxSway);
-        dtY = Mathf.Clamp(dtY, -maxSway, maxSway);
+        swayX = Mathf.Clamp(swayX, -maxSway, maxSway);
+        swayY = Mathf.Clamp(swayY, -maxSway, maxSway);
 
-        Vector3 targetSway = new Vector3(-dtX, -dtY, 0f);
+        Vector3 targetSway = new Vector3(-swayX, -swayY, 0f);
         _swayOffset = Vector3.Lerp(_swayOffset, targetSway, Time.deltaTime * swaySmooth);
 
         // Example: mouseX 1 with swayAmount 0.02 gives 1 degree of yaw and 0.4 degrees of roll.
@@ -734,16 +734,16 @@ public class PlayerWeaponViewModel : NetworkBehaviour
 
     private void TriggerVisualRecoil()
     {
-        float upwardRotX  = Random.Range(-0.01f, 0.01f);
-        float upwardRotY  = Random.Range(-1.5f, 1.5f);
+        float sideKick  = Random.Range(-0.01f, 0.01f);
+        float rollKick  = Random.Range(-1.5f, 1.5f);
 
-        _recoilPosOffset += new Vector3(upwardRotX, recoilKickUp, -recoilKickBack);
+        _recoilPosOffset += new Vector3(sideKick, recoilKickUp, -recoilKickBack);
         // The z kick totals twice recoilKickBack per shot, e.g. 0.1 gives -0.2.
         _recoilPosOffset.z -= recoilKickBack;
 
         // Pitch goes up by recoilPitchUp, yaw is random within ±0.5, and roll is random within
         // ±1.5.
-        _recoilRotOffset += new Vector3(-recoilPitchUp, Random.Range(-0.5f, 0.5f), upwardRotY);
+        _recoilRotOffset += new Vector3(-recoilPitchUp, Random.Range(-0.5f, 0.5f), rollKick);
     }
 
     /// <summary>
