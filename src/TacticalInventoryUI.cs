@@ -802,7 +802,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         GUI.contentColor = Color.white;
 
         // --- Динамическое UI-масштабирование ---
-        float scale = (float)Screen.height / REFERENCE_HEIGHT;
+        float scale = Screen.height / REFERENCE_HEIGHT;
         GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
         float logicalWidth = Screen.width / scale;
         float logicalHeight = REFERENCE_HEIGHT;
@@ -1661,7 +1661,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         float totalH = btnCount * h;
 
         // --- Проверка пересечения окна с границами экрана ---
-        float uiScale = (float)Screen.height / REFERENCE_HEIGHT;
+        float uiScale = Screen.height / REFERENCE_HEIGHT;
         float logicalW = Screen.width / uiScale;
         float logicalH = REFERENCE_HEIGHT;
 
