@@ -2052,7 +2052,7 @@ public class TacticalInventoryUI : NetworkBehaviour
         }
     }
 
-    bool SpawnInGrid(ItemData d, List<InventoryItem> l, int c, int r, int ammo = -1, string customSkinId = "")
+    bool SpawnInGrid(ItemData d, List<InventoryItem> items, int cols, int rows, int ammo = -1, string customSkinId = "")
     {
         int finalAmmo = (ammo == -1) ? d.maxCapacity : ammo;
         
@@ -2065,9 +2065,9 @@ public class TacticalInventoryUI : NetworkBehaviour
             }
         }
         
-        for (int y = 0; y <= r - d.gridHeight; y++)
-            for (int x = 0; x <= c - d.gridWidth; x++)
-                if (CanFit(new InventoryItem(d, 0, 0), x, y, l, c, r)) { l.Add(new InventoryItem(d, x, y, finalAmmo, customSkinId)); return true; }
+        for (int y = 0; y <= rows - d.gridHeight; y++)
+            for (int x = 0; x <= cols - d.gridWidth; x++)
+                if (CanFit(new InventoryItem(d, 0, 0), x, y, items, cols, rows)) { items.Add(new InventoryItem(d, x, y, finalAmmo, customSkinId)); return true; }
         return false;
     }
 
@@ -2085,9 +2085,9 @@ public class TacticalInventoryUI : NetworkBehaviour
         return false;
     }
 
-    bool CanFit(InventoryItem i, int tx, int ty, List<InventoryItem> l, int mc, int mr)
+    bool CanFit(InventoryItem item, int tx, int ty, List<InventoryItem> items, int cols, int rows)
     {
-        if (tx < 0 || ty < 0 || tx + i.data.gridWidth > mc || ty + i.data.gridHeight > mr) return false;
+        if (tx < 0 || ty < 0 || tx + item.data.gridWidth > cols || ty + item.data.gridHeight > rows) return false;
         
         if (_combat != null && _combat.isReloading && _combat.TempMag != null && _combat.TempMag.data != null)
         {
@@ -2095,16 +2095,16 @@ public class TacticalInventoryUI : NetworkBehaviour
             int my = _combat.MagSwapY;
             int w = _combat.TempMag.data.gridWidth;
             int h = _combat.TempMag.data.gridHeight;
-            if (tx < mx + w && tx + i.data.gridWidth > mx && ty < my + h && ty + i.data.gridHeight > my)
+            if (tx < mx + w && tx + item.data.gridWidth > mx && ty < my + h && ty + item.data.gridHeight > my)
             {
                 return false;
             }
         }
 
-        foreach (var o in l)
+        foreach (var o in items)
         {
             if (o == null || o.data == null) continue;
-            if (tx < o.gridX + o.data.gridWidth && tx + i.data.gridWidth > o.gridX && ty < o.gridY + o.data.gridHeight && ty + i.data.gridHeight > o.gridY) return false;
+            if (tx < o.gridX + o.data.gridWidth && tx + item.data.gridWidth > o.gridX && ty < o.gridY + o.data.gridHeight && ty + item.data.gridHeight > o.gridY) return false;
         }
         return true;
     }
