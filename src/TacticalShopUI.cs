@@ -493,17 +493,17 @@ public class TacticalShopUI : NetworkBehaviour
         GUI.Box(new Rect(left, tabY + 60, mW, availH - 60), "", _panelBgStyle);
 
         List<ShopEntry> activeList = GetActiveList();
-        float entrytH = 115;
-        float vH2 = activeList.Count * (entrytH + 10);
-        _scrollPos = GUI.BeginScrollView(new Rect(left + 10, tabY + 70, mW - 20, availH - 80), _scrollPos, new Rect(0, 0, mW - 40, vH2));
+        float entryH = 115;
+        float listContentH = activeList.Count * (entryH + 10);
+        _scrollPos = GUI.BeginScrollView(new Rect(left + 10, tabY + 70, mW - 20, availH - 80), _scrollPos, new Rect(0, 0, mW - 40, listContentH));
 
         for (int i = 0; i < activeList.Count; i++)
         {
             ShopEntry entry = activeList[i];
             if (entry == null || entry.itemData == null) continue;
 
-            float eY = i * (entrytH + 10);
-            GUI.Box(new Rect(0, eY, mW - 40, entrytH), "", _slotStyle);
+            float eY = i * (entryH + 10);
+            GUI.Box(new Rect(0, eY, mW - 40, entryH), "", _slotStyle);
 
             if (entry.itemData.icon != null) GUI.DrawTexture(new Rect(10, eY + 17, 80, 80), entry.itemData.icon, ScaleMode.ScaleToFit);
             GUI.Label(new Rect(100, eY + 8, 400, 30), entry.itemData.itemName, _titleStyle);
@@ -577,16 +577,16 @@ public class TacticalShopUI : NetworkBehaviour
         float cH = 480;
         GUI.Box(new Rect(cX, cY, cW, cH), " SHOPPING CART", _panelBgStyle);
 
-        float cartEntrytH = 35;
-        float vH3 = _cart.Count * (cartEntrytH + 5);
-        _cartScrollPos = GUI.BeginScrollView(new Rect(cX + 10, cY + 35, cW - 20, cH - 135), _cartScrollPos, new Rect(0, 0, cW - 40, vH3));
+        float cartEntryH = 35;
+        float cartContentH = _cart.Count * (cartEntryH + 5);
+        _cartScrollPos = GUI.BeginScrollView(new Rect(cX + 10, cY + 35, cW - 20, cH - 135), _cartScrollPos, new Rect(0, 0, cW - 40, cartContentH));
         
         int total = 0;
         for (int i = 0; i < _cart.Count; i++)
         {
             CartItem ci = _cart[i];
-            float eY = i * (cartEntrytH + 5);
-            GUI.Box(new Rect(0, eY, cW - 40, cartEntrytH), "", _slotStyle);
+            float eY = i * (cartEntryH + 5);
+            GUI.Box(new Rect(0, eY, cW - 40, cartEntryH), "", _slotStyle);
             GUI.Label(new Rect(5, eY + 7, 200, 20), $"{ci.entry.itemData.itemName} x{ci.quantity}", _textStyle);
             
             int uP = GetDynamicPrice(ci.entry.price);
