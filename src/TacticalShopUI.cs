@@ -662,11 +662,11 @@ public class TacticalShopUI : NetworkBehaviour
         GameObject deliveryCrate = Instantiate(deliveryCratePrefab, spawnPos, Quaternion.identity);
         deliveryCrate.GetComponent<NetworkObject>().Spawn();
 
-        LootContainer cScr = deliveryCrate.GetComponent<LootContainer>();
-        if (cScr != null)
+        LootContainer container = deliveryCrate.GetComponent<LootContainer>();
+        if (container != null)
         {
-            cScr.containerName = "MIL-TEC DELIVERY";
-            cScr.isSearchable.Value = true; 
+            container.containerName = "MIL-TEC DELIVERY";
+            container.isSearchable.Value = true; 
             for (int i = 0; i < tabIndices.Length; i++) 
             {
                 ShopEntry entry = GetEntry(tabIndices[i], itemIndices[i]);
@@ -681,18 +681,18 @@ public class TacticalShopUI : NetworkBehaviour
                         while (rem > 0)
                         {
                             int drop = Mathf.Min(rem, Mathf.Max(1, entry.itemData.maxCapacity));
-                            cScr.AddGuaranteedDrop(entry.itemData, drop, -1, "", skinId);
+                            container.AddGuaranteedDrop(entry.itemData, drop, -1, "", skinId);
                             rem -= drop;
                         }
                     }
                     else if (entry.itemData is WeaponData)
-                        for (int q = 0; q < qty; q++) cScr.AddGuaranteedDrop(entry.itemData, 1, -2, "", skinId);
+                        for (int q = 0; q < qty; q++) container.AddGuaranteedDrop(entry.itemData, 1, -2, "", skinId);
                     else if (entry.itemData.type == ItemType.Magazine)
-                        for (int q = 0; q < qty; q++) cScr.AddGuaranteedDrop(entry.itemData, 0, -1, "", skinId);
+                        for (int q = 0; q < qty; q++) container.AddGuaranteedDrop(entry.itemData, 0, -1, "", skinId);
                     else if (entry.itemData.type == ItemType.Medkit || entry.itemData.type == ItemType.Armor || entry.itemData.type == ItemType.Food || entry.itemData.type == ItemType.Drink || entry.itemData.type == ItemType.Other)
-                        for (int q = 0; q < qty; q++) cScr.AddGuaranteedDrop(entry.itemData, entry.itemData.maxCapacity, -1, "", skinId);
+                        for (int q = 0; q < qty; q++) container.AddGuaranteedDrop(entry.itemData, entry.itemData.maxCapacity, -1, "", skinId);
                     else
-                        for (int q = 0; q < qty; q++) cScr.AddGuaranteedDrop(entry.itemData, 1, -1, "", skinId);
+                        for (int q = 0; q < qty; q++) container.AddGuaranteedDrop(entry.itemData, 1, -1, "", skinId);
                 }
             }
         }
