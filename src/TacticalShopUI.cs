@@ -357,7 +357,6 @@ public class TacticalShopUI : NetworkBehaviour
         }
 
         bool[] enabledFlags;
-        string[] _; 
         GetFilterConfig(out _, out enabledFlags);
 
         if (_currentTab == 3)
