@@ -177,38 +177,38 @@ public class TacticalModUI : NetworkBehaviour
         // Slot display order: Stock, Sight, Laser, Grip, Muzzle first, then any remaining indices
         // in declaration order; each index appears once, so duplicate archetypes each get their
         // own tile.
-        List<int> dsi = new List<int>();
-        var oo = new AttachmentArchetype[] { AttachmentArchetype.Stock, AttachmentArchetype.Sight, AttachmentArchetype.Laser, AttachmentArchetype.Grip, AttachmentArchetype.Muzzle };
-        foreach (var p in oo)
+        List<int> displaySlots = new List<int>();
+        var slotOrder = new AttachmentArchetype[] { AttachmentArchetype.Stock, AttachmentArchetype.Sight, AttachmentArchetype.Laser, AttachmentArchetype.Grip, AttachmentArchetype.Muzzle };
+        foreach (var archetype in slotOrder)
         {
-            for (int y = 0; y < wd.availableSlots.Count; y++)
+            for (int i = 0; i < wd.availableSlots.Count; i++)
             {
-                if (wd.availableSlots[y] == p && !dsi.Contains(y)) dsi.Add(y);
+                if (wd.availableSlots[i] == archetype && !displaySlots.Contains(i)) displaySlots.Add(i);
             }
         }
-        for (int y = 0; y < wd.availableSlots.Count; y++)
+        for (int i = 0; i < wd.availableSlots.Count; i++)
         {
-            if (!dsi.Contains(y)) dsi.Add(y);
+            if (!displaySlots.Contains(i)) displaySlots.Add(i);
         }
 
         // Centres the row of 95-wide tiles with 10 gaps inside the 400-wide preview column; five
         // slots need 525, so gx starts 62.5 left of pc.
-        float gs = 95, gx = pc + (400 - (dsi.Count * (gs + 10))) / 2;
-        for (int z = 0; z < dsi.Count; z++)
+        float gs = 95, gx = pc + (400 - (displaySlots.Count * (gs + 10))) / 2;
+        for (int z = 0; z < displaySlots.Count; z++)
         {
-            int ix = dsi[z];
+            int ix = displaySlots[z];
             AttachmentArchetype st = wd.availableSlots[ix];
             Rect r = new Rect(gx + z * (gs + 10), my + 400, gs, gs);
 
-            InventoryItem ai = null;
+            InventoryItem installed = null;
             // Attachments are keyed by slot index, not by archetype, so a missing key means the
             // slot is empty.
-            TargetWeapon.attachments.TryGetValue(ix, out ai);
+            TargetWeapon.attachments.TryGetValue(ix, out installed);
 
-            GUI.Box(r, ai != null ? "" : st.ToString().ToUpper(), _gridSlotStyle);
-            if (ai != null)
+            GUI.Box(r, installed != null ? "" : st.ToString().ToUpper(), _gridSlotStyle);
+            if (installed != null)
             {
-                if (ai.data.icon != null) GUI.DrawTexture(new Rect(r.x + 5, r.y + 5, gs - 10, gs - 10), ai.data.icon, ScaleMode.ScaleToFit);
+                if (installed.data.icon != null) GUI.DrawTexture(new Rect(r.x + 5, r.y + 5, gs - 10, gs - 10), installed.data.icon, ScaleMode.ScaleToFit);
                 if (r.Contains(Event.current.mousePosition))
                 {
                     GUI.Box(r, "", _detachOverlayStyle);
