@@ -404,13 +404,13 @@ public class BattlePassUI : MonoBehaviour
         
         if (!unlocked)
         {
-            GUIStyle diffStyle = new GUIStyle(_subTitleStyle) { alignment = TextAnchor.MiddleRight, normal = { textColor = new Color(0.95f, 0.35f, 0.35f, 1f) } };
-            GUILayout.Label($"[ WARBOND NOT PURCHASED - REWARDS LOCKED ]", diffStyle, GUILayout.Height(36f));
+            GUIStyle statusStyle = new GUIStyle(_subTitleStyle) { alignment = TextAnchor.MiddleRight, normal = { textColor = new Color(0.95f, 0.35f, 0.35f, 1f) } };
+            GUILayout.Label($"[ WARBOND NOT PURCHASED - REWARDS LOCKED ]", statusStyle, GUILayout.Height(36f));
         }
         else
         {
-            GUIStyle diffStyle = new GUIStyle(_subTitleStyle) { alignment = TextAnchor.MiddleRight, normal = { textColor = completed ? new Color(0.35f, 0.85f, 0.35f, 1f) : new Color(1f, 0.78f, 0.2f, 1f) } };
-            GUILayout.Label(completed ? $"[ 100% COMPLETED - ALL REWARDS CLAIMED ]" : $"[ PROGRESS: {claimedCount} / {total} CLAIMED ]", diffStyle, GUILayout.Height(36f));
+            GUIStyle statusStyle = new GUIStyle(_subTitleStyle) { alignment = TextAnchor.MiddleRight, normal = { textColor = completed ? new Color(0.35f, 0.85f, 0.35f, 1f) : new Color(1f, 0.78f, 0.2f, 1f) } };
+            GUILayout.Label(completed ? $"[ 100% COMPLETED - ALL REWARDS CLAIMED ]" : $"[ PROGRESS: {claimedCount} / {total} CLAIMED ]", statusStyle, GUILayout.Height(36f));
         }
         GUILayout.EndHorizontal();
         GUILayout.Space(12f);
@@ -423,10 +423,10 @@ public class BattlePassUI : MonoBehaviour
         // --- LEFT: REWARDS GRID ---
         float rightPanelW = 440f;
         float leftPanelW = width - rightPanelW - 25f;
-        float p = 12f;
+        float cardGap = 12f;
         float availW = leftPanelW - 30f;
-        float normalCardW = (availW - 5f * p) / 6f;
-        float featuredCardW = (availW - p) / 2f;
+        float normalCardW = (availW - 5f * cardGap) / 6f;
+        float featuredCardW = (availW - cardGap) / 2f;
 
         GUILayout.BeginVertical(GUILayout.Width(leftPanelW));
         _rewardsScrollPos = GUILayout.BeginScrollView(_rewardsScrollPos, GUILayout.Width(leftPanelW), GUILayout.Height(height - 50f));
@@ -603,7 +603,7 @@ public class BattlePassUI : MonoBehaviour
                 normalCount++;
             }
 
-            GUILayout.Space(p);
+            GUILayout.Space(cardGap);
         }
 
         if (rowStarted)
@@ -618,9 +618,9 @@ public class BattlePassUI : MonoBehaviour
         GUILayout.Space(20f);
 
         // --- RIGHT: INSPECTOR PANEL ---
-        float rpRight = height - 50f;
-        GUILayout.BeginVertical(GUILayout.Width(rightPanelW), GUILayout.Height(rpRight));
-        Rect rpRect = GUILayoutUtility.GetRect(rightPanelW, rpRight);
+        float rightPanelH = height - 50f;
+        GUILayout.BeginVertical(GUILayout.Width(rightPanelW), GUILayout.Height(rightPanelH));
+        Rect rpRect = GUILayoutUtility.GetRect(rightPanelW, rightPanelH);
         DrawBorderedBox(rpRect, new Color(0.25f, 0.35f, 0.25f, 0.8f), new Color(0.12f, 0.15f, 0.12f, 0.95f), 1f);
 
         Rect innerWin = new Rect(rpRect.x + 16f, rpRect.y + 16f, rpRect.width - 32f, rpRect.height - 32f);
