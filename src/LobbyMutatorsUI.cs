@@ -77,10 +77,10 @@ public class LobbyMutatorsUI : MonoBehaviour
 
         _mutatorsScrollPos = GUILayout.BeginScrollView(_mutatorsScrollPos);
 
-        // Despite its name, this is true when there is no NetworkManager, when the peer is not a
+        // This is true when there is no NetworkManager, when the peer is not a
         // client, or when it is the server or host. Only a pure remote client gets read-only
         // toggles.
-        bool isClientOnly = NetworkManager.Singleton == null || !NetworkManager.Singleton.IsClient || NetworkManager.Singleton.IsServer;
+        bool canEditRules = NetworkManager.Singleton == null || !NetworkManager.Singleton.IsClient || NetworkManager.Singleton.IsServer;
         bool prevEnabled = GUI.enabled;
 
         // Styles are copied before editing so the caller's shared styles keep their own sizes and
@@ -117,7 +117,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(8);
 
         // 1. NO CIVILIAN CASUALTIES
-        GUI.enabled = isClientOnly && !NetworkMenu.MutatorAllEnemies && !NetworkMenu.IsGateKeeperMode;
+        GUI.enabled = canEditRules && !NetworkMenu.MutatorAllEnemies && !NetworkMenu.IsGateKeeperMode;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -131,7 +131,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(10);
 
         // 2. MUTATOR: ALL ENEMIES ALL THE TIME
-        GUI.enabled = isClientOnly && !NetworkMenu.ChallengeNoCivilianCasualties && !NetworkMenu.IsGateKeeperMode;
+        GUI.enabled = canEditRules && !NetworkMenu.ChallengeNoCivilianCasualties && !NetworkMenu.IsGateKeeperMode;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -145,7 +145,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(10);
 
         // 2b. TIER 1 ONLY
-        GUI.enabled = isClientOnly && !NetworkMenu.ChallengeTier2Only && !NetworkMenu.ChallengeTier3Only;
+        GUI.enabled = canEditRules && !NetworkMenu.ChallengeTier2Only && !NetworkMenu.ChallengeTier3Only;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -159,7 +159,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(10);
 
         // 2c. TIER 2 ONLY
-        GUI.enabled = isClientOnly && !NetworkMenu.ChallengeTier1Only && !NetworkMenu.ChallengeTier3Only;
+        GUI.enabled = canEditRules && !NetworkMenu.ChallengeTier1Only && !NetworkMenu.ChallengeTier3Only;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -173,7 +173,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(10);
 
         // 2d. TIER 3 ONLY
-        GUI.enabled = isClientOnly && !NetworkMenu.ChallengeTier1Only && !NetworkMenu.ChallengeTier2Only;
+        GUI.enabled = canEditRules && !NetworkMenu.ChallengeTier1Only && !NetworkMenu.ChallengeTier2Only;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -187,7 +187,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(10);
 
         // 3. MUTATOR: INCREASED SPEED
-        GUI.enabled = isClientOnly;
+        GUI.enabled = canEditRules;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -201,7 +201,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(10);
 
         // 4. MUTATOR: PERPETUAL SUN
-        GUI.enabled = isClientOnly && !NetworkMenu.MutatorPerpetualNight;
+        GUI.enabled = canEditRules && !NetworkMenu.MutatorPerpetualNight;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -215,7 +215,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(10);
 
         // 5. MUTATOR: PERPETUAL NIGHT
-        GUI.enabled = isClientOnly && !NetworkMenu.MutatorPerpetualSun;
+        GUI.enabled = canEditRules && !NetworkMenu.MutatorPerpetualSun;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -229,7 +229,7 @@ public class LobbyMutatorsUI : MonoBehaviour
         GUILayout.Space(10);
 
         // 6. MUTATOR: DISABLE SURVIVAL METRICS
-        GUI.enabled = isClientOnly;
+        GUI.enabled = canEditRules;
         customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
         customDescStyle.normal.textColor = GUI.enabled ? wideWhite : wideGray;
 
@@ -257,7 +257,7 @@ public class LobbyMutatorsUI : MonoBehaviour
                 // biomes with index under 32.
                 bool isEnabled = (NetworkMenu.EnabledBiomeMask & (1 << i)) != 0;
 
-                GUI.enabled = isClientOnly;
+                GUI.enabled = canEditRules;
                 customLabelStyle.normal.textColor = GUI.enabled ? wideYellow : wideGray;
 
                 string biomeName = CachedBiomeNames[i];
