@@ -1215,8 +1215,8 @@ public class NetworkMenu : NetworkBehaviour
                 Color borderCol = isSelected ? new Color(0.15f, 0.95f, 0.35f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
                 Color fillCol = isSelected ? new Color(0.15f, 0.38f, 0.20f, 0.95f) : (isUnlocked ? new Color(0.12f, 0.16f, 0.12f, 0.85f) : new Color(0.15f, 0.08f, 0.08f, 0.85f));
 
-                Texture2D borderTex = MakeTex(2, 2, fillCol);
-                GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = borderTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(gridCellW), GUILayout.Height(165));
+                Texture2D fillTex = MakeTex(2, 2, fillCol);
+                GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(gridCellW), GUILayout.Height(165));
 
                 Rect imgRect = GUILayoutUtility.GetRect(123, 123);
                 // Hover is taken from the image rect in this frame. The right panel shows the
@@ -1506,8 +1506,8 @@ public class NetworkMenu : NetworkBehaviour
             Color borderCol = isActivelyInspected ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
             Color fillCol = isActivelyInspected ? new Color(0.25f, 0.22f, 0.12f, 0.95f) : new Color(0.12f, 0.16f, 0.12f, 0.85f);
 
-            Texture2D borderTex = MakeTex(2, 2, fillCol);
-            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = borderTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(gridCellW), GUILayout.Height(170));
+            Texture2D fillTex = MakeTex(2, 2, fillCol);
+            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(gridCellW), GUILayout.Height(170));
 
             Rect imgRect = GUILayoutUtility.GetRect(123, 123);
             GUI.DrawTexture(imgRect, MakeTex(2, 2, borderCol));
@@ -1735,8 +1735,8 @@ public class NetworkMenu : NetworkBehaviour
                 Color borderCol = isSelected ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
                 Color fillCol = isSelected ? new Color(0.22f, 0.25f, 0.15f, 0.98f) : (isUnlocked ? new Color(0.12f, 0.16f, 0.12f, 0.85f) : new Color(0.15f, 0.08f, 0.08f, 0.85f));
 
-                Texture2D borderTex = MakeTex(2, 2, fillCol);
-                GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = borderTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW), GUILayout.Height(155));
+                Texture2D fillTex = MakeTex(2, 2, fillCol);
+                GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW), GUILayout.Height(155));
 
                 // This rect is 138x110. The tier label takes the top 22 units and the icon fills
                 // the rest.
@@ -1968,8 +1968,8 @@ public class NetworkMenu : NetworkBehaviour
             Color borderCol = isActivelyInspected ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
             Color fillCol = isActivelyInspected ? new Color(0.25f, 0.22f, 0.12f, 0.95f) : new Color(0.12f, 0.16f, 0.12f, 0.85f);
 
-            Texture2D borderTex = MakeTex(2, 2, fillCol);
-            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = borderTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW2), GUILayout.Height(155));
+            Texture2D fillTex = MakeTex(2, 2, fillCol);
+            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW2), GUILayout.Height(155));
 
             Rect imgRect = GUILayoutUtility.GetRect(wpnCellW2 - 12, 110);
             GUI.DrawTexture(imgRect, MakeTex(2, 2, borderCol));
