@@ -1939,8 +1939,8 @@ public class NetworkMenu : NetworkBehaviour
         float gridPanelW = mw - infoPanelW - 40f;
 
         // Adaptive columns count
-        float wpnCellW2 = 150f;
-        int cols = Mathf.Max(1, Mathf.FloorToInt((gridPanelW - 30f) / (wpnCellW2 + 12f)));
+        float wpnCellW = 150f;
+        int cols = Mathf.Max(1, Mathf.FloorToInt((gridPanelW - 30f) / (wpnCellW + 12f)));
 
         GUILayout.BeginHorizontal();
 
@@ -1969,9 +1969,9 @@ public class NetworkMenu : NetworkBehaviour
             Color fillCol = isActivelyInspected ? new Color(0.25f, 0.22f, 0.12f, 0.95f) : new Color(0.12f, 0.16f, 0.12f, 0.85f);
 
             Texture2D fillTex = MakeTex(2, 2, fillCol);
-            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW2), GUILayout.Height(155));
+            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW), GUILayout.Height(155));
 
-            Rect imgRect = GUILayoutUtility.GetRect(wpnCellW2 - 12, 110);
+            Rect imgRect = GUILayoutUtility.GetRect(wpnCellW - 12, 110);
             GUI.DrawTexture(imgRect, MakeTex(2, 2, borderCol));
             Rect spriteRect = new Rect(imgRect.x + 2, imgRect.y + 2, imgRect.width - 4, imgRect.height - 4);
 
@@ -2014,7 +2014,7 @@ public class NetworkMenu : NetworkBehaviour
 
             GUILayout.Space(4);
             GUIStyle lblStyle = new GUIStyle(_dimLabelStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
-            GUILayout.Label(sv.GetFormattedName(), lblStyle, GUILayout.Width(wpnCellW2 - 12));
+            GUILayout.Label(sv.GetFormattedName(), lblStyle, GUILayout.Width(wpnCellW - 12));
 
             GUILayout.EndVertical();
             GUILayout.Space(12);
