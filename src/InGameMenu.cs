@@ -10,8 +10,8 @@ public class InGameMenu : NetworkBehaviour
     private Vector2 _controlsScrollPos = Vector2.zero;
 
     #region Audio override sliders logic tracking variables
-    private float _myVol;
-    private float _teamVol;
+    private float _myMoveVol;
+    private float _teamMoveVol;
     private float _enemyMoveVol;
     private float _myHitVol;
     private float _teamHitVol;
@@ -171,8 +171,8 @@ public class InGameMenu : NetworkBehaviour
         PlayerProfileData p = EconomyManager.Profile;
         if (p != null)
         {
-            _myVol = p.myMoveVol;
-            _teamVol = p.teamMoveVol;
+            _myMoveVol = p.myMoveVol;
+            _teamMoveVol = p.teamMoveVol;
             _enemyMoveVol = p.enemyMoveVol;
             _myHitVol = p.myHitVol;
             _teamHitVol = p.teamHitVol;
@@ -561,7 +561,7 @@ public class InGameMenu : NetworkBehaviour
         GUILayout.BeginVertical(GUILayout.Height(sh));
         _settingsScrollPos = GUILayout.BeginScrollView(_settingsScrollPos, false, true, GUILayout.Width(sw), GUILayout.ExpandHeight(true));
 
-        DrawSliderBlock("MOVEMENT (STEPS/VAULT)", ref _myVol, "LOCAL", ref _teamVol, "SQUAD", ref _enemyMoveVol, "ENEMY");
+        DrawSliderBlock("MOVEMENT (STEPS/VAULT)", ref _myMoveVol, "LOCAL", ref _teamMoveVol, "SQUAD", ref _enemyMoveVol, "ENEMY");
         DrawSliderBlock("COMBAT (HITS/DEATH)", ref _myHitVol, "LOCAL", ref _teamHitVol, "SQUAD", ref _enemyHitVol, "ENEMY");
         DrawSliderBlock("WEAPONS (FIRE/RELOAD)", ref _myWpnVol, "LOCAL", ref _teamWpnVol, "SQUAD", ref _enemyWpnVol, "ENEMY");
 
@@ -604,8 +604,8 @@ public class InGameMenu : NetworkBehaviour
         {
             // Only the audio fields are written here. Display settings stay as they are in the
             // profile.
-            EconomyManager.Profile.myMoveVol = _myVol;
-            EconomyManager.Profile.teamMoveVol = _teamVol;
+            EconomyManager.Profile.myMoveVol = _myMoveVol;
+            EconomyManager.Profile.teamMoveVol = _teamMoveVol;
             EconomyManager.Profile.enemyMoveVol = _enemyMoveVol;
             EconomyManager.Profile.myHitVol = _myHitVol;
             EconomyManager.Profile.teamHitVol = _teamHitVol;

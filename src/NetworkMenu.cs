@@ -110,7 +110,7 @@ public class NetworkMenu : NetworkBehaviour
     private int[] _availableRefreshRates = new int[] { 60, 75, 120, 144, 165, 240, -1 }; // -1 means Uncapped
     private int _selectedHzIndex = 3; // Default: 144
     
-    private float _myVol = 1f, _teamVol = 0.6f, _enemyMoveVol = 1f;
+    private float _myMoveVol = 1f, _teamMoveVol = 0.6f, _enemyMoveVol = 1f;
     private float _myHitVol = 0.8f, _teamHitVol = 0.8f, _enemyHitVol = 1f;
     private float _myWpnVol = 1f, _teamWpnVol = 0.8f, _enemyWpnVol = 1f;
     private float _uiVol = 1f, _worldEnvVol = 1f, _lootImpactVol = 1f;
@@ -419,8 +419,8 @@ public class NetworkMenu : NetworkBehaviour
         var prof = EconomyManager.Profile;
         if (prof != null)
         {
-            _myVol = prof.myMoveVol;
-            _teamVol = prof.teamMoveVol;
+            _myMoveVol = prof.myMoveVol;
+            _teamMoveVol = prof.teamMoveVol;
             _enemyMoveVol = prof.enemyMoveVol;
             _myHitVol = prof.myHitVol;
             _teamHitVol = prof.teamHitVol;
@@ -2168,7 +2168,7 @@ public class NetworkMenu : NetworkBehaviour
         
         if (_settingsCategoryTab == 0)
         {
-            DrawSliderBlock("MOVEMENT (STEPS/VAULT)", ref _myVol, "LOCAL", ref _teamVol, "SQUAD", ref _enemyMoveVol, "ENEMY");
+            DrawSliderBlock("MOVEMENT (STEPS/VAULT)", ref _myMoveVol, "LOCAL", ref _teamMoveVol, "SQUAD", ref _enemyMoveVol, "ENEMY");
             DrawSliderBlock("COMBAT (HITS/DEATH)", ref _myHitVol, "LOCAL", ref _teamHitVol, "SQUAD", ref _enemyHitVol, "ENEMY");
             DrawSliderBlock("WEAPONS (FIRE/RELOAD)", ref _myWpnVol, "LOCAL", ref _teamWpnVol, "SQUAD", ref _enemyWpnVol, "ENEMY");
             
@@ -2297,7 +2297,7 @@ public class NetworkMenu : NetworkBehaviour
         // applied before saving. Cancel skips all of this.
         if (DrawLayoutBtn("ACCEPT & SAVE PROFILE", _militaryBtnPrimary, "btn_sett_save", GUILayout.Width(350), GUILayout.Height(48)))
         {
-            EconomyManager.Profile.myMoveVol = _myVol; EconomyManager.Profile.teamMoveVol = _teamVol; EconomyManager.Profile.enemyMoveVol = _enemyMoveVol;
+            EconomyManager.Profile.myMoveVol = _myMoveVol; EconomyManager.Profile.teamMoveVol = _teamMoveVol; EconomyManager.Profile.enemyMoveVol = _enemyMoveVol;
             EconomyManager.Profile.myHitVol = _myHitVol; EconomyManager.Profile.teamHitVol = _teamHitVol; EconomyManager.Profile.enemyHitVol = _enemyHitVol;
             EconomyManager.Profile.myWpnVol = _myWpnVol; EconomyManager.Profile.teamWpnVol = _teamWpnVol; EconomyManager.Profile.enemyWpnVol = _enemyWpnVol;
             EconomyManager.Profile.uiVol = _uiVol; EconomyManager.Profile.worldEnvVol = _worldEnvVol; EconomyManager.Profile.lootImpactVol = _lootImpactVol;
