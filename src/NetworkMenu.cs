@@ -1079,8 +1079,7 @@ public class NetworkMenu : NetworkBehaviour
         }
 
         // Left Selected Hero Display
-        int displayHeroIdx = SelectedSkinIndex;
-        Sprite heroSprite = GetSpriteForSkin(displayHeroIdx);
+        Sprite heroSprite = GetSpriteForSkin(SelectedSkinIndex);
         if (heroSprite != null && heroSprite.texture != null)
         {
             DrawCharacterSprite(heroSprite, squadCenter, 620f, timeBreath, Color.white);
