@@ -110,7 +110,7 @@ public class NetworkMenu : NetworkBehaviour
     private int[] _availableRefreshRates = new int[] { 60, 75, 120, 144, 165, 240, -1 }; // -1 means Uncapped
     private int _selectedHzIndex = 3; // Default: 144
     
-    private float _myVol = 1f, _teamVol = 0.6f, _enemyMoveVol = 1f;
+    private float _myMoveVol = 1f, _teamMoveVol = 0.6f, _enemyMoveVol = 1f;
     private float _myHitVol = 0.8f, _teamHitVol = 0.8f, _enemyHitVol = 1f;
     private float _myWpnVol = 1f, _teamWpnVol = 0.8f, _enemyWpnVol = 1f;
     private float _uiVol = 1f, _worldEnvVol = 1f, _lootImpactVol = 1f;
@@ -419,8 +419,8 @@ public class NetworkMenu : NetworkBehaviour
         var prof = EconomyManager.Profile;
         if (prof != null)
         {
-            _myVol = prof.myMoveVol;
-            _teamVol = prof.teamMoveVol;
+            _myMoveVol = prof.myMoveVol;
+            _teamMoveVol = prof.teamMoveVol;
             _enemyMoveVol = prof.enemyMoveVol;
             _myHitVol = prof.myHitVol;
             _teamHitVol = prof.teamHitVol;
@@ -1079,8 +1079,7 @@ public class NetworkMenu : NetworkBehaviour
         }
 
         // Left Selected Hero Display
-        int displayHeroIdx = SelectedSkinIndex;
-        Sprite heroSprite = GetSpriteForSkin(displayHeroIdx);
+        Sprite heroSprite = GetSpriteForSkin(SelectedSkinIndex);
         if (heroSprite != null && heroSprite.texture != null)
         {
             DrawCharacterSprite(heroSprite, squadCenter, 620f, timeBreath, Color.white);
@@ -1215,8 +1214,8 @@ public class NetworkMenu : NetworkBehaviour
                 Color borderCol = isSelected ? new Color(0.15f, 0.95f, 0.35f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
                 Color fillCol = isSelected ? new Color(0.15f, 0.38f, 0.20f, 0.95f) : (isUnlocked ? new Color(0.12f, 0.16f, 0.12f, 0.85f) : new Color(0.15f, 0.08f, 0.08f, 0.85f));
 
-                Texture2D borderTex = MakeTex(2, 2, fillCol);
-                GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = borderTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(gridCellW), GUILayout.Height(165));
+                Texture2D fillTex = MakeTex(2, 2, fillCol);
+                GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(gridCellW), GUILayout.Height(165));
 
                 Rect imgRect = GUILayoutUtility.GetRect(123, 123);
                 // Hover is taken from the image rect in this frame. The right panel shows the
@@ -1506,8 +1505,8 @@ public class NetworkMenu : NetworkBehaviour
             Color borderCol = isActivelyInspected ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
             Color fillCol = isActivelyInspected ? new Color(0.25f, 0.22f, 0.12f, 0.95f) : new Color(0.12f, 0.16f, 0.12f, 0.85f);
 
-            Texture2D borderTex = MakeTex(2, 2, fillCol);
-            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = borderTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(gridCellW), GUILayout.Height(170));
+            Texture2D fillTex = MakeTex(2, 2, fillCol);
+            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(gridCellW), GUILayout.Height(170));
 
             Rect imgRect = GUILayoutUtility.GetRect(123, 123);
             GUI.DrawTexture(imgRect, MakeTex(2, 2, borderCol));
@@ -1735,8 +1734,8 @@ public class NetworkMenu : NetworkBehaviour
                 Color borderCol = isSelected ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
                 Color fillCol = isSelected ? new Color(0.22f, 0.25f, 0.15f, 0.98f) : (isUnlocked ? new Color(0.12f, 0.16f, 0.12f, 0.85f) : new Color(0.15f, 0.08f, 0.08f, 0.85f));
 
-                Texture2D borderTex = MakeTex(2, 2, fillCol);
-                GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = borderTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW), GUILayout.Height(155));
+                Texture2D fillTex = MakeTex(2, 2, fillCol);
+                GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW), GUILayout.Height(155));
 
                 // This rect is 138x110. The tier label takes the top 22 units and the icon fills
                 // the rest.
@@ -1939,8 +1938,8 @@ public class NetworkMenu : NetworkBehaviour
         float gridPanelW = mw - infoPanelW - 40f;
 
         // Adaptive columns count
-        float wpnCellW2 = 150f;
-        int cols = Mathf.Max(1, Mathf.FloorToInt((gridPanelW - 30f) / (wpnCellW2 + 12f)));
+        float wpnCellW = 150f;
+        int cols = Mathf.Max(1, Mathf.FloorToInt((gridPanelW - 30f) / (wpnCellW + 12f)));
 
         GUILayout.BeginHorizontal();
 
@@ -1968,10 +1967,10 @@ public class NetworkMenu : NetworkBehaviour
             Color borderCol = isActivelyInspected ? new Color(1f, 0.78f, 0.2f, 1f) : (isUnlocked ? new Color(0.3f, 0.4f, 0.3f, 0.8f) : new Color(0.5f, 0.2f, 0.2f, 0.8f));
             Color fillCol = isActivelyInspected ? new Color(0.25f, 0.22f, 0.12f, 0.95f) : new Color(0.12f, 0.16f, 0.12f, 0.85f);
 
-            Texture2D borderTex = MakeTex(2, 2, fillCol);
-            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = borderTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW2), GUILayout.Height(155));
+            Texture2D fillTex = MakeTex(2, 2, fillCol);
+            GUILayout.BeginVertical(new GUIStyle(GUI.skin.box) { normal = { background = fillTex }, padding = new RectOffset(6, 6, 6, 6) }, GUILayout.Width(wpnCellW), GUILayout.Height(155));
 
-            Rect imgRect = GUILayoutUtility.GetRect(wpnCellW2 - 12, 110);
+            Rect imgRect = GUILayoutUtility.GetRect(wpnCellW - 12, 110);
             GUI.DrawTexture(imgRect, MakeTex(2, 2, borderCol));
             Rect spriteRect = new Rect(imgRect.x + 2, imgRect.y + 2, imgRect.width - 4, imgRect.height - 4);
 
@@ -2014,7 +2013,7 @@ public class NetworkMenu : NetworkBehaviour
 
             GUILayout.Space(4);
             GUIStyle lblStyle = new GUIStyle(_dimLabelStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
-            GUILayout.Label(sv.GetFormattedName(), lblStyle, GUILayout.Width(wpnCellW2 - 12));
+            GUILayout.Label(sv.GetFormattedName(), lblStyle, GUILayout.Width(wpnCellW - 12));
 
             GUILayout.EndVertical();
             GUILayout.Space(12);
@@ -2168,7 +2167,7 @@ public class NetworkMenu : NetworkBehaviour
         
         if (_settingsCategoryTab == 0)
         {
-            DrawSliderBlock("MOVEMENT (STEPS/VAULT)", ref _myVol, "LOCAL", ref _teamVol, "SQUAD", ref _enemyMoveVol, "ENEMY");
+            DrawSliderBlock("MOVEMENT (STEPS/VAULT)", ref _myMoveVol, "LOCAL", ref _teamMoveVol, "SQUAD", ref _enemyMoveVol, "ENEMY");
             DrawSliderBlock("COMBAT (HITS/DEATH)", ref _myHitVol, "LOCAL", ref _teamHitVol, "SQUAD", ref _enemyHitVol, "ENEMY");
             DrawSliderBlock("WEAPONS (FIRE/RELOAD)", ref _myWpnVol, "LOCAL", ref _teamWpnVol, "SQUAD", ref _enemyWpnVol, "ENEMY");
             
@@ -2297,7 +2296,7 @@ public class NetworkMenu : NetworkBehaviour
         // applied before saving. Cancel skips all of this.
         if (DrawLayoutBtn("ACCEPT & SAVE PROFILE", _militaryBtnPrimary, "btn_sett_save", GUILayout.Width(350), GUILayout.Height(48)))
         {
-            EconomyManager.Profile.myMoveVol = _myVol; EconomyManager.Profile.teamMoveVol = _teamVol; EconomyManager.Profile.enemyMoveVol = _enemyMoveVol;
+            EconomyManager.Profile.myMoveVol = _myMoveVol; EconomyManager.Profile.teamMoveVol = _teamMoveVol; EconomyManager.Profile.enemyMoveVol = _enemyMoveVol;
             EconomyManager.Profile.myHitVol = _myHitVol; EconomyManager.Profile.teamHitVol = _teamHitVol; EconomyManager.Profile.enemyHitVol = _enemyHitVol;
             EconomyManager.Profile.myWpnVol = _myWpnVol; EconomyManager.Profile.teamWpnVol = _teamWpnVol; EconomyManager.Profile.enemyWpnVol = _enemyWpnVol;
             EconomyManager.Profile.uiVol = _uiVol; EconomyManager.Profile.worldEnvVol = _worldEnvVol; EconomyManager.Profile.lootImpactVol = _lootImpactVol;
