@@ -35,7 +35,7 @@ public class HighwayManager : NetworkBehaviour
     private Queue<Transform> _freeCars = new Queue<Transform>();
     private List<Transform> _activeCars = new List<Transform>();
     
-    // --- НОВОЕ: Оптимизированный Пул ВРАГОВ ---
+    // --- Оптимизированный Пул ВРАГОВ ---
     private Queue<Transform> _freeEnemies = new Queue<Transform>();
     private List<Transform> _activeEnemies = new List<Transform>();
 
@@ -341,7 +341,7 @@ public class HighwayManager : NetworkBehaviour
         }
     }
 
-    // --- НОВОЕ: СИСТЕМА ПУЛА ВРАГОВ ---
+    // --- СИСТЕМА ПУЛА ВРАГОВ ---
     private void InitializeEnemyPool()
     {
         if (enemyPrefab == null) return;
@@ -566,7 +566,7 @@ public class HighwayManager : NetworkBehaviour
 
     private void Update()
     {
-        // --- НОВОЕ: Система заработка денег от дистанции (работает как на сервере, так и на клиенте) ---
+        // --- Система заработка денег от дистанции (работает как на сервере, так и на клиенте) ---
         if (NetworkManager.Singleton == null || NetworkManager.Singleton.ShutdownInProgress) return;
 
         if (NetworkManager.Singleton.LocalClient != null && NetworkManager.Singleton.LocalClient.PlayerObject != null)
@@ -962,7 +962,7 @@ public class HighwayManager : NetworkBehaviour
         return Mathf.Lerp(0.02f, 0.15f, delta);
     }
 
-    // --- ОБНОВЛЕНО: Динамический спавн пехоты из врагов ИЗ ПУЛА ---
+    // --- Динамический спавн пехоты из врагов ИЗ ПУЛА ---
     private void PopulateCar(Transform car, float chunkZ)
     {
         // Gate Keeper mode spawns enemies only through waves, so parked cars stay empty.
