@@ -571,15 +571,14 @@ public class HighwayManager : NetworkBehaviour
 
         if (NetworkManager.Singleton.LocalClient != null && NetworkManager.Singleton.LocalClient.PlayerObject != null)
         {
-            // The player's Z coordinate drives progress; X is not used here despite the variable
-            // name.
-            float localX = NetworkManager.Singleton.LocalClient.PlayerObject.transform.position.z;
+            // The player's Z coordinate drives progress.
+            float localZ = NetworkManager.Singleton.LocalClient.PlayerObject.transform.position.z;
             // Only forward movement past the best Z counts, so walking back and forth never pays
             // twice. Starts from 5, the spawn Z.
-            if (localX > _highestLocalZ)
+            if (localZ > _highestLocalZ)
             {
-                float diff = localX - _highestLocalZ;
-                _highestLocalZ = localX;
+                float diff = localZ - _highestLocalZ;
+                _highestLocalZ = localZ;
                 localDistance += diff;
 
                 // Money is paid per whole metre. Example: localDistance goes 12.7 to 14.2, floor
@@ -617,7 +616,7 @@ public class HighwayManager : NetworkBehaviour
             {
                 // Crossing the wall Z starts a 2-second grace timer. Stepping back before it runs
                 // out clears the warning, and a new crossing restarts the full 2 seconds.
-                if (localX > gateKeeperWallZ)
+                if (localZ > gateKeeperWallZ)
                 {
                     if (!_isShowingWallWarning)
                     {
