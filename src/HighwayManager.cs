@@ -300,7 +300,7 @@ public class HighwayManager : NetworkBehaviour
         float targetZ = Mathf.Max(5f, _highestZReached - 10f);
         // The client id modulo 4 spreads players across X offsets -3, -1, 1 and 3 so they do not
         // spawn inside each other.
-        float xOffset = ((float)(clientId % 4) * 2f) - 3f;
+        float xOffset = ((clientId % 4) * 2f) - 3f;
 
         Vector3 teleportPos = new Vector3(xOffset, 2f, targetZ);
         ClientRpcParams rpcParams = new ClientRpcParams { Send = new ClientRpcSendParams { TargetClientIds = new ulong[] { clientId } } };
