@@ -471,7 +471,7 @@ public class HighwayManager : NetworkBehaviour
             Vector3 posResult = new Vector3(randomXOffset, 0.5f, centerPos.z + randomZOffset);
 
             NavMeshHit navHit;
-            if (UnityEngine.AI.NavMesh.SamplePosition(posResult, out navHit, 4f, NavMesh.AllAreas))
+            if (NavMesh.SamplePosition(posResult, out navHit, 4f, NavMesh.AllAreas))
             {
                 // Sampled points above 1.6 m, such as car roofs, keep their X and Z but drop to
                 // ground height 0.5.
@@ -492,7 +492,7 @@ public class HighwayManager : NetworkBehaviour
             enemy.position = posResult;
             enemy.rotation = Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0);
 
-            Unity.Netcode.Components.NetworkTransform netTrans = enemy.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+            NetworkTransform netTrans = enemy.GetComponent<NetworkTransform>();
             if (netTrans != null) netTrans.Teleport(posResult, enemy.rotation, enemy.localScale);
 
             EnemyAI aiScript = enemy.GetComponent<EnemyAI>();
@@ -797,7 +797,7 @@ public class HighwayManager : NetworkBehaviour
             // are reused.
             if (enemy.position.z < zThreshold || enemy.position.y < -100f)
             {
-                Unity.Netcode.Components.NetworkTransform netTrans = enemy.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+                NetworkTransform netTrans = enemy.GetComponent<NetworkTransform>();
                 if (netTrans != null) netTrans.Teleport(new Vector3(0f, -1000f, 0f), Quaternion.identity, enemy.localScale);
 
                 _activeEnemies.RemoveAt(i);
@@ -816,7 +816,7 @@ public class HighwayManager : NetworkBehaviour
 
             if (car.position.z < zThreshold)
             {
-                Unity.Netcode.Components.NetworkTransform netTrans = car.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+                NetworkTransform netTrans = car.GetComponent<NetworkTransform>();
                 if (netTrans != null) netTrans.Teleport(new Vector3(0f, -1000f, 0f), Quaternion.identity, car.localScale);
 
                 LootContainer loot = car.GetComponent<LootContainer>();
@@ -929,7 +929,7 @@ public class HighwayManager : NetworkBehaviour
         // world positions.
         PopulateCar(car, chunkZ);
 
-        Unity.Netcode.Components.NetworkTransform netTrans = car.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+        NetworkTransform netTrans = car.GetComponent<NetworkTransform>();
         if (netTrans != null) netTrans.Teleport(spawnPos, Quaternion.Euler(0, rotY, 0), car.localScale);
 
         spawnedPositions.Add(spawnPos);
@@ -1001,7 +1001,7 @@ public class HighwayManager : NetworkBehaviour
                 enemy.position = carSeats.seatPoints[i].position;
                 enemy.rotation = carSeats.seatPoints[i].rotation;
 
-                Unity.Netcode.Components.NetworkTransform netTrans = enemy.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+                NetworkTransform netTrans = enemy.GetComponent<NetworkTransform>();
                 if (netTrans != null) netTrans.Teleport(enemy.position, enemy.rotation, enemy.localScale);
 
                 EnemyAI aiScript = enemy.GetComponent<EnemyAI>();
