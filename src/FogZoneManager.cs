@@ -81,14 +81,6 @@ public class FogZoneManager : NetworkBehaviour {
         transform.position = new Vector3(0, transform.position.y, newVal);
     }
 
-    /// <summary>
-    /// This overload takes a float and is never subscribed; the bool overload below is the one the
-    /// bool variable's event binds to.
-    /// </summary>
-    private void OnFogActivationChanged(bool oldVal, float newVal) {
-        ToggleVisuals(newVal > 0.0f);
-    }
-
     private void OnFogActivationChanged(bool oldVal, bool newVal) {
         ToggleVisuals(newVal);
     }
