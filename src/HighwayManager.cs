@@ -35,7 +35,7 @@ public class HighwayManager : NetworkBehaviour
     private Queue<Transform> _freeCars = new Queue<Transform>();
     private List<Transform> _activeCars = new List<Transform>();
     
-    // --- НОВОЕ: Оптимизированный Пул ВРАГОВ ---
+    // --- Оптимизированный Пул ВРАГОВ ---
     private Queue<Transform> _freeEnemies = new Queue<Transform>();
     private List<Transform> _activeEnemies = new List<Transform>();
 
@@ -300,7 +300,7 @@ public class HighwayManager : NetworkBehaviour
         float targetZ = Mathf.Max(5f, _highestZReached - 10f);
         // The client id modulo 4 spreads players across X offsets -3, -1, 1 and 3 so they do not
         // spawn inside each other.
-        float xOffset = ((float)(clientId % 4) * 2f) - 3f;
+        float xOffset = ((clientId % 4) * 2f) - 3f;
 
         Vector3 teleportPos = new Vector3(xOffset, 2f, targetZ);
         ClientRpcParams rpcParams = new ClientRpcParams { Send = new ClientRpcSendParams { TargetClientIds = new ulong[] { clientId } } };
@@ -341,7 +341,7 @@ public class HighwayManager : NetworkBehaviour
         }
     }
 
-    // --- НОВОЕ: СИСТЕМА ПУЛА ВРАГОВ ---
+    // --- СИСТЕМА ПУЛА ВРАГОВ ---
     private void InitializeEnemyPool()
     {
         if (enemyPrefab == null) return;
@@ -471,7 +471,7 @@ public class HighwayManager : NetworkBehaviour
             Vector3 posResult = new Vector3(randomXOffset, 0.5f, centerPos.z + randomZOffset);
 
             NavMeshHit navHit;
-            if (UnityEngine.AI.NavMesh.SamplePosition(posResult, out navHit, 4f, NavMesh.AllAreas))
+            if (NavMesh.SamplePosition(posResult, out navHit, 4f, NavMesh.AllAreas))
             {
                 // Sampled points above 1.6 m, such as car roofs, keep their X and Z but drop to
                 // ground height 0.5.
@@ -492,7 +492,7 @@ public class HighwayManager : NetworkBehaviour
             enemy.position = posResult;
             enemy.rotation = Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0);
 
-            Unity.Netcode.Components.NetworkTransform netTrans = enemy.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+            NetworkTransform netTrans = enemy.GetComponent<NetworkTransform>();
             if (netTrans != null) netTrans.Teleport(posResult, enemy.rotation, enemy.localScale);
 
             EnemyAI aiScript = enemy.GetComponent<EnemyAI>();
@@ -566,20 +566,19 @@ public class HighwayManager : NetworkBehaviour
 
     private void Update()
     {
-        // --- НОВОЕ: Система заработка денег от дистанции (работает как на сервере, так и на клиенте) ---
+        // --- Система заработка денег от дистанции (работает как на сервере, так и на клиенте) ---
         if (NetworkManager.Singleton == null || NetworkManager.Singleton.ShutdownInProgress) return;
 
         if (NetworkManager.Singleton.LocalClient != null && NetworkManager.Singleton.LocalClient.PlayerObject != null)
         {
-            // The player's Z coordinate drives progress; X is not used here despite the variable
-            // name.
-            float localX = NetworkManager.Singleton.LocalClient.PlayerObject.transform.position.z;
+            // The player's Z coordinate drives progress.
+            float localZ = NetworkManager.Singleton.LocalClient.PlayerObject.transform.position.z;
             // Only forward movement past the best Z counts, so walking back and forth never pays
             // twice. Starts from 5, the spawn Z.
-            if (localX > _highestLocalZ)
+            if (localZ > _highestLocalZ)
             {
-                float diff = localX - _highestLocalZ;
-                _highestLocalZ = localX;
+                float diff = localZ - _highestLocalZ;
+                _highestLocalZ = localZ;
                 localDistance += diff;
 
                 // Money is paid per whole metre. Example: localDistance goes 12.7 to 14.2, floor
@@ -617,7 +616,7 @@ public class HighwayManager : NetworkBehaviour
             {
                 // Crossing the wall Z starts a 2-second grace timer. Stepping back before it runs
                 // out clears the warning, and a new crossing restarts the full 2 seconds.
-                if (localX > gateKeeperWallZ)
+                if (localZ > gateKeeperWallZ)
                 {
                     if (!_isShowingWallWarning)
                     {
@@ -798,7 +797,7 @@ public class HighwayManager : NetworkBehaviour
             // are reused.
             if (enemy.position.z < zThreshold || enemy.position.y < -100f)
             {
-                Unity.Netcode.Components.NetworkTransform netTrans = enemy.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+                NetworkTransform netTrans = enemy.GetComponent<NetworkTransform>();
                 if (netTrans != null) netTrans.Teleport(new Vector3(0f, -1000f, 0f), Quaternion.identity, enemy.localScale);
 
                 _activeEnemies.RemoveAt(i);
@@ -817,7 +816,7 @@ public class HighwayManager : NetworkBehaviour
 
             if (car.position.z < zThreshold)
             {
-                Unity.Netcode.Components.NetworkTransform netTrans = car.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+                NetworkTransform netTrans = car.GetComponent<NetworkTransform>();
                 if (netTrans != null) netTrans.Teleport(new Vector3(0f, -1000f, 0f), Quaternion.identity, car.localScale);
 
                 LootContainer loot = car.GetComponent<LootContainer>();
@@ -930,7 +929,7 @@ public class HighwayManager : NetworkBehaviour
         // world positions.
         PopulateCar(car, chunkZ);
 
-        Unity.Netcode.Components.NetworkTransform netTrans = car.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+        NetworkTransform netTrans = car.GetComponent<NetworkTransform>();
         if (netTrans != null) netTrans.Teleport(spawnPos, Quaternion.Euler(0, rotY, 0), car.localScale);
 
         spawnedPositions.Add(spawnPos);
@@ -962,7 +961,7 @@ public class HighwayManager : NetworkBehaviour
         return Mathf.Lerp(0.02f, 0.15f, delta);
     }
 
-    // --- ОБНОВЛЕНО: Динамический спавн пехоты из врагов ИЗ ПУЛА ---
+    // --- Динамический спавн пехоты из врагов ИЗ ПУЛА ---
     private void PopulateCar(Transform car, float chunkZ)
     {
         // Gate Keeper mode spawns enemies only through waves, so parked cars stay empty.
@@ -1002,7 +1001,7 @@ public class HighwayManager : NetworkBehaviour
                 enemy.position = carSeats.seatPoints[i].position;
                 enemy.rotation = carSeats.seatPoints[i].rotation;
 
-                Unity.Netcode.Components.NetworkTransform netTrans = enemy.GetComponent<Unity.Netcode.Components.NetworkTransform>();
+                NetworkTransform netTrans = enemy.GetComponent<NetworkTransform>();
                 if (netTrans != null) netTrans.Teleport(enemy.position, enemy.rotation, enemy.localScale);
 
                 EnemyAI aiScript = enemy.GetComponent<EnemyAI>();
