@@ -205,7 +205,7 @@ public class VehicleAudio : MonoBehaviour
     {
         if (_activeAudioSource == null) return;
 
-        // 💡 БЕРЕМ СЛАЙДЕР ТУРБО ИЗ МЕНЕДЖЕРА!
+        // 💡 БЕРЕМ СЛАЙДЕР ОКРУЖЕНИЯ ИЗ МЕНЕДЖЕРА!
         float envVolume = (EconomyManager.Profile != null) ? EconomyManager.Profile.worldEnvVol : 1.0f;
 
         float baseVol = (_activeType == VehicleSoundType.Radio) ? radioMaxVolume : engineMaxVolume;
